@@ -246,8 +246,8 @@ namespace TelteVel
                         // Projection results that are not valid are skipped instead of being drawn
                         // as stray lines.
                         if (!a.IsValid || !b.IsValid) continue;
-                        e.Display.Draw2dLine(new Point((int)Math.Round(a.X), (int)Math.Round(a.Y)),
-                            new Point((int)Math.Round(b.X), (int)Math.Round(b.Y)), Edge, 2f);
+                        e.Display.Draw2dLine(new System.Drawing.Point((int)Math.Round(a.X), (int)Math.Round(a.Y)),
+                            new System.Drawing.Point((int)Math.Round(b.X), (int)Math.Round(b.Y)), Edge, 2f);
                     }
                     continue;
                 }

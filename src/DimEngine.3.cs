@@ -455,7 +455,7 @@ namespace TelteVel
             return PlanLiftForWall(doc, Guid.Empty, z);
         }
 
-        private static bool IsPluginDim(ObjectAttributes a)
+        internal static bool IsPluginDim(ObjectAttributes a)
         {
             // Any one of these keys marks an object as plugin-made. Standalone chain dimensions
             // carry VADIM_AXISCHAIN instead of VADIM_VER.

@@ -93,7 +93,7 @@ namespace TelteVel
 
             bool hasWall = false;
             for (int i = 0; i < g.Refs.Count; i++)
-                if (g.Refs[i].Kind == DimRef.RK.Wall) { hasWall = true; break; }
+                if (g.Refs[i].Kind == RefKind.WallStart || g.Refs[i].Kind == RefKind.WallEnd) { hasWall = true; break; }
             List<Stop> stops = BuildStops(doc, axis, ReferencedObjects(g), g.Adjust, hasWall, g.UseAxes);
             LastAxisIds = null;
             double minSeg = DimSettings.MinSegment(doc);

@@ -758,7 +758,7 @@ namespace TelteVel
                 bool hasWallEnd = false;
                 for (int i = 0; i < group.Refs.Count; i++)
                 {
-                    if (group.Refs[i].Kind == DimRefKind.WallEnd)
+                    if (group.Refs[i].Kind == RefKind.WallEnd)
                     {
                         hasWallEnd = true;
                         break;

@@ -49,7 +49,7 @@ namespace TelteVel
                         // the invariant culture and no decimals, e.g. 100.0 gives "1:100".
                         string ratioStr = ratio.HasValue ? ("1:" + ratio.Value.ToString("F0", CultureInfo.InvariantCulture)) : "—";
                         RhinoApp.WriteLine("  " + (i + 1) + ". " + v.Name +
-                            "（" + (v.Kind == DimSpaceKind.ModelSpace ? "模型空间" : "图纸视口") + "） 比例=" + ratioStr + " 图层=" + v.LayerName);
+                            "（" + (v.Kind == DimViewKind.Model ? "模型空间" : "图纸视口") + "） 比例=" + ratioStr + " 图层=" + v.LayerName);
                     }
                     return Result.Success;
                 }

@@ -28,7 +28,7 @@ namespace TelteVel
 
             string reason;
             License.LicState cur = License.Check(out reason);
-            if (cur == License.LicState.Valid)
+            if (cur == License.LicState.Licensed)
                 RhinoApp.WriteLine(Loc.T("当前状态：已激活。如需更换注册码，继续粘贴新的注册码即可。"));
             else if (cur == License.LicState.Expired && !string.IsNullOrEmpty(reason))
                 RhinoApp.WriteLine(reason.Replace("\n", " "));

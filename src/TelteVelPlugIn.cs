@@ -25,9 +25,6 @@ namespace TelteVel
 
         protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
-            // Loc is initialised before the unhandled-exception handler is attached, because that
-            // handler calls Loc.T.
-            Loc.Init();
             // L0：OnLoad 执行到 = Rhino 确实载入过插件。记下时间戳，以便判定日志是"本次"还是"陈旧"。
             if (VaDiag.Enabled)
             {
@@ -90,6 +87,7 @@ namespace TelteVel
             lines.Add("isMono        : " + (Type.GetType("Mono.Runtime") != null));
             lines.Add("宿主          : .NET Core (netcore 侧载路径)");
 
+#if NETCOREAPP
             // 两侧各自被哪个 AssemblyLoadContext 解析 — 同一版本但被不同 ALC 加载，
             // 进入 Rhino 时类型身份就会"看似相同实为不同"。
             try
@@ -102,6 +100,7 @@ namespace TelteVel
                 lines.Add("ALC 同一实例  : " + (ReferenceEquals(alcPlugin, alcRc)));
             }
             catch (Exception ex) { lines.Add("ALC 探测失败: " + ex.Message); }
+#endif
 
             string idMatch = "unknown";
             try

@@ -340,7 +340,7 @@ namespace TelteVel
                 }
                 else
                 {
-                    windowIds = TelteVel.PickUtil.Pick(doc, Loc.T("框选/点选【门窗】（可多次框选累加，Enter 确认）"), filter, enableUnderPoint: true, L: L);
+                    windowIds = TelteVel.PickUtil.Pick(doc, Loc.T("框选/点选【门窗】（可多次框选累加，Enter 确认）"), filter, allowClick: true, L: L);
                     L("步骤1-门窗数量=" + (windowIds == null ? 0 : windowIds.Count));
                 }
                 // True both in mode ② and when the user confirms an empty pick in the other modes.
@@ -380,7 +380,7 @@ namespace TelteVel
                 {
                     if (o == null || o.IsDeleted || o.Geometry == null) return false;
                     var t = ArqKind.GetArqType(o);
-                    if (t == ArqKind.ArqType.Wall || t == ArqKind.ArqType.Generic) return true;
+                    if (t == ArqKind.ArqType.Wall || t == ArqKind.ArqType.Unknown) return true;
                     return false;
                 };
                 if (forcedZ.HasValue)
@@ -396,7 +396,7 @@ namespace TelteVel
                 }
                 else
                 {
-                    pickedWalls = TelteVel.PickUtil.Pick(doc, Loc.T("点选【墙体】(按轴线交点标注)；靠近墙即可选中，无需精确点中线"), wallFilter, enableUnderPoint: true, L: L);
+                    pickedWalls = TelteVel.PickUtil.Pick(doc, Loc.T("点选【墙体】(按轴线交点标注)；靠近墙即可选中，无需精确点中线"), wallFilter, allowClick: true, L: L);
                 }
                 // Only the first picked wall is used. An empty pick (Enter) switches to custom
                 // start/end points even outside mode ③.
@@ -416,7 +416,7 @@ namespace TelteVel
                     if (wantAutoWall)
                     {
                         RhinoApp.WriteLine(Loc.T("选门窗自定义起止点模式需要手动指定门窗，请框选/点选门窗。"));
-                        var picked = TelteVel.PickUtil.Pick(doc, Loc.T("框选/点选【门窗】（可多次框选累加，Enter 确认）"), filter, enableUnderPoint: true, L: L);
+                        var picked = TelteVel.PickUtil.Pick(doc, Loc.T("框选/点选【门窗】（可多次框选累加，Enter 确认）"), filter, allowClick: true, L: L);
                         windowIds = (picked == null) ? new List<System.Guid>() : picked;
                         L("步骤2-自定义模式补选门窗=" + windowIds.Count);
                         if (windowIds.Count == 0)
@@ -1875,7 +1875,7 @@ namespace TelteVel
             // so it never joins a tier group.
             if (doc == null || ids == null || ids.Count == 0) return;
             DimEngine.RepairLegacyMixedGroups(doc);
-            DimEngine.SplitLabelGroup(doc, ids);
+            DimEngine.SplitLabelGroup(doc, ids, null);
 
             var groups = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<System.Guid>>();
             for (int i = 0; i < ids.Count; i++)

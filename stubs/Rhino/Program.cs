@@ -1,0 +1,356 @@
+// Stands in for the Rhino program, written for this project: a console host that opens a model, loads the
+// plug-in and runs its commands from lines typed (or piped) on standard input.
+//
+//   mono Rhino.exe [model.3dm] [--no-varq] [--plugin some.dll]...
+//
+// --no-varq (or RHINO_NO_VARQ=1) leaves VisualARQ.Script unloaded. It is looked for in VisualARQ/ beside Rhino.exe
+// (kept out of the exe's own folder, so the plug-in's Assembly.Load by name can't find it when skipped), then
+// beside Rhino.exe. Plug-ins: TelteVel.dll beside Rhino.exe unless --plugin names others.
+// RHINO_IDLE_SETTLE_MS (default 500): after each command, RhinoApp.Idle is raised every 50 ms for this long
+// before the next "Command:" prompt, so piped input sees the plug-in's idle-time updates between commands.
+//
+// At "Command:": [-|_]Name runs a plug-in command (a leading '-' = RunMode.Scripted); the rest of the line, if
+// any, answers its first prompt. Host commands: Save | SaveAs path | Exit | Layout name [w h] (mm) |
+// Detail x0,y0 x1,y1 scale [tx,ty] (on the active layout; scale = model units per page unit) | Top | Wait [ms].
+// End of input = Exit. The answers at a command's prompts are read by Rhino.Input (stubs/RhinoCommon/Input.cs).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Rhino;
+using Rhino.Commands;
+using Rhino.Display;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.PlugIns;
+using Rhino.Runtime;
+
+namespace RhinoHost
+{
+    internal static class Program
+    {
+        private static readonly BlockingCollection<string> s_lines = new BlockingCollection<string>();
+        private static readonly List<PlugIn> s_plugIns = new List<PlugIn>();
+        private static int s_settleMs = 500;
+
+        private static int Main(string[] args)
+        {
+            var utf8 = new UTF8Encoding(false);
+            try { Console.InputEncoding = utf8; Console.OutputEncoding = utf8; } catch { }
+
+            string model = null;
+            bool noVarq = System.Environment.GetEnvironmentVariable("RHINO_NO_VARQ") == "1";
+            var plugIns = new List<string>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--no-varq") noVarq = true;
+                else if (args[i] == "--plugin" && i + 1 < args.Length) plugIns.Add(Path.GetFullPath(args[++i]));
+                else model = args[i];
+            }
+            if (int.TryParse(System.Environment.GetEnvironmentVariable("RHINO_IDLE_SETTLE_MS"), out int settle) && settle >= 0)
+                s_settleMs = settle;
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            if (plugIns.Count == 0) plugIns.Add(Path.Combine(dir, "TelteVel.dll"));
+
+            bool opened = model != null && File.Exists(model);
+            if (model != null && !opened) RhinoApp.WriteLine("File not found: " + model + "; starting a new document.");
+            RhinoDoc doc = RhinoDoc.OpenFile(opened ? Path.GetFullPath(model) : null);
+            RhinoDoc.ActiveDoc = doc;
+            RhinoApp.WriteLine(opened ? "Opened " + Path.GetFullPath(model) : "New document (millimetres).");
+
+            if (!noVarq) LoadVisualArq(dir);
+            foreach (string p in plugIns) LoadPlugIn(p);
+            if (opened) RhinoDoc.RaiseEndOpenDocument(doc, Path.GetFullPath(model));
+            else RhinoDoc.RaiseNewDocument(doc);
+
+            var reader = new Thread(() =>
+            {
+                try
+                {
+                    string l;
+                    while ((l = Console.In.ReadLine()) != null) s_lines.Add(l.TrimEnd('\r'));
+                }
+                catch { }
+                finally { s_lines.CompleteAdding(); }
+            }) { IsBackground = true };
+            reader.Start();
+            HostInput.Echo = Console.IsInputRedirected;
+            HostInput.ReadLine = () => NextLine(false);
+
+            bool settleFirst = true;
+            while (true)
+            {
+                RhinoApp.Write("Command: ");
+                RhinoApp.RaiseIdle();
+                if (settleFirst) PumpIdle(s_settleMs);
+                string line = NextLine(true);
+                if (line == null) { RhinoApp.WriteLine(); break; }
+                if (HostInput.Echo) RhinoApp.WriteLine(line);
+                if (!RunLine(line.Trim(), out settleFirst)) break;
+            }
+            foreach (var p in s_plugIns)
+            {
+                try { p.Shutdown(); }
+                catch (Exception ex) { RhinoApp.WriteLine("Exception in OnShutdown: " + ex); }
+            }
+            return 0;
+        }
+
+        /// <summary>The next input line; null at its end. While waiting at "Command:", Idle is raised every 50 ms.</summary>
+        private static string NextLine(bool idle)
+        {
+            while (true)
+            {
+                if (s_lines.TryTake(out string l, 50)) return l;
+                if (s_lines.IsCompleted) return null;
+                if (idle) RhinoApp.RaiseIdle();
+            }
+        }
+
+        private static void PumpIdle(int ms)
+        {
+            var until = DateTime.Now.AddMilliseconds(ms);
+            do
+            {
+                RhinoApp.RaiseIdle();
+                Thread.Sleep(50);
+            } while (DateTime.Now < until);
+        }
+
+        /// <summary>Runs one top-level line; false = Exit. <paramref name="ran"/>: something ran that may need idle time.</summary>
+        private static bool RunLine(string line, out bool ran)
+        {
+            ran = false;
+            if (line.Length == 0 || HostInput.IsEsc(line)) return true;
+            int sp = line.IndexOfAny(new[] { ' ', '\t' });
+            string name = sp < 0 ? line : line.Substring(0, sp);
+            string rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            string bare = name.TrimStart('_', '-');
+            bool scripted = name.Substring(0, name.Length - bare.Length).Contains('-');
+            RhinoDoc doc = RhinoDoc.ActiveDoc;
+            List<string> a = Words(rest);
+            try
+            {
+                switch (bare.ToLowerInvariant())
+                {
+                    case "exit":
+                        return false;
+                    case "save":
+                        if (string.IsNullOrEmpty(doc.Path)) RhinoApp.WriteLine("The document has no file yet: use SaveAs path.");
+                        else RhinoApp.WriteLine(doc.Save() ? "Saved " + doc.Path : "Save failed.");
+                        return true;
+                    case "saveas":
+                        if (a.Count != 1) { RhinoApp.WriteLine("Usage: SaveAs path"); return true; }
+                        string path = Path.GetFullPath(a[0]);
+                        RhinoApp.WriteLine(doc.SaveAs(path, 8) ? "Saved " + path : "Save failed: " + path);
+                        return true;
+                    case "layout":
+                        Layout(doc, a);
+                        ran = true;
+                        return true;
+                    case "detail":
+                        Detail(doc, a);
+                        ran = true;
+                        return true;
+                    case "top":
+                        Top(doc);
+                        ran = true;
+                        return true;
+                    case "wait":
+                        PumpIdle(a.Count > 0 && int.TryParse(a[0], out int ms) ? ms : 1000);
+                        return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                RhinoApp.WriteLine("Exception in " + bare + ": " + ex);
+                return true;
+            }
+
+            Command cmd = Command.Find(bare);
+            if (cmd == null)
+            {
+                RhinoApp.WriteLine("Unknown command: " + name);
+                return true;
+            }
+            if (rest.Length > 0) HostInput.Push(rest);
+            Result r;
+            try { r = cmd.Run(doc, scripted ? RunMode.Scripted : RunMode.Interactive); }
+            catch (Exception ex)
+            {
+                RhinoApp.WriteLine("Exception in command " + cmd.EnglishName + ": " + ex);
+                r = Result.Failure;
+            }
+            HostInput.ClearPending();
+            RhinoApp.WriteLine("Result: " + r);
+            ran = true;
+            return true;
+        }
+
+        private static void LoadVisualArq(string dir)
+        {
+            foreach (string p in new[] { Path.Combine(dir, "VisualARQ", "VisualARQ.Script.dll"), Path.Combine(dir, "VisualARQ.Script.dll") })
+            {
+                if (!File.Exists(p)) continue;
+                try
+                {
+                    Assembly.LoadFrom(p);
+                    RhinoApp.WriteLine("VisualARQ.Script loaded.");
+                }
+                catch (Exception ex) { RhinoApp.WriteLine("VisualARQ.Script failed to load: " + ex.Message); }
+                return;
+            }
+            RhinoApp.WriteLine("VisualARQ.Script not found: running without VisualARQ.");
+        }
+
+        /// <summary>Loads the assembly, creates its PlugIn and calls OnLoad; then creates and registers its public commands.</summary>
+        private static void LoadPlugIn(string path)
+        {
+            if (!File.Exists(path)) { RhinoApp.WriteLine("Plug-in not found: " + path); return; }
+            Assembly asm;
+            Type[] types;
+            try
+            {
+                asm = Assembly.LoadFrom(path);
+                types = asm.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                RhinoApp.WriteLine("Some types of " + Path.GetFileName(path) + " failed to load:");
+                foreach (var le in ex.LoaderExceptions.Where(e => e != null).Select(e => e.Message).Distinct()) RhinoApp.WriteLine("  " + le);
+                types = ex.Types.Where(t => t != null).ToArray();
+            }
+            catch (Exception ex)
+            {
+                RhinoApp.WriteLine("Plug-in failed to load: " + path + ": " + ex.Message);
+                return;
+            }
+
+            Type plugInType = types.FirstOrDefault(t => t.IsClass && !t.IsAbstract && typeof(PlugIn).IsAssignableFrom(t));
+            if (plugInType == null) RhinoApp.WriteLine("No PlugIn class in " + Path.GetFileName(path) + ".");
+            else
+            {
+                try
+                {
+                    var p = (PlugIn)Activator.CreateInstance(plugInType);
+                    string message = "";
+                    LoadReturnCode rc = p.Load(ref message);
+                    if (rc != LoadReturnCode.Success)
+                    {
+                        RhinoApp.WriteLine("Plug-in " + plugInType.FullName + " failed to load (" + rc + "): " + message);
+                        return;
+                    }
+                    s_plugIns.Add(p);
+                }
+                catch (Exception ex)
+                {
+                    RhinoApp.WriteLine("Plug-in " + plugInType.FullName + " failed to load: " + (ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex));
+                    return;
+                }
+            }
+
+            var names = new List<string>();
+            foreach (Type t in types.Where(t => t.IsPublic && t.IsClass && !t.IsAbstract && typeof(Command).IsAssignableFrom(t)))
+            {
+                try
+                {
+                    var c = (Command)Activator.CreateInstance(t);
+                    if (Command.Register(c)) names.Add(c.EnglishName);
+                    else RhinoApp.WriteLine("Command " + t.FullName + " not registered: its name \"" + c.EnglishName + "\" is empty or taken.");
+                }
+                catch (Exception ex)
+                {
+                    RhinoApp.WriteLine("Command " + t.FullName + " failed to load: " + (ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException.Message : ex.Message));
+                }
+            }
+            RhinoApp.WriteLine(Path.GetFileName(path) + " loaded; commands: " + string.Join(", ", names));
+        }
+
+        private static void Layout(RhinoDoc doc, List<string> a)
+        {
+            if (a.Count != 1 && a.Count != 3) { RhinoApp.WriteLine("Usage: Layout name [width height]  (mm)"); return; }
+            double w = 420, h = 297;
+            if (a.Count == 3 && !(TryNumber(a[1], out w) && TryNumber(a[2], out h) && w > 0 && h > 0))
+            {
+                RhinoApp.WriteLine("Layout: width and height are positive numbers (mm).");
+                return;
+            }
+            RhinoPageView page = doc.Views.AddPageView(a[0], w, h);
+            doc.Views.ActiveView = page;
+            RhinoApp.WriteLine("Layout \"" + a[0] + "\" " + Num(w) + " x " + Num(h) + " mm is the active view.");
+        }
+
+        private static void Detail(RhinoDoc doc, List<string> a)
+        {
+            if (!(doc.Views.ActiveView is RhinoPageView page)) { RhinoApp.WriteLine("Detail: make a layout active first (Layout name)."); return; }
+            if (a.Count != 3 && a.Count != 4) { RhinoApp.WriteLine("Usage: Detail x0,y0 x1,y1 scale [targetX,targetY]"); return; }
+            if (!HostInput.TryParsePoint(a[0], out Point3d c0) || !HostInput.TryParsePoint(a[1], out Point3d c1)
+                || !TryNumber(a[2], out double scale) || scale <= 0)
+            {
+                RhinoApp.WriteLine("Detail: corners are x,y on the page (mm); scale is model units per page unit, e.g. 100.");
+                return;
+            }
+            Point3d target;
+            if (a.Count == 4)
+            {
+                if (!HostInput.TryParsePoint(a[3], out target)) { RhinoApp.WriteLine("Detail: the target is x,y in the model."); return; }
+            }
+            else target = ModelCenter(doc);
+            DetailViewObject detail = page.AddDetail(new Point2d(c0.X, c0.Y), new Point2d(c1.X, c1.Y), target, 1.0 / scale);
+            RhinoApp.WriteLine(detail == null ? "Detail: failed." :
+                "Detail " + detail.Id + " at 1:" + Num(scale) + " looking at " + Num(target.X) + "," + Num(target.Y) + ".");
+        }
+
+        private static void Top(RhinoDoc doc)
+        {
+            RhinoView[] views = doc.Views.GetViewList(true, false);
+            RhinoView top = views.FirstOrDefault(v => v.ActiveViewport != null && v.ActiveViewport.Name == "Top") ?? views.FirstOrDefault();
+            if (top == null) { RhinoApp.WriteLine("Top: no model view."); return; }
+            doc.Views.ActiveView = top;
+            RhinoApp.WriteLine("Top is the active view.");
+        }
+
+        /// <summary>The centre of the model-space objects' bounding box (the origin when there are none).</summary>
+        private static Point3d ModelCenter(RhinoDoc doc)
+        {
+            BoundingBox box = BoundingBox.Empty;
+            foreach (RhinoObject o in doc.Objects)
+            {
+                if (o == null || o.IsDeleted || o.Attributes.Space != ActiveSpace.ModelSpace) continue;
+                BoundingBox b = Rhino.Input.Custom.GetObject.BoxOf(doc, o.Geometry);
+                if (b.IsValid) box.Union(b);
+            }
+            return box.IsValid ? box.Center : Point3d.Origin;
+        }
+
+        private static bool TryNumber(string s, out double v) =>
+            double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+
+        private static string Num(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+
+        /// <summary>Space-separated words; double quotes keep spaces inside one.</summary>
+        private static List<string> Words(string s)
+        {
+            var list = new List<string>();
+            var sb = new StringBuilder();
+            bool quoted = false, any = false;
+            foreach (char ch in s + " ")
+            {
+                if (ch == '"') { quoted = !quoted; any = true; continue; }
+                if (!quoted && char.IsWhiteSpace(ch))
+                {
+                    if (any) list.Add(sb.ToString());
+                    sb.Clear();
+                    any = false;
+                }
+                else { sb.Append(ch); any = true; }
+            }
+            return list;
+        }
+    }
+}

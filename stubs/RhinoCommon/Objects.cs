@@ -1,0 +1,261 @@
+// Stands in for the Rhino program's SDK (RhinoCommon): document objects, written for this project.
+// Only what the plug-in calls and Rhino3dm lacks; geometry and attributes are Rhino3dm's own types.
+using System;
+using System.Globalization;
+using System.Linq;
+using Rhino.Display;
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects
+{
+    /// <summary>An object in a RhinoDoc: id, geometry, attributes and the document's bookkeeping.</summary>
+    public class RhinoObject
+    {
+        private static uint s_nextSerial;
+        private GeometryBase _geometry;
+        private ObjectAttributes _attributes;
+        private ObjectAttributes _committed;   // attributes as of the last add/commit, for the modify event
+        private bool _selected, _highlighted;
+
+        internal RhinoObject(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes)
+        {
+            Document = doc;
+            Id = id;
+            _geometry = geometry;
+            _attributes = attributes ?? new ObjectAttributes();
+            _attributes.ObjectId = id;
+            _committed = _attributes.Duplicate();
+            RuntimeSerialNumber = ++s_nextSerial;
+        }
+
+        /// <summary>Picks the class RhinoCommon gives an object with this geometry.</summary>
+        internal static RhinoObject Create(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes)
+        {
+            if (geometry is InstanceReferenceGeometry) return new InstanceObject(doc, id, geometry, attributes);
+            if (geometry is LinearDimension) return new LinearDimensionObject(doc, id, geometry, attributes);
+            if (geometry is Dimension) return new DimensionObject(doc, id, geometry, attributes);
+            if (geometry is DetailView) return new DetailViewObject(doc, id, geometry, attributes);
+            return new RhinoObject(doc, id, geometry, attributes);
+        }
+
+        public Guid Id { get; }
+        public RhinoDoc Document { get; }
+        public uint RuntimeSerialNumber { get; }
+        public GeometryBase Geometry => _geometry;
+
+        /// <summary>The object's attributes; edit them (or set a new set) and call CommitChanges.</summary>
+        public ObjectAttributes Attributes
+        {
+            get => _attributes;
+            set { if (value != null) _attributes = value; }
+        }
+
+        public virtual ObjectType ObjectType => _geometry == null ? ObjectType.None : _geometry.ObjectType;
+        public string Name => _attributes.Name;
+        public bool IsDeleted { get; internal set; }
+        public bool IsHidden => _attributes.Mode == ObjectMode.Hidden;
+
+        /// <summary>Set when a Replace put a newer object in this one's place.</summary>
+        internal bool IsReplaced { get; set; }
+        internal bool IsLocked => _attributes.Mode == ObjectMode.Locked;
+        internal ObjectAttributes CommittedAttributes => _committed;
+
+        internal void SetGeometry(GeometryBase g) => _geometry = g;
+
+        /// <summary>Writes the edited attributes back to the document and raises ModifyObjectAttributes.</summary>
+        public bool CommitChanges()
+        {
+            if (IsDeleted || IsReplaced || Document == null) return false;
+            _attributes.ObjectId = Id;
+            ObjectAttributes old = _committed;
+            _committed = _attributes.Duplicate();
+            Document.Modified = true;
+            RhinoDoc.RaiseModifyAttributes(Document, this, old, _committed.Duplicate());
+            return true;
+        }
+
+        /// <summary>1 when selected afterwards, 0 when not.</summary>
+        public int Select(bool on) => Select(on, true);
+
+        public int Select(bool on, bool syncHighlight)
+        {
+            if (IsDeleted && on) return 0;
+            _selected = on;
+            if (syncHighlight) _highlighted = on;
+            return on ? 1 : 0;
+        }
+
+        public bool Highlight(bool enable)
+        {
+            if (IsDeleted && enable) return false;
+            _highlighted = enable;
+            return true;
+        }
+
+        internal int IsSelected(bool checkSubObjects) => _selected && !IsDeleted ? 1 : 0;
+        internal bool IsHighlighted => _highlighted && !IsDeleted;
+
+        /// <summary>Code casts an object to ModelComponent only to read a name: a named component carries it.</summary>
+        public static explicit operator ModelComponent(RhinoObject o)
+        {
+            if (o == null) return null;
+            var c = new Layer();
+            string n = o.Name;
+            if (!string.IsNullOrEmpty(n)) c.Name = n;
+            return c;
+        }
+
+        public override string ToString() => ObjectType + " " + Id;
+    }
+
+    /// <summary>A block instance (InstanceReferenceGeometry).</summary>
+    public class InstanceObject : RhinoObject
+    {
+        internal InstanceObject(RhinoDoc doc, Guid id, GeometryBase g, ObjectAttributes a) : base(doc, id, g, a) { }
+    }
+
+    /// <summary>Any dimension.</summary>
+    public class DimensionObject : RhinoObject
+    {
+        internal DimensionObject(RhinoDoc doc, Guid id, GeometryBase g, ObjectAttributes a) : base(doc, id, g, a) { }
+    }
+
+    public class LinearDimensionObject : DimensionObject
+    {
+        internal LinearDimensionObject(RhinoDoc doc, Guid id, GeometryBase g, ObjectAttributes a) : base(doc, id, g, a) { }
+
+        /// <summary>The document's style the dimension refers to, else the current style.</summary>
+        public DimensionStyle DimensionStyle
+        {
+            get
+            {
+                var dim = Geometry as AnnotationBase;
+                DimensionStyle s = null;
+                if (dim != null && Document != null) s = Document.DimStyles.FindId(dim.DimensionStyleId);
+                return s ?? Document?.DimStyles.Current;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A detail on a layout page: a rectangle on the page that shows model space at a scale.
+    /// Made by RhinoPageView.AddDetail (Geometry is then the page rectangle, a PolylineCurve, since
+    /// Rhino3dm cannot create a DetailView) or read from a .3dm (Geometry is then a DetailView).
+    /// </summary>
+    public class DetailViewObject : RhinoObject
+    {
+        public enum ScaleFormat { None, PageLengthToOne, OneToModelLength, OneToScaleFactor }
+
+        internal DetailViewObject(RhinoDoc doc, Guid id, GeometryBase g, ObjectAttributes a) : base(doc, id, g, a)
+        {
+            var dv = g as DetailView;
+            PagePerModel = dv != null && dv.PageToModelRatio > 0 ? dv.PageToModelRatio : 1.0;
+            BoundingBox bb = g.GetBoundingBox(true);
+            PageCenter = bb.IsValid ? new Point3d(bb.Center.X, bb.Center.Y, 0) : Point3d.Origin;
+            ModelTarget = Point3d.Origin;
+            Viewport = new RhinoViewport(null, "Top", Guid.NewGuid()) { Detail = this };
+        }
+
+        public override ObjectType ObjectType => ObjectType.Detail;
+
+        /// <summary>The DetailView geometry, or null for a detail made here (Rhino3dm cannot build one).</summary>
+        public DetailView DetailGeometry => Geometry as DetailView;
+
+        /// <summary>The detail's own viewport: model coordinates, drawn through the page.</summary>
+        public RhinoViewport Viewport { get; }
+
+        /// <summary>Page (layout) coordinates to model coordinates.</summary>
+        public Transform PageToWorldTransform
+        {
+            get
+            {
+                double k = 1.0 / PagePerModel;
+                return Transform.Translation(ModelTarget.X, ModelTarget.Y, ModelTarget.Z)
+                     * Transform.Scale(Point3d.Origin, k)
+                     * Transform.Translation(-PageCenter.X, -PageCenter.Y, -PageCenter.Z);
+            }
+        }
+
+        /// <summary>The scale as text; OneToScaleFactor gives e.g. "1:100".</summary>
+        public bool GetFormattedScale(ScaleFormat format, out string value)
+        {
+            var ci = CultureInfo.InvariantCulture;
+            double factor = 1.0 / PagePerModel;
+            switch (format)
+            {
+                case ScaleFormat.OneToScaleFactor:
+                case ScaleFormat.OneToModelLength:
+                    value = "1:" + factor.ToString("0.###", ci); return true;
+                case ScaleFormat.PageLengthToOne:
+                    value = PagePerModel.ToString("0.######", ci) + ":1"; return true;
+                default:
+                    value = string.Empty; return false;
+            }
+        }
+
+        /// <summary>Page length per model length (0.01 for 1:100 with page and model in mm).</summary>
+        internal double PagePerModel { get; set; }
+        /// <summary>Centre of the detail rectangle on the page.</summary>
+        internal Point3d PageCenter { get; set; }
+        /// <summary>The model point shown at the centre of the detail.</summary>
+        internal Point3d ModelTarget { get; set; }
+        internal RhinoPageView Page { get; set; }
+
+        internal Point3d ModelToPage(Point3d m) =>
+            new Point3d(PageCenter.X + (m.X - ModelTarget.X) * PagePerModel, PageCenter.Y + (m.Y - ModelTarget.Y) * PagePerModel, 0);
+
+        internal Point3d PageToModel(Point3d p) =>
+            new Point3d(ModelTarget.X + (p.X - PageCenter.X) / PagePerModel, ModelTarget.Y + (p.Y - PageCenter.Y) / PagePerModel, 0);
+    }
+
+    /// <summary>A block definition of the document (wraps Rhino3dm's InstanceDefinitionGeometry).</summary>
+    public class InstanceDefinition
+    {
+        private readonly RhinoDoc _doc;
+        internal InstanceDefinition(RhinoDoc doc, InstanceDefinitionGeometry geometry) { _doc = doc; Geometry = geometry; }
+
+        internal InstanceDefinitionGeometry Geometry { get; }
+        internal Guid Id => Geometry.Id;
+        public string Name => Geometry.Name;
+
+        /// <summary>The definition's member objects.</summary>
+        public RhinoObject[] GetObjects()
+        {
+            Guid[] ids = Geometry.GetObjectIds() ?? new Guid[0];
+            return ids.Select(id => _doc.Objects.FindIdefObject(id)).Where(o => o != null).ToArray();
+        }
+    }
+
+    /// <summary>A reference to an object (what GetObject returns).</summary>
+    public class ObjRef
+    {
+        private readonly RhinoObject _object;
+        internal ObjRef(RhinoObject obj) { _object = obj; }
+        public RhinoObject Object() => _object;
+        public Guid ObjectId => _object == null ? Guid.Empty : _object.Id;
+    }
+
+    public class RhinoObjectEventArgs : EventArgs
+    {
+        internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
+        internal RhinoObject TheObject { get; }
+        internal Guid ObjectId => TheObject.Id;
+    }
+
+    public class RhinoReplaceObjectEventArgs : EventArgs
+    {
+        internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject) { OldRhinoObject = oldObject; NewRhinoObject = newObject; }
+        internal RhinoObject OldRhinoObject { get; }
+        internal RhinoObject NewRhinoObject { get; }
+        internal Guid ObjectId => NewRhinoObject.Id;
+    }
+
+    public class RhinoModifyObjectAttributesEventArgs : EventArgs
+    {
+        internal RhinoModifyObjectAttributesEventArgs(RhinoObject obj, ObjectAttributes oldAttributes, ObjectAttributes newAttributes)
+        { RhinoObject = obj; OldAttributes = oldAttributes; NewAttributes = newAttributes; }
+        internal RhinoObject RhinoObject { get; }
+        internal ObjectAttributes OldAttributes { get; }
+        internal ObjectAttributes NewAttributes { get; }
+    }
+}
