@@ -43,10 +43,10 @@ namespace TelteVel
 
             // 1) 编号位置：哪一侧。
             int side = 1;   // 1=左 2=上 3=右 4=下
-            OptionToggle ot1 = new OptionToggle(side == 1, Loc.T("是"), Loc.T("否"));
-            OptionToggle ot2 = new OptionToggle(side == 2, Loc.T("是"), Loc.T("否"));
-            OptionToggle ot3 = new OptionToggle(side == 3, Loc.T("是"), Loc.T("否"));
-            OptionToggle ot4 = new OptionToggle(side == 4, Loc.T("是"), Loc.T("否"));
+            OptionToggle ot1 = new OptionToggle(side == 1, Loc.T("否"), Loc.T("是"));
+            OptionToggle ot2 = new OptionToggle(side == 2, Loc.T("否"), Loc.T("是"));
+            OptionToggle ot3 = new OptionToggle(side == 3, Loc.T("否"), Loc.T("是"));
+            OptionToggle ot4 = new OptionToggle(side == 4, Loc.T("否"), Loc.T("是"));
             GetOption go = new GetOption();
             go.SetCommandPrompt(Loc.T("选择编号位置（回车=左边线外）"));
             go.AddOptionToggle(Loc.T("左边线外"), ref ot1);
@@ -61,11 +61,11 @@ namespace TelteVel
                 if (gr == GetResult.Nothing) break;           // 默认
                 if (gr == GetResult.Option)
                 {
-                    // 按开关判定。
-                    if (ot1.CurrentValue) side = 1;
-                    else if (ot2.CurrentValue) side = 2;
-                    else if (ot3.CurrentValue) side = 3;
-                    else if (ot4.CurrentValue) side = 4;
+                    // 按开关判定：新打开的那一个（当前侧以外）。
+                    if (ot1.CurrentValue && side != 1) side = 1;
+                    else if (ot2.CurrentValue && side != 2) side = 2;
+                    else if (ot3.CurrentValue && side != 3) side = 3;
+                    else if (ot4.CurrentValue && side != 4) side = 4;
                     // 刷新开关：只开选中的
                     ot1.CurrentValue = (side == 1);
                     ot2.CurrentValue = (side == 2);

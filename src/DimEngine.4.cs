@@ -479,8 +479,9 @@ namespace TelteVel
             Dictionary<Guid, List<DimGroup>> byWall = new Dictionary<Guid, List<DimGroup>>();
             foreach (DimGroup g in _groups)
             {
-                // Groups with no wall id are never treated as duplicates.
-                if (g.WallId == Guid.Empty) continue;
+                // Groups with no wall id, and label groups (no segments), are never treated as
+                // duplicate chains.
+                if (g.WallId == Guid.Empty || g.Dims.Count == 0) continue;
                 List<DimGroup> l;
                 if (!byWall.TryGetValue(g.WallId, out l)) { l = new List<DimGroup>(); byWall[g.WallId] = l; }
                 l.Add(g);

@@ -77,6 +77,8 @@ namespace TelteVel
 
             WallAxis axis = GetAxis(doc, g.WallId, g.Z);
             if (axis == null) return 0;
+            // 仅编号组（无尺寸段）：编号跟随墙轴，不铺尺寸段
+            if (g.Dims.Count == 0) return UpdateLabels(doc, g, axis, LabelTol(doc));
 
             // 偏移方向丢失（方向=(0,0)）：沿墙中点取法向量补算
             if (g.OffDirX == 0 && g.OffDirY == 0)

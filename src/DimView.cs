@@ -477,7 +477,7 @@ namespace TelteVel
                     try { lay.SetPerViewportVisible(allVpIds[i], on); }
                     catch { }
                 }
-                try { lay.SetPerViewportVisible(Guid.Empty, false); }
+                try { lay.PerViewportIsVisibleInNewDetails = false; }
                 catch { }
             }
             else if (VaLevelBridge.HasLevels(doc))

@@ -45,9 +45,9 @@ namespace TelteVel
                     {
                         DimView v = views[i];
                         double? ratio = v.ScaleRatio(doc);
-                        // A view without a known ratio prints a dash. The ratio is formatted with
-                        // the invariant culture and no decimals, e.g. 100.0 gives "1:100".
-                        string ratioStr = ratio.HasValue ? ("1:" + ratio.Value.ToString("F0", CultureInfo.InvariantCulture)) : "—";
+                        // A view without a known ratio prints a dash. The ratio is page/model, so its
+                        // inverse is printed with the invariant culture and no decimals, e.g. 0.01 gives "1:100".
+                        string ratioStr = ratio.HasValue ? ("1:" + (1.0 / ratio.Value).ToString("F0", CultureInfo.InvariantCulture)) : "—";
                         RhinoApp.WriteLine("  " + (i + 1) + ". " + v.Name +
                             "（" + (v.Kind == DimViewKind.Model ? "模型空间" : "图纸视口") + "） 比例=" + ratioStr + " 图层=" + v.LayerName);
                     }

@@ -218,7 +218,7 @@ namespace TelteVel
                           Loc.T("  产品页：") + License.ProductUrl + "\n" +
                           Loc.T("  邮箱：") + License.ContactEmail + "\n\n" +
                           Loc.T("本机机器码（也可运行 TelteVelRegister 查看/复制）：\n") +
-                          "  " + FormatCode(mc) + "\n\n" +
+                          "  " + mc + "\n\n" +
                           Loc.T("付款后把机器码发给卖家，收到注册码后运行 TelteVelRegister 激活。");
                 // The dialog appears once per process, but message is still returned on every call
                 // so the caller can print it.

@@ -11,7 +11,9 @@
 //
 // At "Command:": [-|_]Name runs a plug-in command (a leading '-' = RunMode.Scripted); the rest of the line, if
 // any, answers its first prompt. Host commands: Save | SaveAs path | Exit | Layout name [w h] (mm) |
-// Detail x0,y0 x1,y1 scale [tx,ty] (on the active layout; scale = model units per page unit) | Top | Wait [ms].
+// Detail x0,y0 x1,y1 scale [tx,ty] (on the active layout; scale = model units per page unit) | Top | Wait [ms] |
+// Open path | New | Move id|name... dx,dy[,dz] | Delete id|name... (Rhino's own, plainest form: Open/New make a new active
+// document and raise EndOpenDocument/NewDocument; Move/Delete replace/delete the objects in the document).
 // End of input = Exit. The answers at a command's prompts are read by Rhino.Input (stubs/RhinoCommon/Input.cs).
 using System;
 using System.Collections.Concurrent;
@@ -164,6 +166,27 @@ namespace RhinoHost
                     case "wait":
                         PumpIdle(a.Count > 0 && int.TryParse(a[0], out int ms) ? ms : 1000);
                         return true;
+                    case "open":
+                        if (a.Count != 1 || !File.Exists(a[0])) { RhinoApp.WriteLine("Usage: Open path (an existing .3dm)"); return true; }
+                        RhinoDoc.ActiveDoc = RhinoDoc.OpenFile(Path.GetFullPath(a[0]));
+                        RhinoApp.WriteLine("Opened " + Path.GetFullPath(a[0]));
+                        RhinoDoc.RaiseEndOpenDocument(RhinoDoc.ActiveDoc, Path.GetFullPath(a[0]));
+                        ran = true;
+                        return true;
+                    case "new":
+                        RhinoDoc.ActiveDoc = RhinoDoc.OpenFile(null);
+                        RhinoApp.WriteLine("New document (millimetres).");
+                        RhinoDoc.RaiseNewDocument(RhinoDoc.ActiveDoc);
+                        ran = true;
+                        return true;
+                    case "move":
+                        Move(doc, a);
+                        ran = true;
+                        return true;
+                    case "delete":
+                        Delete(doc, a);
+                        ran = true;
+                        return true;
                 }
             }
             catch (Exception ex)
@@ -304,6 +327,42 @@ namespace RhinoHost
             DetailViewObject detail = page.AddDetail(new Point2d(c0.X, c0.Y), new Point2d(c1.X, c1.Y), target, 1.0 / scale);
             RhinoApp.WriteLine(detail == null ? "Detail: failed." :
                 "Detail " + detail.Id + " at 1:" + Num(scale) + " looking at " + Num(target.X) + "," + Num(target.Y) + ".");
+        }
+
+        /// <summary>Rhino's Move in its plainest form: each object's geometry moved by dx,dy[,dz] and put in its place (same id).</summary>
+        private static void Move(RhinoDoc doc, List<string> a)
+        {
+            if (a.Count < 2 || !HostInput.TryParsePoint(a[a.Count - 1], out Point3d v))
+            {
+                RhinoApp.WriteLine("Usage: Move id|name... dx,dy[,dz]");
+                return;
+            }
+            int n = 0;
+            foreach (RhinoObject o in Named(doc, a.Take(a.Count - 1)))
+            {
+                GeometryBase g = o.Geometry.Duplicate();
+                if (g.Transform(Transform.Translation(v.X, v.Y, v.Z)) && doc.Objects.Replace(o.Id, g, false)) n++;
+            }
+            RhinoApp.WriteLine(n + " object(s) moved.");
+        }
+
+        /// <summary>Rhino's Delete in its plainest form.</summary>
+        private static void Delete(RhinoDoc doc, List<string> a)
+        {
+            int n = Named(doc, a).Count(o => doc.Objects.Delete(o.Id, false));
+            RhinoApp.WriteLine(n + " object(s) deleted.");
+        }
+
+        /// <summary>Live objects named by Guid or object name.</summary>
+        private static List<RhinoObject> Named(RhinoDoc doc, IEnumerable<string> words)
+        {
+            var list = new List<RhinoObject>();
+            foreach (string w in words)
+            {
+                if (Guid.TryParse(w, out Guid id)) { RhinoObject o = doc.Objects.FindId(id); if (o != null) list.Add(o); }
+                else list.AddRange(doc.Objects.Where(o => string.Equals(o.Name, w, StringComparison.OrdinalIgnoreCase)));
+            }
+            return list.Distinct().ToList();
         }
 
         private static void Top(RhinoDoc doc)

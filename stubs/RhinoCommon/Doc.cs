@@ -37,6 +37,10 @@ namespace Rhino
         // Keys under which layouts made here are kept in a saved .3dm (Rhino3dm cannot write page views).
         internal const string PageKeyPrefix = "RhinoCommonStandIn.Page.";
         internal const string DetailKey = "RhinoCommonStandIn.Detail";
+        // Rhino3dm writes no dimension styles: SaveAs keeps them, and each annotation's style id, under these keys.
+        internal const string DimStyleKeyPrefix = "RhinoCommonStandIn.DimStyle.";
+        internal const string CurrentDimStyleKey = "RhinoCommonStandIn.CurrentDimStyle";
+        internal const string DimStyleIdKey = "RhinoCommonStandIn.DimStyleId";
 
         private RhinoDoc(File3dm model)
         {
@@ -162,6 +166,7 @@ namespace Rhino
             Groups.Rescan();
             if (Layers.FirstLive() < 0) Layers.Add("Default", Color.Black);
             Layers.SetCurrentLayerIndex(Layers.FindByFullPath("Default", Layers.FirstLive()), true);
+            DimStyles.Restore();
             DimStyles.EnsureDefault();
 
             // Layouts written by SaveAs.
@@ -184,6 +189,9 @@ namespace Rhino
                 GeometryBase g = o.Geometry.Duplicate();
                 ObjectAttributes a = o.Attributes.Duplicate();
                 if (a.IsInstanceDefinitionObject) { Objects.LoadIdefObject(o.Id, g, a); continue; }
+                string styleId = a.GetUserString(DimStyleIdKey);
+                a.DeleteUserString(DimStyleIdKey);
+                if (g is AnnotationBase ab && Guid.TryParse(styleId, out Guid sid)) ab.DimensionStyleId = sid;
 
                 string detail = a.GetUserString(DetailKey);
                 if (!string.IsNullOrEmpty(detail) || g is DetailView)
@@ -208,6 +216,7 @@ namespace Rhino
                 }
                 Objects.Load(RhinoObject.Create(this, o.Id, g, a));
             }
+            foreach (RhinoObject o in Objects) (o as InstanceObject)?.SetBoxFromDefinition();
             Views.ModelView.MainViewport.ZoomExtents();
         }
 
@@ -234,6 +243,12 @@ namespace Rhino
             foreach (File3dmObject o in m.Objects) if (!o.Attributes.IsInstanceDefinitionObject) stale.Add(o.Id);
             if (stale.Count > 0) m.Objects.Delete(stale);
 
+            // A sublayer shown or hidden under a visible parent keeps that as its persistent visibility, as Rhino's
+            // layer table does; Rhino3dm would write an older persistent value, which reads back as the visibility.
+            foreach (Layer l in Layers.Live())
+                if (l.ParentLayerId != Guid.Empty && Layers[Layers.FindId(l.ParentLayerId)]?.IsVisible == true && l.GetPersistentVisibility() != l.IsVisible)
+                    l.SetPersistentVisibility(l.IsVisible);
+
             var pageKeys = new List<string>();
             foreach (RhinoPageView page in Views.GetPageViews())
             {
@@ -241,6 +256,7 @@ namespace Rhino
                 m.Strings.SetString(key, (page.PageName ?? "").Replace("|", "/") + "|" + Num(page.PageWidth) + "|" + Num(page.PageHeight));
                 pageKeys.Add(key);
             }
+            pageKeys.AddRange(DimStyles.Store());
 
             foreach (RhinoObject obj in Objects.AllLive())
             {
@@ -254,6 +270,7 @@ namespace Rhino
                     a.SetUserString(DetailKey, string.Join(",", Num(dvo.ModelTarget.X), Num(dvo.ModelTarget.Y), Num(dvo.ModelTarget.Z),
                         Num(dvo.PagePerModel), dvo.Viewport.Id.ToString("D")));
                 }
+                if (g is AnnotationBase ab) a.SetUserString(DimStyleIdKey, ab.DimensionStyleId.ToString("D"));
                 if (g != null && !WriteObject(m, g, a))
                     Console.Error.WriteLine("SaveAs: Rhino3dm cannot write " + g.GetType().Name + " " + obj.Id);
             }
@@ -787,6 +804,68 @@ namespace Rhino.DocObjects.Tables
                 Model.Add(ds);
             }
             if (this[_current] == null) _current = Styles().First().Index;
+        }
+
+        // The style settings kept by Store: public read/write properties of plain types (Index is the table's).
+        private static readonly System.Reflection.PropertyInfo[] StyleProps = typeof(DimensionStyle).GetProperties()
+            .Where(p => p.CanRead && p.GetSetMethod() != null && p.GetIndexParameters().Length == 0 && p.Name != "Index"
+                        && (p.PropertyType.IsPrimitive || p.PropertyType.IsEnum || p.PropertyType == typeof(string)
+                            || p.PropertyType == typeof(Guid) || p.PropertyType == typeof(Color)))
+            .ToArray();
+
+        /// <summary>Writes every style's settings, and which is current, as document strings; returns their keys.</summary>
+        internal List<string> Store()
+        {
+            var keys = new List<string>();
+            foreach (DimensionStyle s in Styles())
+            {
+                var sb = new System.Text.StringBuilder();
+                foreach (System.Reflection.PropertyInfo p in StyleProps)
+                {
+                    object v;
+                    try { v = p.GetValue(s); } catch { continue; }
+                    string text = v is Color c ? c.ToArgb().ToString(CultureInfo.InvariantCulture)
+                        : v is double d ? d.ToString("R", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture);
+                    if (text != null) sb.Append(p.Name).Append('=').Append(text.Replace('\n', ' ')).Append('\n');
+                }
+                string key = RhinoDoc.DimStyleKeyPrefix + s.Index.ToString("D4", CultureInfo.InvariantCulture);
+                _doc.Model.Strings.SetString(key, sb.ToString());
+                keys.Add(key);
+            }
+            if (Current != null) { _doc.Model.Strings.SetString(RhinoDoc.CurrentDimStyleKey, Current.Id.ToString("D")); keys.Add(RhinoDoc.CurrentDimStyleKey); }
+            return keys;
+        }
+
+        /// <summary>Adds the styles Store kept (in their order) and makes the kept current style current; drops the keys.</summary>
+        internal void Restore()
+        {
+            File3dmStringTable strings = _doc.Model.Strings;
+            var keys = new List<string>();
+            for (int i = 0; i < strings.Count; i++) keys.Add(strings.GetKey(i));
+            foreach (string key in keys.Where(k => k != null && k.StartsWith(RhinoDoc.DimStyleKeyPrefix, StringComparison.Ordinal)).OrderBy(k => k, StringComparer.Ordinal))
+            {
+                var ds = new DimensionStyle();
+                foreach (string line in (strings.GetValue(key) ?? "").Split('\n'))
+                {
+                    int eq = line.IndexOf('=');
+                    System.Reflection.PropertyInfo p = eq > 0 ? StyleProps.FirstOrDefault(x => x.Name == line.Substring(0, eq)) : null;
+                    if (p == null) continue;
+                    string text = line.Substring(eq + 1);
+                    Type t = p.PropertyType;
+                    try
+                    {
+                        p.SetValue(ds, t == typeof(string) ? text : t == typeof(Guid) ? Guid.Parse(text)
+                            : t == typeof(Color) ? Color.FromArgb(int.Parse(text, CultureInfo.InvariantCulture))
+                            : t.IsEnum ? Enum.Parse(t, text) : Convert.ChangeType(text, t, CultureInfo.InvariantCulture));
+                    }
+                    catch { }
+                }
+                strings.Delete(key);
+                if (FindId(ds.Id) == null) Model.Add(ds);
+            }
+            string cur = strings.GetValue(RhinoDoc.CurrentDimStyleKey);
+            strings.Delete(RhinoDoc.CurrentDimStyleKey);
+            if (Guid.TryParse(cur, out Guid curId) && FindId(curId) != null) _current = FindId(curId).Index;
         }
     }
 

@@ -576,9 +576,15 @@ namespace Rhino.Input.Custom
             return list;
         }
 
-        /// <summary>World bounding box; a block instance's comes from its definition's objects (Rhino3dm gives none).</summary>
+        /// <summary>World bounding box; a block instance's comes from its definition's objects, a text's from its line
+        /// on its plane, about a character its height wide each side of the insertion point (Rhino3dm gives neither).</summary>
         internal static BoundingBox BoxOf(RhinoDoc doc, GeometryBase g, int depth = 0)
         {
+            if (g is TextEntity te && !te.GetBoundingBox(true).IsValid)
+            {
+                double h = te.TextHeight, w = Math.Max(1, (te.PlainText ?? "").Length) * h;
+                return new BoundingBox(new[] { te.Plane.PointAt(-w, -h), te.Plane.PointAt(w, h) });
+            }
             if (!(g is InstanceReferenceGeometry ir)) return g == null ? BoundingBox.Empty : g.GetBoundingBox(true);
             BoundingBox box = BoundingBox.Empty;
             InstanceDefinition idef = depth < 10 ? doc.InstanceDefinitions.FindId(ir.ParentIdefId) : null;

@@ -3,6 +3,8 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using Rhino.Display;
 using Rhino.Geometry;
 
@@ -112,6 +114,47 @@ namespace Rhino.DocObjects
     public class InstanceObject : RhinoObject
     {
         internal InstanceObject(RhinoDoc doc, Guid id, GeometryBase g, ObjectAttributes a) : base(doc, id, g, a) { }
+
+        /// <summary>
+        /// Rhino keeps an instance's world box on its geometry (from the definition's objects); a Rhino3dm-made
+        /// one has none. Opennurbs reads the box with the reference, so a copy with it is written and read back.
+        /// </summary>
+        internal void SetBoxFromDefinition()
+        {
+            if (!(Geometry is InstanceReferenceGeometry ir) || ir.GetBoundingBox(true).IsValid) return;
+            BoundingBox box = Rhino.Input.Custom.GetObject.BoxOf(Document, ir);
+            if (!box.IsValid) return;
+            string path = System.IO.Path.GetTempFileName();
+            try
+            {
+                using (var f = new FileIO.BinaryArchiveFile(path, FileIO.BinaryArchiveMode.Write3dm))
+                {
+                    f.Open();
+                    FileIO.BinaryArchiveWriter w = f.Writer;
+                    w.BeginWrite3dmChunk(0x00027FFA, 0);                                   // class
+                    w.BeginWrite3dmChunk(0x0002FFFB, 0);                                   // class id of ON_InstanceRef
+                    w.WriteGuid(new Guid("F9CFB638-B9D4-4340-87E3-C56E7865D96A"));
+                    w.EndWrite3dmChunk();
+                    w.BeginWrite3dmChunk(0x0002FFFC, 0);                                   // class data
+                    w.Write3dmChunkVersion(1, 0);
+                    w.WriteGuid(ir.ParentIdefId);
+                    w.WriteTransform(ir.Xform);
+                    w.WriteBoundingBox(box);
+                    w.EndWrite3dmChunk();
+                    w.BeginWrite3dmChunk(0x80027FFF, 0);                                   // class end
+                    w.EndWrite3dmChunk();
+                    w.EndWrite3dmChunk();
+                    f.Close();
+                }
+                using (var f = new FileIO.BinaryArchiveFile(path, FileIO.BinaryArchiveMode.Read3dm))
+                {
+                    f.Open();
+                    if (f.Reader.ReadGeometry() is InstanceReferenceGeometry boxed && boxed.GetBoundingBox(true).IsValid) SetGeometry(boxed);
+                    f.Close();
+                }
+            }
+            finally { System.IO.File.Delete(path); }
+        }
     }
 
     /// <summary>Any dimension.</summary>
@@ -158,8 +201,38 @@ namespace Rhino.DocObjects
 
         public override ObjectType ObjectType => ObjectType.Detail;
 
-        /// <summary>The DetailView geometry, or null for a detail made here (Rhino3dm cannot build one).</summary>
-        public DetailView DetailGeometry => Geometry as DetailView;
+        /// <summary>
+        /// The DetailView geometry. A detail made here keeps its page rectangle as geometry; Rhino3dm has no public
+        /// DetailView constructor, so its native library builds one (ON_ClassId::Create) that carries the detail's
+        /// scale. Null where that library cannot be reached this way.
+        /// </summary>
+        public DetailView DetailGeometry => Geometry as DetailView ?? (_scaleView ?? (_scaleView = MakeScaleView()));
+
+        private DetailView _scaleView;
+        private delegate IntPtr CreateFn(IntPtr classId);
+        [DllImport("libdl.so.2")] private static extern IntPtr dlopen(string file, int mode);
+        [DllImport("libdl.so.2")] private static extern IntPtr dlsym(IntPtr handle, string name);
+
+        private DetailView MakeScaleView()
+        {
+            try
+            {
+                string lib = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(DetailView).Assembly.Location), "librhino3dm_native.so");
+                IntPtr h = dlopen(lib, 2);
+                IntPtr cls = h == IntPtr.Zero ? IntPtr.Zero : dlsym(h, "_ZN13ON_DetailView26m_ON_DetailView_class_rttiE");
+                IntPtr create = h == IntPtr.Zero ? IntPtr.Zero : dlsym(h, "_ZNK10ON_ClassId6CreateEv");
+                if (cls == IntPtr.Zero || create == IntPtr.Zero) return null;
+                IntPtr p = Marshal.GetDelegateForFunctionPointer<CreateFn>(create)(cls);
+                if (p == IntPtr.Zero) return null;
+                var dv = (DetailView)typeof(DetailView).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null,
+                    new[] { typeof(IntPtr), typeof(object) }, null).Invoke(new object[] { p, null });
+                dv.IsParallelProjection = true;
+                // Sets PageToModelRatio (page mm per model unit); it answers false only for the empty frustum.
+                dv.SetScale(1.0, UnitSystem.Millimeters, PagePerModel, UnitSystem.Millimeters);
+                return dv;
+            }
+            catch (Exception) { return null; }
+        }
 
         /// <summary>The detail's own viewport: model coordinates, drawn through the page.</summary>
         public RhinoViewport Viewport { get; }

@@ -22,13 +22,17 @@ namespace TelteVel.Tests
         }
 
         /// <summary>跑宿主：model 可为 null（新文档）；lines 是用户逐行输入，末尾自动补 Exit。</summary>
-        public static string Run(string model, params string[] lines)
+        public static string Run(string model, params string[] lines) { return RunWith(model, null, null, lines); }
+
+        /// <summary>同 Run，另加宿主参数 args（如 "--no-varq"）与环境变量 env（"HOME=目录" 这样的串）。</summary>
+        public static string RunWith(string model, string args, string[] env, params string[] lines)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "Rhino.exe") + "\"" + (model == null ? "" : " \"" + model + "\""))
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "Rhino.exe") + "\"" + (model == null ? "" : " \"" + model + "\"") + (args == null ? "" : " " + args))
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 WorkingDirectory = Dir,
             };
+            foreach (var e in env ?? new string[0]) psi.EnvironmentVariables[e.Substring(0, e.IndexOf('='))] = e.Substring(e.IndexOf('=') + 1);
             psi.StandardOutputEncoding = System.Text.Encoding.UTF8;
             psi.StandardErrorEncoding = System.Text.Encoding.UTF8;
             using (var p = Process.Start(psi))

@@ -1,5 +1,8 @@
 using Xunit;
 
+// 宿主进程共用 trial.dat 与插件目录下的日志：测试逐个跑，互不干扰。
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TelteVel.Tests
 {
     public class LoadTests
