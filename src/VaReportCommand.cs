@@ -112,6 +112,7 @@ namespace TelteVel
             }
             catch (Exception ex)
             {
+                savedPath = null;
                 RhinoApp.WriteLine(Loc.T("[VaReport] 写入桌面文件失败：") + ex.Message +
                     "（反馈内容已在上方命令行，可直接复制发送）");
             }

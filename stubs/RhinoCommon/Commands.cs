@@ -47,8 +47,16 @@ namespace Rhino.Commands
 
         public abstract string EnglishName { get; }
 
-        /// <summary>The class's Guid (its [Guid] attribute, or the one the runtime derives from its name).</summary>
-        public Guid Id => GetType().GUID;
+        /// <summary>The class's Guid (its [Guid] attribute, or one derived from its name: Mono gives such a class Guid.Empty).</summary>
+        public Guid Id
+        {
+            get
+            {
+                if (GetType().GUID != Guid.Empty) return GetType().GUID;
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                    return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(GetType().FullName)));
+            }
+        }
 
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
