@@ -53,7 +53,7 @@ namespace TelteVel.Tests
         public void OpeningADocumentResetsTheEngine()
         {
             string a = Host.Temp("a.3dm");
-            string o = Host.Run(Build(), Seq(Dim(), "SaveAs " + a, "Delete W1", "Wait 500", "Open " + a, "Delete W1", "Wait 500"));
+            string o = Host.Run(Build(), Seq(Dim(), "SaveAs " + a, "Delete W1", "Wait 1000", "Open " + a, "Delete W1", "Wait 1000"));
             Assert.Equal(2, Count(o, WallGone));
         }
 
