@@ -34,6 +34,8 @@ namespace Rhino.DocObjects
         internal static RhinoObject Create(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes)
         {
             if (geometry is InstanceReferenceGeometry) return new InstanceObject(doc, id, geometry, attributes);
+            // In Rhino an annotation in a document shows its style's height and precision; Rhino3dm's needs the parent set.
+            if (geometry is AnnotationBase ab && doc != null && doc.DimStyles.FindId(ab.DimensionStyleId) is DimensionStyle st) ab.ParentDimensionStyle = st;
             if (geometry is LinearDimension) return new LinearDimensionObject(doc, id, geometry, attributes);
             if (geometry is Dimension) return new DimensionObject(doc, id, geometry, attributes);
             if (geometry is DetailView) return new DetailViewObject(doc, id, geometry, attributes);
