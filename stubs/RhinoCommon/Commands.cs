@@ -78,8 +78,6 @@ namespace Rhino.Commands
             return null;
         }
 
-        internal static void ClearRegistry() => s_commands.Clear();
-
         public static bool IsCommand(string name) => Find(name) != null;
 
         public static Guid LookupCommandId(string name, bool searchForEnglishName)

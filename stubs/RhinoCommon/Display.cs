@@ -95,8 +95,6 @@ namespace Rhino.Display
             Document.Objects.AddMade(d);
             return d;
         }
-
-        internal void ClearActiveDetail() => _activeDetail = null;
     }
 
     /// <summary>
@@ -219,16 +217,15 @@ namespace Rhino.Display
     {
         internal DisplayPipeline(RhinoViewport viewport) { Viewport = viewport; }
         internal RhinoViewport Viewport { get; }
-        internal int DrawCalls { get; private set; }
 
-        public void Draw2dLine(System.Drawing.Point from, System.Drawing.Point to, Color color, float thickness) => DrawCalls++;
-        public void Draw2dRectangle(Rectangle rectangle, Color strokeColor, int thickness, Color fillColor) => DrawCalls++;
-        public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified, int height) => DrawCalls++;
-        public void DrawCurve(Curve curve, Color color, int thickness) => DrawCalls++;
-        public void DrawDot(Point3d worldPosition, string text, Color dotColor, Color textColor) => DrawCalls++;
-        public void DrawDottedLine(Point3d from, Point3d to, Color color) => DrawCalls++;
-        public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => DrawCalls++;
-        public void DrawLineArrow(Line line, Color color, int thickness, double size) => DrawCalls++;
+        public void Draw2dLine(System.Drawing.Point from, System.Drawing.Point to, Color color, float thickness) { }
+        public void Draw2dRectangle(Rectangle rectangle, Color strokeColor, int thickness, Color fillColor) { }
+        public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified, int height) { }
+        public void DrawCurve(Curve curve, Color color, int thickness) { }
+        public void DrawDot(Point3d worldPosition, string text, Color dotColor, Color textColor) { }
+        public void DrawDottedLine(Point3d from, Point3d to, Color color) { }
+        public void DrawLine(Point3d from, Point3d to, Color color, int thickness) { }
+        public void DrawLineArrow(Line line, Color color, int thickness, double size) { }
     }
 
     public class DrawEventArgs : EventArgs
@@ -275,7 +272,5 @@ namespace Rhino.Display
                 catch (Exception ex) { Console.Error.WriteLine("conduit " + c.GetType().Name + ": " + ex.Message); }
             }
         }
-
-        internal static int EnabledCount { get { lock (s_enabled) return s_enabled.Count; } }
     }
 }

@@ -87,13 +87,11 @@ namespace Rhino
 
         public int ModelDistanceDisplayPrecision { get; set; } = 2;
 
-        // ---- undo records: counted only ----
-        internal int UndoRecordCount { get; private set; }
+        // ---- undo records: numbered only ----
 
         public uint BeginUndoRecord(string description)
         {
             _openUndo = ++_undoSerial;
-            UndoRecordCount++;
             return _openUndo;
         }
 
@@ -432,9 +430,6 @@ namespace Rhino.DocObjects.Tables
             RhinoDoc.RaiseUndelete(_doc, o);
             return true;
         }
-
-        internal IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
-            AllLive().Where(o => o.IsSelected(false) != 0).ToList();
 
         internal IEnumerable<RhinoObject> AllLive() => _list.Where(o => !o.IsDeleted);
 
@@ -788,13 +783,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        internal bool SetCurrent(int index)
-        {
-            if (this[index] == null) return false;
-            _current = index;
-            return true;
-        }
-
         /// <summary>Makes sure a style exists ("Default", millimetre-sized text) and is current.</summary>
         internal void EnsureDefault()
         {
@@ -955,7 +943,6 @@ namespace Rhino.DocObjects.Tables
 
         /// <summary>The one model view, "Top".</summary>
         internal RhinoView ModelView { get; }
-        internal int RedrawCount { get; private set; }
 
         public RhinoView ActiveView
         {
@@ -971,7 +958,6 @@ namespace Rhino.DocObjects.Tables
         /// <summary>Redraws: the display draws nothing, but enabled conduits are called with the active viewport.</summary>
         public void Redraw()
         {
-            RedrawCount++;
             DisplayConduit.DrawAllEnabled(_active.ActiveViewport, _doc);
         }
 

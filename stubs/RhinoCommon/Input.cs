@@ -183,8 +183,6 @@ namespace Rhino.Input.Custom
 
         public void AcceptNothing(bool enable) => _acceptNothing = enable;
 
-        internal bool AcceptsNothing => _acceptNothing;
-
         /// <summary>Indexes start at 1, in the order options are added.</summary>
         public int AddOption(string englishOption) => Add(new Opt { Name = englishOption });
 
