@@ -25,7 +25,7 @@ namespace TelteVel
             string whatWentWrong = "";
             Result gr = RhinoGet.GetString(
                 "请简述遇到的问题（可留空，直接回车生成反馈文件）",
-                false, ref whatWentWrong);
+                true, ref whatWentWrong);
             // Only Cancel aborts; any other result goes on with whatever text was returned.
             if (gr == Rhino.Commands.Result.Cancel) return Result.Cancel;
 

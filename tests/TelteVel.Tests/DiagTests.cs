@@ -44,13 +44,14 @@ namespace TelteVel.Tests
             Assert.Matches(@"TelteVel\s+IsCommand=True\s+LookupCommandId=[0-9a-f]{8}-", File.ReadAllText(cmd));
         }
 
-        // VaReport：备注、版本、VisualARQ、系统与 .NET 写进桌面上的反馈文件，命令行给出路径。
+        // VaReport：备注、版本、VisualARQ、系统与 .NET 写进桌面上的反馈文件，命令行给出路径；直接回车也生成。
         [Fact]
         public void ReportWritesTheNoteAndVersionsToADesktopFile()
         {
             string home = Path.GetDirectoryName(Host.Temp("x"));
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
-            string o = Host.RunWith(null, null, new[] { "HOME=" + home }, "VaReport", "门窗标注偏了");
+            string o = Host.RunWith(null, null, new[] { "HOME=" + home }, "VaReport", "门窗标注偏了", "VaReport", "");
+            Assert.Equal(2, Regex.Matches(o, @"反馈文件已生成：").Count);
             Match path = Regex.Match(o, @"\[VaReport\] 反馈文件已生成：(\S+\.txt)");
             Assert.True(path.Success, o);
             Assert.StartsWith(Path.Combine(home, "Desktop"), path.Groups[1].Value);
