@@ -50,9 +50,10 @@ namespace TelteVel.Tests
         {
             string home = Path.GetDirectoryName(Host.Temp("x"));
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
-            string o = Host.RunWith(null, null, new[] { "HOME=" + home }, "VaReport", "门窗标注偏了", "VaReport", "");
-            Assert.Equal(2, Regex.Matches(o, @"反馈文件已生成：").Count);
-            Match path = Regex.Match(o, @"\[VaReport\] 反馈文件已生成：(\S+\.txt)");
+            string o = Host.RunWith(null, null, new[] { "HOME=" + home }, "VaReport", "", "VaReport", "门窗标注偏了");
+            var made = Regex.Matches(o, @"\[VaReport\] 反馈文件已生成：(\S+\.txt)");
+            Assert.Equal(2, made.Count);
+            Match path = made[1];
             Assert.True(path.Success, o);
             Assert.StartsWith(Path.Combine(home, "Desktop"), path.Groups[1].Value);
             string text = File.ReadAllText(path.Groups[1].Value);
