@@ -1,11 +1,11 @@
 // Stands in for the Rhino program, written for this project: a console host that opens a model, loads the
 // plug-in and runs its commands from lines typed (or piped) on standard input.
 //
-//   mono Rhino.exe [model.3dm] [--no-varq] [--plugin some.dll]...
+//   mono Rhino.exe [model.3dm] [--no-varq]
 //
-// --no-varq (or RHINO_NO_VARQ=1) leaves VisualARQ.Script unloaded. It is looked for in VisualARQ/ beside Rhino.exe
-// (kept out of the exe's own folder, so the plug-in's Assembly.Load by name can't find it when skipped), then
-// beside Rhino.exe. Plug-ins: TelteVel.dll beside Rhino.exe unless --plugin names others.
+// --no-varq (or RHINO_NO_VARQ=1) leaves VisualARQ.Script unloaded. It is loaded from VisualARQ/ beside Rhino.exe
+// (kept out of the exe's own folder, so the plug-in's Assembly.Load by name can't find it when skipped).
+// The plug-in is TelteVel.dll beside Rhino.exe.
 // RHINO_IDLE_SETTLE_MS (default 500): after each command, RhinoApp.Idle is raised every 50 ms for this long
 // before the next "Command:" prompt, so piped input sees the plug-in's idle-time updates between commands.
 //
@@ -47,17 +47,14 @@ namespace RhinoHost
 
             string model = null;
             bool noVarq = System.Environment.GetEnvironmentVariable("RHINO_NO_VARQ") == "1";
-            var plugIns = new List<string>();
-            for (int i = 0; i < args.Length; i++)
+            foreach (string arg in args)
             {
-                if (args[i] == "--no-varq") noVarq = true;
-                else if (args[i] == "--plugin" && i + 1 < args.Length) plugIns.Add(Path.GetFullPath(args[++i]));
-                else model = args[i];
+                if (arg == "--no-varq") noVarq = true;
+                else model = arg;
             }
             if (int.TryParse(System.Environment.GetEnvironmentVariable("RHINO_IDLE_SETTLE_MS"), out int settle) && settle >= 0)
                 s_settleMs = settle;
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            if (plugIns.Count == 0) plugIns.Add(Path.Combine(dir, "TelteVel.dll"));
 
             bool opened = model != null && File.Exists(model);
             if (model != null && !opened) RhinoApp.WriteLine("File not found: " + model + "; starting a new document.");
@@ -66,8 +63,8 @@ namespace RhinoHost
             RhinoApp.WriteLine(opened ? "Opened " + Path.GetFullPath(model) : "New document (millimetres).");
 
             if (!noVarq) LoadVisualArq(dir);
-            foreach (string p in plugIns) LoadPlugIn(p);
-            if (opened) RhinoDoc.RaiseEndOpenDocument(doc, Path.GetFullPath(model));
+            LoadPlugIn(Path.Combine(dir, "TelteVel.dll"));
+            if (opened) RhinoDoc.RaiseEndOpenDocument(doc);
             else RhinoDoc.RaiseNewDocument(doc);
 
             var reader = new Thread(() =>
@@ -170,7 +167,7 @@ namespace RhinoHost
                         if (a.Count != 1 || !File.Exists(a[0])) { RhinoApp.WriteLine("Usage: Open path (an existing .3dm)"); return true; }
                         RhinoDoc.ActiveDoc = RhinoDoc.OpenFile(Path.GetFullPath(a[0]));
                         RhinoApp.WriteLine("Opened " + Path.GetFullPath(a[0]));
-                        RhinoDoc.RaiseEndOpenDocument(RhinoDoc.ActiveDoc, Path.GetFullPath(a[0]));
+                        RhinoDoc.RaiseEndOpenDocument(RhinoDoc.ActiveDoc);
                         ran = true;
                         return true;
                     case "new":
@@ -217,36 +214,24 @@ namespace RhinoHost
 
         private static void LoadVisualArq(string dir)
         {
-            foreach (string p in new[] { Path.Combine(dir, "VisualARQ", "VisualARQ.Script.dll"), Path.Combine(dir, "VisualARQ.Script.dll") })
+            string p = Path.Combine(dir, "VisualARQ", "VisualARQ.Script.dll");
+            if (!File.Exists(p)) { RhinoApp.WriteLine("VisualARQ.Script not found: running without VisualARQ."); return; }
+            try
             {
-                if (!File.Exists(p)) continue;
-                try
-                {
-                    Assembly.LoadFrom(p);
-                    RhinoApp.WriteLine("VisualARQ.Script loaded.");
-                }
-                catch (Exception ex) { RhinoApp.WriteLine("VisualARQ.Script failed to load: " + ex.Message); }
-                return;
+                Assembly.LoadFrom(p);
+                RhinoApp.WriteLine("VisualARQ.Script loaded.");
             }
-            RhinoApp.WriteLine("VisualARQ.Script not found: running without VisualARQ.");
+            catch (Exception ex) { RhinoApp.WriteLine("VisualARQ.Script failed to load: " + ex.Message); }
         }
 
         /// <summary>Loads the assembly, creates its PlugIn and calls OnLoad; then creates and registers its public commands.</summary>
         private static void LoadPlugIn(string path)
         {
             if (!File.Exists(path)) { RhinoApp.WriteLine("Plug-in not found: " + path); return; }
-            Assembly asm;
             Type[] types;
             try
             {
-                asm = Assembly.LoadFrom(path);
-                types = asm.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                RhinoApp.WriteLine("Some types of " + Path.GetFileName(path) + " failed to load:");
-                foreach (var le in ex.LoaderExceptions.Where(e => e != null).Select(e => e.Message).Distinct()) RhinoApp.WriteLine("  " + le);
-                types = ex.Types.Where(t => t != null).ToArray();
+                types = Assembly.LoadFrom(path).GetTypes();
             }
             catch (Exception ex)
             {
@@ -367,10 +352,7 @@ namespace RhinoHost
 
         private static void Top(RhinoDoc doc)
         {
-            RhinoView[] views = doc.Views.GetViewList(true, false);
-            RhinoView top = views.FirstOrDefault(v => v.ActiveViewport != null && v.ActiveViewport.Name == "Top") ?? views.FirstOrDefault();
-            if (top == null) { RhinoApp.WriteLine("Top: no model view."); return; }
-            doc.Views.ActiveView = top;
+            doc.Views.ActiveView = doc.Views.ModelView;
             RhinoApp.WriteLine("Top is the active view.");
         }
 

@@ -11,8 +11,6 @@ namespace Rhino.Commands
         Cancel = 1,
         Nothing = 2,
         Failure = 3,
-        UnknownCommand = 4,
-        ExitRhino = 0x0FFFFFFF,
     }
 
     public enum RunMode
@@ -24,19 +22,14 @@ namespace Rhino.Commands
     [Flags]
     public enum Style
     {
-        None = 0,
         Hidden = 1,
         ScriptRunner = 2,
-        Transparent = 4,
-        DoNotRepeat = 8,
-        NotUndoable = 16,
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class CommandStyleAttribute : Attribute
     {
-        public CommandStyleAttribute(Style styles) { Styles = styles; }
-        public Style Styles { get; }
+        public CommandStyleAttribute(Style styles) { }
     }
 
     public abstract class Command
@@ -100,8 +93,6 @@ namespace Rhino.PlugIns
     public enum LoadReturnCode
     {
         Success = 1,
-        ErrorShowDialog = 0,
-        ErrorNoDialog = -1,
     }
 
     public abstract class PlugIn

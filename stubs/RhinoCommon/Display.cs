@@ -1,5 +1,5 @@
 // Stands in for the Rhino program's SDK (RhinoCommon): views, viewports, layouts and the display, written for this project.
-// Nothing is rendered: the pipeline's draw calls only count, but conduits are called and viewports map
+// Nothing is rendered: the pipeline's draw calls do nothing, but conduits are called and viewports map
 // world coordinates to client pixels as a 1000x800 Top view zoomed to the model would.
 using System;
 using System.Collections.Generic;
@@ -120,7 +120,7 @@ namespace Rhino.Display
 
         public Guid Id { get; internal set; }
         public string Name { get; set; }
-        public Size Size { get; set; } = new Size(1000, 800);
+        public Size Size { get; } = new Size(1000, 800);
 
         public Plane ConstructionPlane() => Plane.WorldXY;
 
@@ -136,31 +136,6 @@ namespace Rhino.Display
             double x = (worldPoint.X - _center.X) * _pixelsPerUnit + Size.Width / 2.0;
             double y = Size.Height / 2.0 - (worldPoint.Y - _center.Y) * _pixelsPerUnit;
             return new Point2d(x, y);
-        }
-
-        /// <summary>The point on the construction plane under a client pixel (for a detail, in model space).</summary>
-        internal Point3d ClientToWorld(System.Drawing.Point clientPoint)
-        {
-            if (Detail != null)
-            {
-                RhinoViewport page = Detail.Page?.MainViewport;
-                return page == null ? Point3d.Unset : Detail.PageToModel(page.ClientToWorld(clientPoint));
-            }
-            EnsureZoomed();
-            double x = (clientPoint.X - Size.Width / 2.0) / _pixelsPerUnit + _center.X;
-            double y = (Size.Height / 2.0 - clientPoint.Y) / _pixelsPerUnit + _center.Y;
-            return new Point3d(x, y, 0);
-        }
-
-        /// <summary>World units per pixel at the current zoom (for pick tolerances in tests).</summary>
-        internal double UnitsPerPixel
-        {
-            get
-            {
-                if (Detail != null) return (Detail.Page?.MainViewport.UnitsPerPixel ?? 1.0) / Detail.PagePerModel;
-                EnsureZoomed();
-                return 1.0 / _pixelsPerUnit;
-            }
         }
 
         /// <summary>Fits the view: the model view to its model-space objects, a page to its sheet, with a margin.</summary>
@@ -208,15 +183,12 @@ namespace Rhino.Display
         }
 
         private void EnsureZoomed() { if (!_zoomed) ZoomExtents(); }
-
-        public override string ToString() => Name;
     }
 
-    /// <summary>Draws nothing; counts the calls so a test can see that drawing happened.</summary>
+    /// <summary>Draws nothing: there is no screen.</summary>
     public class DisplayPipeline
     {
-        internal DisplayPipeline(RhinoViewport viewport) { Viewport = viewport; }
-        internal RhinoViewport Viewport { get; }
+        internal DisplayPipeline() { }
 
         public void Draw2dLine(System.Drawing.Point from, System.Drawing.Point to, Color color, float thickness) { }
         public void Draw2dRectangle(Rectangle rectangle, Color strokeColor, int thickness, Color fillColor) { }
@@ -234,7 +206,7 @@ namespace Rhino.Display
         {
             Viewport = viewport;
             RhinoDoc = doc;
-            Display = new DisplayPipeline(viewport);
+            Display = new DisplayPipeline();
         }
 
         public DisplayPipeline Display { get; }

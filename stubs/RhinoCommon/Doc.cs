@@ -16,16 +16,15 @@ using Rhino.Geometry;
 
 namespace Rhino
 {
+    // The plug-in reads nothing from these arguments (the sender is the document).
     public class DocumentEventArgs : EventArgs
     {
-        internal DocumentEventArgs(RhinoDoc doc) { Document = doc; }
-        internal RhinoDoc Document { get; }
+        internal DocumentEventArgs() { }
     }
 
     public class DocumentOpenEventArgs : DocumentEventArgs
     {
-        internal DocumentOpenEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
-        internal string FileName { get; }
+        internal DocumentOpenEventArgs() { }
     }
 
     public sealed class RhinoDoc
@@ -79,11 +78,7 @@ namespace Rhino
         public bool IsLocked => false;
         public bool IsReadOnly => false;
 
-        public UnitSystem ModelUnitSystem
-        {
-            get => Model.Settings.ModelUnitSystem;
-            set { Model.Settings.ModelUnitSystem = value; Modified = true; }
-        }
+        public UnitSystem ModelUnitSystem => Model.Settings.ModelUnitSystem;
 
         public int ModelDistanceDisplayPrecision { get; set; } = 2;
 
@@ -106,19 +101,17 @@ namespace Rhino
         public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
         public static event EventHandler<RhinoReplaceObjectEventArgs> ReplaceRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
-        public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject { add { } remove { } }   // no undo here: never raised
         public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
         public static event EventHandler<DocumentEventArgs> NewDocument;
         public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
 
-        internal static void RaiseNewDocument(RhinoDoc doc) => NewDocument?.Invoke(doc, new DocumentEventArgs(doc));
-        internal static void RaiseEndOpenDocument(RhinoDoc doc, string path) => EndOpenDocument?.Invoke(doc, new DocumentOpenEventArgs(doc, path));
-        internal static void RaiseAdd(RhinoDoc doc, RhinoObject o) => AddRhinoObject?.Invoke(doc, new RhinoObjectEventArgs(o));
-        internal static void RaiseDelete(RhinoDoc doc, RhinoObject o) => DeleteRhinoObject?.Invoke(doc, new RhinoObjectEventArgs(o));
-        internal static void RaiseUndelete(RhinoDoc doc, RhinoObject o) => UndeleteRhinoObject?.Invoke(doc, new RhinoObjectEventArgs(o));
-        internal static void RaiseReplace(RhinoDoc doc, RhinoObject oldObj, RhinoObject newObj) => ReplaceRhinoObject?.Invoke(doc, new RhinoReplaceObjectEventArgs(oldObj, newObj));
-        internal static void RaiseModifyAttributes(RhinoDoc doc, RhinoObject o, ObjectAttributes oldA, ObjectAttributes newA) =>
-            ModifyObjectAttributes?.Invoke(doc, new RhinoModifyObjectAttributesEventArgs(o, oldA, newA));
+        internal static void RaiseNewDocument(RhinoDoc doc) => NewDocument?.Invoke(doc, new DocumentEventArgs());
+        internal static void RaiseEndOpenDocument(RhinoDoc doc) => EndOpenDocument?.Invoke(doc, new DocumentOpenEventArgs());
+        internal static void RaiseAdd(RhinoDoc doc) => AddRhinoObject?.Invoke(doc, new RhinoObjectEventArgs());
+        internal static void RaiseDelete(RhinoDoc doc) => DeleteRhinoObject?.Invoke(doc, new RhinoObjectEventArgs());
+        internal static void RaiseReplace(RhinoDoc doc) => ReplaceRhinoObject?.Invoke(doc, new RhinoReplaceObjectEventArgs());
+        internal static void RaiseModifyAttributes(RhinoDoc doc) => ModifyObjectAttributes?.Invoke(doc, new RhinoModifyObjectAttributesEventArgs());
 
         /// <summary>Documents alive in this process (a Layer finds its document through them).</summary>
         internal static List<RhinoDoc> OpenDocuments()
@@ -309,8 +302,6 @@ namespace Rhino
             }
             catch (NotSupportedException) { return false; }
         }
-
-        public override string ToString() => "RhinoDoc " + (Name ?? "(untitled)");
     }
 }
 
@@ -376,7 +367,7 @@ namespace Rhino.DocObjects.Tables
             o.IsDeleted = true;
             o.Select(false);
             _doc.Modified = true;
-            RhinoDoc.RaiseDelete(_doc, o);
+            RhinoDoc.RaiseDelete(_doc);
             return true;
         }
 
@@ -400,7 +391,7 @@ namespace Rhino.DocObjects.Tables
             _list[_list.IndexOf(old)] = fresh;
             _byId[old.Id] = fresh;
             _doc.Modified = true;
-            RhinoDoc.RaiseReplace(_doc, old, fresh);
+            RhinoDoc.RaiseReplace(_doc);
             return true;
         }
 
@@ -421,16 +412,6 @@ namespace Rhino.DocObjects.Tables
         internal Guid Add(GeometryBase geometry, ObjectAttributes attributes) =>
             geometry == null ? Guid.Empty : AddOwned(geometry.Duplicate(), attributes);
 
-        /// <summary>Brings a deleted object back; raises UndeleteRhinoObject.</summary>
-        internal bool Undelete(Guid objectId)
-        {
-            if (!_byId.TryGetValue(objectId, out RhinoObject o) || !o.IsDeleted || o.IsReplaced) return false;
-            o.IsDeleted = false;
-            _doc.Modified = true;
-            RhinoDoc.RaiseUndelete(_doc, o);
-            return true;
-        }
-
         internal IEnumerable<RhinoObject> AllLive() => _list.Where(o => !o.IsDeleted);
 
         internal RhinoObject FindIdefObject(Guid id) => _idef.TryGetValue(id, out RhinoObject o) ? o : null;
@@ -443,7 +424,7 @@ namespace Rhino.DocObjects.Tables
             if (id == Guid.Empty || _byId.ContainsKey(id) || _idef.ContainsKey(id)) id = Guid.NewGuid();
             RhinoObject o = RhinoObject.Create(_doc, id, g, a);
             Insert(o);
-            RhinoDoc.RaiseAdd(_doc, o);
+            RhinoDoc.RaiseAdd(_doc);
             return id;
         }
 
@@ -451,7 +432,7 @@ namespace Rhino.DocObjects.Tables
         internal void AddMade(RhinoObject o)
         {
             Insert(o);
-            RhinoDoc.RaiseAdd(_doc, o);
+            RhinoDoc.RaiseAdd(_doc);
         }
 
         private void Insert(RhinoObject o)
@@ -646,7 +627,6 @@ namespace Rhino.DocObjects.Tables
             RhinoObject o = _doc.Objects.FindId(objectId);
             if (o == null) return false;
             if (!o.Attributes.IsInGroup(groupIndex)) o.Attributes.AddToGroup(groupIndex);
-            if (!o.CommittedAttributes.IsInGroup(groupIndex)) o.CommittedAttributes.AddToGroup(groupIndex);
             _doc.Modified = true;
             return true;
         }
@@ -679,10 +659,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (FindIndex(groupIndex) == null) return false;
             foreach (RhinoObject o in _doc.Objects.AllLive())
-            {
                 if (o.Attributes.IsInGroup(groupIndex)) o.Attributes.RemoveFromGroup(groupIndex);
-                if (o.CommittedAttributes.IsInGroup(groupIndex)) o.CommittedAttributes.RemoveFromGroup(groupIndex);
-            }
             Model.Delete(groupIndex);
             _doc.Modified = true;
             return true;
@@ -729,8 +706,6 @@ namespace Rhino.DocObjects.Tables
             _doc.Model.Strings.Delete(key);
             _doc.Modified = true;
         }
-
-        internal int Count => _doc.Model.Strings.Count;
     }
 
     public sealed class DimStyleTable
@@ -883,8 +858,6 @@ namespace Rhino.DocObjects.Tables
 
         /// <summary>The font at an index, or null.</summary>
         public Font this[int index] => index >= 0 && index < _fonts.Count ? _fonts[index] : null;
-
-        internal int Count => _fonts.Count;
     }
 
     public sealed class InstanceDefinitionTable
@@ -905,25 +878,6 @@ namespace Rhino.DocObjects.Tables
                 return w;
             }
             return null;
-        }
-
-        /// <summary>Adds a block definition with the given member geometry; returns its id (Guid.Empty on failure).</summary>
-        internal Guid Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
-        {
-            File3dm m = _doc.Model;
-            List<GeometryBase> geo = geometry?.Where(g => g != null).ToList() ?? new List<GeometryBase>();
-            if (string.IsNullOrEmpty(name) || geo.Count == 0) return Guid.Empty;
-            List<ObjectAttributes> attrs = attributes?.ToList();
-            if (attrs == null || attrs.Count != geo.Count) attrs = geo.Select(_ => new ObjectAttributes()).ToList();
-            int idx = m.AllInstanceDefinitions.Add(name, description ?? "", basePoint, geo, attrs);
-            if (idx < 0) return Guid.Empty;
-            InstanceDefinitionGeometry def = m.AllInstanceDefinitions.FindName(name);
-            if (def == null) return Guid.Empty;
-            var members = new HashSet<Guid>(def.GetObjectIds() ?? new Guid[0]);
-            foreach (File3dmObject o in m.Objects)
-                if (members.Contains(o.Id)) _doc.Objects.LoadIdefObject(o.Id, o.Geometry.Duplicate(), o.Attributes.Duplicate());
-            _doc.Modified = true;
-            return def.Id;
         }
     }
 

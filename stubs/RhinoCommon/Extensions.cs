@@ -92,19 +92,15 @@ namespace Rhino.Geometry
             /// </summary>
             public double GetVolume()
             {
-                try
+                if (!brep.IsSolid) return 0;
+                double v = 0;
+                foreach (BrepFace face in brep.Faces)
                 {
-                    if (brep == null || !brep.IsSolid) return 0;
-                    double v = 0;
-                    foreach (BrepFace face in brep.Faces)
-                    {
-                        Mesh m = face.GetMesh(MeshType.Any);
-                        if (m == null || m.Faces.Count == 0) return 0;
-                        v += CurveMeasure.SignedVolume(m);
-                    }
-                    return Math.Abs(v);
+                    Mesh m = face.GetMesh(MeshType.Any);
+                    if (m == null || m.Faces.Count == 0) return 0;
+                    v += CurveMeasure.SignedVolume(m);
                 }
-                catch (Exception) { return 0; }
+                return Math.Abs(v);
             }
         }
 
@@ -129,16 +125,9 @@ namespace Rhino.Geometry
 
         extension(TextEntity text)
         {
-            /// <summary>The text's font as an index into the active document's font table.</summary>
+            /// <summary>Sets the text's font from an index into the active document's font table.</summary>
             public int FontIndex
             {
-                get
-                {
-                    RhinoDoc doc = RhinoDoc.ActiveDoc;
-                    Font f = text.Font;
-                    if (doc == null || f == null) return -1;
-                    return doc.Fonts.FindOrCreate(string.IsNullOrEmpty(f.FamilyName) ? f.QuartetName : f.FamilyName, f.Bold, f.Italic);
-                }
                 set
                 {
                     Font f = RhinoDoc.ActiveDoc?.Fonts[value];

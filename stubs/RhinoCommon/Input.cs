@@ -66,11 +66,8 @@ namespace Rhino.Input
         Cancel = 1,
         Nothing = 2,
         Option = 3,
-        Number = 4,
         Point = 8,
         Object = 17,
-        String = 18,
-        ExitRhino = 0x0FFFFFFF,
     }
 
     public static class RhinoGet
@@ -120,18 +117,11 @@ namespace Rhino.Input.Custom
         internal string OnValue { get; }
         internal string Text => CurrentValue ? OnValue : OffValue;
 
-        /// <summary>Off/on text, or yes/no, true/false, on/off, 1/0 (any case).</summary>
+        /// <summary>The off or on text (any case).</summary>
         internal bool TryParse(string s, out bool value)
         {
-            value = false;
-            if (string.Equals(s, OnValue, StringComparison.OrdinalIgnoreCase)) { value = true; return true; }
-            if (string.Equals(s, OffValue, StringComparison.OrdinalIgnoreCase)) return true;
-            switch (s.ToLowerInvariant())
-            {
-                case "yes": case "true": case "on": case "1": value = true; return true;
-                case "no": case "false": case "off": case "0": return true;
-            }
-            return false;
+            value = string.Equals(s, OnValue, StringComparison.OrdinalIgnoreCase);
+            return value || string.Equals(s, OffValue, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -205,15 +195,12 @@ namespace Rhino.Input.Custom
 
         internal GetResult SetResult(GetResult r) => _result = r;
 
-        public GetResult Result() => _result;
-
         public Commands.Result CommandResult()
         {
             switch (_result)
             {
                 case GetResult.Cancel: return Commands.Result.Cancel;
                 case GetResult.Nothing: return Commands.Result.Nothing;
-                case GetResult.ExitRhino: return Commands.Result.ExitRhino;
                 default: return Commands.Result.Success;
             }
         }
@@ -359,16 +346,12 @@ namespace Rhino.Input.Custom
 
     public class GetPointMouseEventArgs : EventArgs
     {
-        internal GetPointMouseEventArgs(RhinoViewport viewport, Point3d point, System.Drawing.Point windowPoint, bool left)
+        internal GetPointMouseEventArgs(System.Drawing.Point windowPoint, bool left)
         {
-            Viewport = viewport;
-            Point = point;
             WindowPoint = windowPoint;
             LeftButtonDown = left;
         }
 
-        public RhinoViewport Viewport { get; }
-        public Point3d Point { get; }
         public System.Drawing.Point WindowPoint { get; }
         public bool LeftButtonDown { get; }
     }
@@ -388,10 +371,8 @@ namespace Rhino.Input.Custom
             return true;
         }
 
-        /// <summary>Only remembered: there is no rubber band to draw.</summary>
-        public void DrawLineFromPoint(Point3d startPoint, bool showDistanceInStatusBar) => LineFrom = startPoint;
-
-        internal Point3d? LineFrom { get; private set; }
+        /// <summary>No rubber band: nothing is drawn.</summary>
+        public void DrawLineFromPoint(Point3d startPoint, bool showDistanceInStatusBar) { }
 
         public GetResult Get() => Get(false);
 
@@ -418,7 +399,7 @@ namespace Rhino.Input.Custom
             {
                 Point2d c = vp.WorldToClient(down);
                 var wp = new System.Drawing.Point((int)Math.Round(c.X), (int)Math.Round(c.Y));
-                Raise(MouseDown, new GetPointMouseEventArgs(vp, down, wp, true), "MouseDown");
+                Raise(MouseDown, new GetPointMouseEventArgs(wp, true), "MouseDown");
                 Raise(DynamicDraw, new GetPointDrawEventArgs(vp, doc, up), "DynamicDraw");
                 DrawConduits();
             }
@@ -576,7 +557,7 @@ namespace Rhino.Input.Custom
 
         /// <summary>World bounding box; a block instance's comes from its definition's objects, a text's from its line
         /// on its plane, about a character its height wide each side of the insertion point (Rhino3dm gives neither).</summary>
-        internal static BoundingBox BoxOf(RhinoDoc doc, GeometryBase g, int depth = 0)
+        internal static BoundingBox BoxOf(RhinoDoc doc, GeometryBase g)
         {
             if (g is TextEntity te && !te.GetBoundingBox(true).IsValid)
             {
@@ -585,10 +566,10 @@ namespace Rhino.Input.Custom
             }
             if (!(g is InstanceReferenceGeometry ir)) return g == null ? BoundingBox.Empty : g.GetBoundingBox(true);
             BoundingBox box = BoundingBox.Empty;
-            InstanceDefinition idef = depth < 10 ? doc.InstanceDefinitions.FindId(ir.ParentIdefId) : null;
+            InstanceDefinition idef = doc.InstanceDefinitions.FindId(ir.ParentIdefId);
             foreach (RhinoObject o in idef?.GetObjects() ?? new RhinoObject[0])
             {
-                BoundingBox b = BoxOf(doc, o.Geometry, depth + 1);
+                BoundingBox b = BoxOf(doc, o.Geometry);
                 if (b.IsValid) box.Union(b);
             }
             if (box.IsValid) box.Transform(ir.Xform);

@@ -15,9 +15,8 @@ namespace Rhino.DocObjects
     {
         private static uint s_nextSerial;
         private GeometryBase _geometry;
-        private ObjectAttributes _attributes;
-        private ObjectAttributes _committed;   // attributes as of the last add/commit, for the modify event
-        private bool _selected, _highlighted;
+        private readonly ObjectAttributes _attributes;
+        private bool _selected;
 
         internal RhinoObject(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes)
         {
@@ -26,7 +25,6 @@ namespace Rhino.DocObjects
             _geometry = geometry;
             _attributes = attributes ?? new ObjectAttributes();
             _attributes.ObjectId = id;
-            _committed = _attributes.Duplicate();
             RuntimeSerialNumber = ++s_nextSerial;
         }
 
@@ -47,12 +45,8 @@ namespace Rhino.DocObjects
         public uint RuntimeSerialNumber { get; }
         public GeometryBase Geometry => _geometry;
 
-        /// <summary>The object's attributes; edit them (or set a new set) and call CommitChanges.</summary>
-        public ObjectAttributes Attributes
-        {
-            get => _attributes;
-            set { if (value != null) _attributes = value; }
-        }
+        /// <summary>The object's attributes; edit them and call CommitChanges.</summary>
+        public ObjectAttributes Attributes => _attributes;
 
         public virtual ObjectType ObjectType => _geometry == null ? ObjectType.None : _geometry.ObjectType;
         public string Name => _attributes.Name;
@@ -62,7 +56,6 @@ namespace Rhino.DocObjects
         /// <summary>Set when a Replace put a newer object in this one's place.</summary>
         internal bool IsReplaced { get; set; }
         internal bool IsLocked => _attributes.Mode == ObjectMode.Locked;
-        internal ObjectAttributes CommittedAttributes => _committed;
 
         internal void SetGeometry(GeometryBase g) => _geometry = g;
 
@@ -71,10 +64,8 @@ namespace Rhino.DocObjects
         {
             if (IsDeleted || IsReplaced || Document == null) return false;
             _attributes.ObjectId = Id;
-            ObjectAttributes old = _committed;
-            _committed = _attributes.Duplicate();
             Document.Modified = true;
-            RhinoDoc.RaiseModifyAttributes(Document, this, old, _committed.Duplicate());
+            RhinoDoc.RaiseModifyAttributes(Document);
             return true;
         }
 
@@ -85,19 +76,13 @@ namespace Rhino.DocObjects
         {
             if (IsDeleted && on) return 0;
             _selected = on;
-            if (syncHighlight) _highlighted = on;
             return on ? 1 : 0;
         }
 
-        public bool Highlight(bool enable)
-        {
-            if (IsDeleted && enable) return false;
-            _highlighted = enable;
-            return true;
-        }
+        /// <summary>Nothing is drawn, so only whether it could be: not for a deleted object.</summary>
+        public bool Highlight(bool enable) => !(IsDeleted && enable);
 
         internal int IsSelected(bool checkSubObjects) => _selected && !IsDeleted ? 1 : 0;
-        internal bool IsHighlighted => _highlighted && !IsDeleted;
 
         /// <summary>Code casts an object to ModelComponent only to read a name: a named component carries it.</summary>
         public static explicit operator ModelComponent(RhinoObject o)
@@ -108,8 +93,6 @@ namespace Rhino.DocObjects
             if (!string.IsNullOrEmpty(n)) c.Name = n;
             return c;
         }
-
-        public override string ToString() => ObjectType + " " + Id;
     }
 
     /// <summary>A block instance (InstanceReferenceGeometry).</summary>
@@ -189,7 +172,7 @@ namespace Rhino.DocObjects
     /// </summary>
     public class DetailViewObject : RhinoObject
     {
-        public enum ScaleFormat { None, PageLengthToOne, OneToModelLength, OneToScaleFactor }
+        public enum ScaleFormat { OneToScaleFactor }
 
         internal DetailViewObject(RhinoDoc doc, Guid id, GeometryBase g, ObjectAttributes a) : base(doc, id, g, a)
         {
@@ -251,21 +234,11 @@ namespace Rhino.DocObjects
             }
         }
 
-        /// <summary>The scale as text; OneToScaleFactor gives e.g. "1:100".</summary>
+        /// <summary>The scale as text, e.g. "1:100".</summary>
         public bool GetFormattedScale(ScaleFormat format, out string value)
         {
-            var ci = CultureInfo.InvariantCulture;
-            double factor = 1.0 / PagePerModel;
-            switch (format)
-            {
-                case ScaleFormat.OneToScaleFactor:
-                case ScaleFormat.OneToModelLength:
-                    value = "1:" + factor.ToString("0.###", ci); return true;
-                case ScaleFormat.PageLengthToOne:
-                    value = PagePerModel.ToString("0.######", ci) + ":1"; return true;
-                default:
-                    value = string.Empty; return false;
-            }
+            value = "1:" + (1.0 / PagePerModel).ToString("0.###", CultureInfo.InvariantCulture);
+            return true;
         }
 
         /// <summary>Page length per model length (0.01 for 1:100 with page and model in mm).</summary>
@@ -278,9 +251,6 @@ namespace Rhino.DocObjects
 
         internal Point3d ModelToPage(Point3d m) =>
             new Point3d(PageCenter.X + (m.X - ModelTarget.X) * PagePerModel, PageCenter.Y + (m.Y - ModelTarget.Y) * PagePerModel, 0);
-
-        internal Point3d PageToModel(Point3d p) =>
-            new Point3d(ModelTarget.X + (p.X - PageCenter.X) / PagePerModel, ModelTarget.Y + (p.Y - PageCenter.Y) / PagePerModel, 0);
     }
 
     /// <summary>A block definition of the document (wraps Rhino3dm's InstanceDefinitionGeometry).</summary>
@@ -290,7 +260,6 @@ namespace Rhino.DocObjects
         internal InstanceDefinition(RhinoDoc doc, InstanceDefinitionGeometry geometry) { _doc = doc; Geometry = geometry; }
 
         internal InstanceDefinitionGeometry Geometry { get; }
-        internal Guid Id => Geometry.Id;
         public string Name => Geometry.Name;
 
         /// <summary>The definition's member objects.</summary>
@@ -310,27 +279,19 @@ namespace Rhino.DocObjects
         public Guid ObjectId => _object == null ? Guid.Empty : _object.Id;
     }
 
+    // The document's events (RhinoDoc): the plug-in reads nothing from their arguments.
     public class RhinoObjectEventArgs : EventArgs
     {
-        internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
-        internal RhinoObject TheObject { get; }
-        internal Guid ObjectId => TheObject.Id;
+        internal RhinoObjectEventArgs() { }
     }
 
     public class RhinoReplaceObjectEventArgs : EventArgs
     {
-        internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject) { OldRhinoObject = oldObject; NewRhinoObject = newObject; }
-        internal RhinoObject OldRhinoObject { get; }
-        internal RhinoObject NewRhinoObject { get; }
-        internal Guid ObjectId => NewRhinoObject.Id;
+        internal RhinoReplaceObjectEventArgs() { }
     }
 
     public class RhinoModifyObjectAttributesEventArgs : EventArgs
     {
-        internal RhinoModifyObjectAttributesEventArgs(RhinoObject obj, ObjectAttributes oldAttributes, ObjectAttributes newAttributes)
-        { RhinoObject = obj; OldAttributes = oldAttributes; NewAttributes = newAttributes; }
-        internal RhinoObject RhinoObject { get; }
-        internal ObjectAttributes OldAttributes { get; }
-        internal ObjectAttributes NewAttributes { get; }
+        internal RhinoModifyObjectAttributesEventArgs() { }
     }
 }

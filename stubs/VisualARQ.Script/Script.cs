@@ -3,7 +3,7 @@
 // in src/ (VaLevelBridge.cs, VaParamBridge.cs); it holds only the members they look up.
 //
 // All data lives in Rhino.RhinoDoc.ActiveDoc, so a .3dm carries it. Guids are written in
-// the "D" form, lower case (upper case is read too). Elevations: model units, invariant culture.
+// the "D" form, lower case. Elevations: model units, invariant culture.
 //   document strings (doc.Strings; in a File3dm: file.Strings.SetString(key, value)):
 //     VAS_BUILDINGS               = "<bid>,<bid>,..."      building ids
 //     VAS_LEVELS_<bid>            = "<lid>,<lid>,..."      the building's level ids
@@ -88,22 +88,14 @@ namespace VisualARQ
 
         static string Key(Guid id) => id.ToString("D");
 
-        static string DocString(string key)
-        {
-            Rhino.RhinoDoc doc = Rhino.RhinoDoc.ActiveDoc;
-            if (doc == null) return null;
-            string s = doc.Strings.GetValue(key);
-            if (string.IsNullOrEmpty(s)) s = doc.Strings.GetValue(key.ToUpperInvariant());
-            return string.IsNullOrEmpty(s) ? null : s;   // a missing key may read as ""
-        }
+        static string DocString(string key) => Rhino.RhinoDoc.ActiveDoc?.Strings.GetValue(key);
 
         static string UserString(Guid objectId, string key)
         {
             Rhino.RhinoDoc doc = Rhino.RhinoDoc.ActiveDoc;
             Rhino.DocObjects.RhinoObject obj = doc == null ? null : doc.Objects.FindId(objectId);
-            if (obj == null || obj.Attributes == null) return null;
+            if (obj == null) return null;
             string s = obj.Attributes.GetUserString(key);
-            if (string.IsNullOrEmpty(s)) s = obj.Attributes.GetUserString(key.ToUpperInvariant());
             return string.IsNullOrEmpty(s) ? null : s;   // Rhino3dm reads a missing key as ""
         }
 

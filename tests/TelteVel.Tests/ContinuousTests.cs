@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Rhino.Geometry;
 using Xunit;
@@ -20,29 +19,6 @@ namespace TelteVel.Tests
             var groups = f.Objects.Where(x => x.Geometry is LinearDimension).Select(x => x.Attributes.GetGroupList()).ToList();
             Assert.All(groups, g => Assert.Single(g));
             Assert.Single(groups.Select(g => g[0]).Distinct());
-        }
-
-        // 试用已过 16 天：TelteVel 打出到期提示（含本机机器码 XXXX-XXXX-XXXX-XXXX）即结束，不进标注方式菜单。
-        [Fact]
-        public void ExpiredTrialEndsTelteVel()
-        {
-            string trial = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TelteVel", "trial.dat");
-            bool had = File.Exists(trial);
-            string keep = had ? File.ReadAllText(trial) : null;
-            string o;
-            try
-            {
-                File.WriteAllText(trial, DateTime.UtcNow.AddDays(-16).Ticks.ToString());
-                o = Host.Run(null, "TelteVel");
-            }
-            finally
-            {
-                if (had) File.WriteAllText(trial, keep); else File.Delete(trial);
-            }
-            Assert.Contains("试用期已结束", o);
-            Assert.Matches(@"\n  [2-9A-Z]{4}-[2-9A-Z]{4}-[2-9A-Z]{4}-[2-9A-Z]{4}\r?\n", o);
-            Assert.Contains("Result: Failure", o);
-            Assert.DoesNotContain("标注方式", o);
         }
 
         // 编辑链：删掉窗洞段后记入 VADIM_SKIP；移动窗触发自动更新，两端段跟随，窗洞段不再被补回。

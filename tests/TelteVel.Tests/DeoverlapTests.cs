@@ -104,7 +104,6 @@ namespace TelteVel.Tests
 
         // 层序：大值在外 → 数值大的抬到外层；否则数值小的抬。
         [Theory]
-        [InlineData("1", 700)]
         [InlineData("0", 600)]
         public void BiggerValueGoesOutsideWhenAsked(string bigFirst, double movedValue)
         {

@@ -133,9 +133,10 @@ namespace TelteVel.Tests
             }
         }
 
-        // 试用过期（trial.dat 记为 16 天前）：TelteVelArc 与 VADimSheet 打出到期说明并失败，其他命令照常。
+        // 试用过期（trial.dat 记为 16 天前）：TelteVel、TelteVelArc 与 VADimSheet 打出到期说明并失败，其他命令照常；
+        // TelteVel 的说明带本机机器码 XXXX-XXXX-XXXX-XXXX，且不进标注方式菜单。
         [Fact]
-        public void ExpiredTrialStopsArcAndSheetWhileOtherCommandsRun()
+        public void ExpiredTrialStopsTelteVelArcAndSheetWhileOtherCommandsRun()
         {
             string trial = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TelteVel", "trial.dat");
             string kept = File.Exists(trial) ? File.ReadAllText(trial) : null;
@@ -143,8 +144,10 @@ namespace TelteVel.Tests
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(trial));
                 File.WriteAllText(trial, DateTime.UtcNow.AddDays(-16).Ticks.ToString());
-                string o = Host.Run(null, "TelteVelArc", "VADimSheet", "TelteVelRKind", "构件样式记忆查看");
-                foreach (string name in new[] { "TelteVelArc", "VADimSheet" })
+                string o = Host.Run(null, "TelteVel", "TelteVelArc", "VADimSheet", "TelteVelRKind", "构件样式记忆查看");
+                Assert.Matches(@"\n  [2-9A-Z]{4}-[2-9A-Z]{4}-[2-9A-Z]{4}-[2-9A-Z]{4}\r?\n", Segment(o, "TelteVel"));
+                Assert.DoesNotContain("标注方式", Segment(o, "TelteVel"));
+                foreach (string name in new[] { "TelteVel", "TelteVelArc", "VADimSheet" })
                 {
                     Assert.Contains("TelteVel 15天试用期已结束，标注命令已停用。", Segment(o, name));
                     Assert.Contains("Result: Failure", Segment(o, name));

@@ -147,14 +147,13 @@ namespace TelteVel.Tests
             Assert.False(File.Exists(file));
         }
 
-        // 反馈里的 VisualARQ 一行：载入时给出程序集名与版本，没载入时说未检测到。
+        // 反馈里的 VisualARQ 一行：没载入时说未检测到（载入时的程序集名与版本由 VaReport 的作业测试查）。
         [Fact]
         public void VaReportNamesTheVisualArqAssembly()
         {
             string desktop;
             string[] env = TempHome(out desktop);
             string model = TwoLevels().Save();
-            Assert.Contains("VisualARQ : VisualARQ.Script（v", Host.RunWith(model, null, env, "-VaReport 楼层不对"));
             Assert.Contains("VisualARQ : 未检测到", Host.RunWith(model, "--no-varq", env, "-VaReport 楼层不对"));
         }
 

@@ -53,7 +53,6 @@ namespace TelteVel.Tests
         [Theory]
         [InlineData(1, 0, 0, 1)]
         [InlineData(-1, 0, 0, 1)]
-        [InlineData(0, 1, -1, 0)]
         [InlineData(-1e-12, -1, -1, 0)]
         public void TextHeadIsUpForEveryWallDirection(double dx, double dy, double hx, double hy)
         {

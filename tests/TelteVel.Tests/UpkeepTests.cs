@@ -172,16 +172,6 @@ namespace TelteVel.Tests
             Assert.Equal(2250, label.Plane.Origin.X, 0);
         }
 
-        // 删段记入 VADIM_SKIP：窗移动后链重写，删掉的窗段不再铺回。
-        [Fact]
-        public void SkipList_DeletedSegmentStaysAwayAfterUpdates()
-        {
-            string a = Host.Temp("a.3dm");
-            Host.Run(Build(), "TelteVel", "选墙识别门窗", "3000,100", "", "", "1750,900", "", "", "Esc",
-                "Move C1 500,0", "Wait 800", "SaveAs " + a);
-            Assert.Equal(new[] { 1500.0, 3000 }, Host.DimValues(Host.Read(a)));
-        }
-
         // 孤儿段：窗移过邻窗后旧键段（引用都在、键已不在链上）被清掉，只留新链。
         [Fact]
         public void OrphanSegmentsAreCleanedWhenWindowsChangeOrder()

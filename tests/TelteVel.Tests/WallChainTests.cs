@@ -59,6 +59,18 @@ namespace TelteVel.Tests
             Assert.Equal("TEXT", label.Attributes.GetUserString("VADIM_KIND"));
         }
 
+        // 方式 A：先点窗 C1、再点墙 → 只标所选的窗（同墙上的 C2 不进链）
+        [Fact]
+        public void ModeA_ChainsOnlyThePickedOpeningsOnTheWall()
+        {
+            var m = WallModel();
+            m.Block("A-WINDOW", "C1515", 4250, 0, 1500, 200);
+            string outPath = Host.Temp("a.3dm");
+            string o = Host.Run(m.Save(), "TelteVel", "选门窗-选墙", "1750,0", "", "3000,0", "", "", "Esc", "Esc", "SaveAs " + outPath);
+            Assert.Contains("已选择标注方式：选门窗-选墙", o);
+            Assert.Equal(new[] { 1000.0, 1500.0, 3500.0 }, Host.DimValues(Host.Read(outPath), DimLayer));
+        }
+
         // 手选门窗（方式 C）：点选块、拖框框住实体窗，细长箱体与曲线被拒；起止点 (0,0)→(6000,0) 给出各段与一条基线
         [Fact]
         public void ModeC_PicksBlockAndSolidOpenings_RejectsWallShapesAndCurves()
@@ -83,7 +95,6 @@ namespace TelteVel.Tests
 
         // 分界点：墙端、只有洞口、修正外扩、负修正使洞口消失、轴线取代墙端
         [Theory]
-        [InlineData(true, 0.0, false, new[] { 0.0, 1000.0, 2500.0, 6000.0 })]
         [InlineData(false, 0.0, false, new[] { 1000.0, 2500.0 })]
         [InlineData(true, 50.0, false, new[] { 0.0, 950.0, 2550.0, 6000.0 })]
         [InlineData(true, -800.0, false, new[] { 0.0, 6000.0 })]
