@@ -58,14 +58,11 @@ namespace RhinoHost
 
             bool opened = model != null && File.Exists(model);
             if (model != null && !opened) RhinoApp.WriteLine("File not found: " + model + "; starting a new document.");
-            RhinoDoc doc = RhinoDoc.OpenFile(opened ? Path.GetFullPath(model) : null);
-            RhinoDoc.ActiveDoc = doc;
-            RhinoApp.WriteLine(opened ? "Opened " + Path.GetFullPath(model) : "New document (millimetres).");
+            RhinoDoc doc = OpenDoc(opened ? Path.GetFullPath(model) : null);
 
             if (!noVarq) LoadVisualArq(dir);
             LoadPlugIn(Path.Combine(dir, "TelteVel.dll"));
-            if (opened) RhinoDoc.RaiseEndOpenDocument(doc);
-            else RhinoDoc.RaiseNewDocument(doc);
+            RaiseOpened(doc, opened);
 
             var reader = new Thread(() =>
             {
@@ -98,6 +95,20 @@ namespace RhinoHost
                 catch (Exception ex) { RhinoApp.WriteLine("Exception in OnShutdown: " + ex); }
             }
             return 0;
+        }
+
+        /// <summary>Makes the file (null: a new millimetre document) the active document, as Rhino's Open and New do.</summary>
+        private static RhinoDoc OpenDoc(string path)
+        {
+            RhinoDoc.ActiveDoc = RhinoDoc.OpenFile(path);
+            RhinoApp.WriteLine(path != null ? "Opened " + path : "New document (millimetres).");
+            return RhinoDoc.ActiveDoc;
+        }
+
+        private static void RaiseOpened(RhinoDoc doc, bool opened)
+        {
+            if (opened) RhinoDoc.RaiseEndOpenDocument(doc);
+            else RhinoDoc.RaiseNewDocument(doc);
         }
 
         /// <summary>The next input line; null at its end. While waiting at "Command:", Idle is raised every 50 ms.</summary>
@@ -165,15 +176,11 @@ namespace RhinoHost
                         return true;
                     case "open":
                         if (a.Count != 1 || !File.Exists(a[0])) { RhinoApp.WriteLine("Usage: Open path (an existing .3dm)"); return true; }
-                        RhinoDoc.ActiveDoc = RhinoDoc.OpenFile(Path.GetFullPath(a[0]));
-                        RhinoApp.WriteLine("Opened " + Path.GetFullPath(a[0]));
-                        RhinoDoc.RaiseEndOpenDocument(RhinoDoc.ActiveDoc);
+                        RaiseOpened(OpenDoc(Path.GetFullPath(a[0])), true);
                         ran = true;
                         return true;
                     case "new":
-                        RhinoDoc.ActiveDoc = RhinoDoc.OpenFile(null);
-                        RhinoApp.WriteLine("New document (millimetres).");
-                        RhinoDoc.RaiseNewDocument(RhinoDoc.ActiveDoc);
+                        RaiseOpened(OpenDoc(null), false);
                         ran = true;
                         return true;
                     case "move":
