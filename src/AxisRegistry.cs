@@ -348,7 +348,7 @@ namespace TelteVel
         {
             ArqType a = GetArqType(o);
             if (a == ArqType.Wall) return true;
-            if (a != ArqType.Unknown) return false;
+            if (a != ArqType.Unknown) return a == ArqType.Other && IsKnownWallStyle(o);
             if (IsKnownWallStyle(o)) return true;
             return allowFallback && GeomUtil.IsWallLike(o);
         }
@@ -357,7 +357,7 @@ namespace TelteVel
         {
             ArqType a = GetArqType(o);
             if (a == ArqType.Window || a == ArqType.Door) return true;
-            if (a != ArqType.Unknown) return false;
+            if (a != ArqType.Unknown) return a == ArqType.Other && IsKnownOpeningStyle(o);
             if (IsKnownOpeningStyle(o)) return true;
             return OpeningHint(o) > 0;
         }
@@ -366,7 +366,7 @@ namespace TelteVel
         {
             ArqType a = GetArqType(o);
             if (a == ArqType.Column) return true;
-            if (a != ArqType.Unknown) return false;
+            if (a != ArqType.Unknown) return a == ArqType.Other && IsKnownColumnStyle(o);
             if (IsKnownColumnStyle(o)) return true;
             return GeomUtil.IsColumnLike(o);
         }

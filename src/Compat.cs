@@ -4,7 +4,6 @@ namespace System.Runtime.Versioning
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true, Inherited = false)]
     internal sealed class SupportedOSPlatformAttribute : Attribute
     {
-        public SupportedOSPlatformAttribute(string platformName) { PlatformName = platformName; }
-        public string PlatformName { get; }
+        public SupportedOSPlatformAttribute(string platformName) { }
     }
 }

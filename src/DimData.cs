@@ -51,7 +51,7 @@ namespace TelteVel
         public const string Skip = "VADIM_SKIP";             // "1" = 本次尺寸内轴线被"不标注"剔除的引用
         public const string Merge = "VADIM_MERGE";           // 收尾合并强制边界的兜底(硬轴吸附件)
         public const string OffDir = "VADIM_OFFDIR";
-        public const string TextBase = "VADIM_TBASE";  // 文字基点：尺寸平面下的局部坐标 "x,y,z"
+        public const string TextBase = "VADIM_TBASE";  // 文字自身长度
         public const string LabelSide = "VADIM_LSIDE"; // 用户文字点相对放置线的符号（-1/0/1）
         public const string TextLevel = "VADIM_TLV";
         public const string TextLevelU = "VADIM_TLU";

@@ -590,14 +590,14 @@ namespace TelteVel
         }
 
         /// <summary>
-        /// Deletes all dimensions and texts of every cached group on the given wall, then forgets
+        /// Deletes all dimensions and texts of every group on the given wall, then forgets
         /// those groups. The count includes deletions that may have failed.
         /// </summary>
         private static int ClearSameWallWindows(RhinoDoc doc, Guid wallId, List<Guid> windowIds)
         {
-            // Scans only when nothing is cached; a non-empty cache is trusted as is.
-            if (_groups.Count == 0)
-                Scan(doc, false);
+            // Scans first, so the groups come from the document as it is now (a cached segment may
+            // have been replaced by the auto-update since).
+            Scan(doc, false);
             int removed = 0;
             List<Guid> deadGroups = new List<Guid>();
             for (int i = 0; i < _groups.Count; i++)

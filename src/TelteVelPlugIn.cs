@@ -334,6 +334,8 @@ namespace TelteVel
         {
             // Reset failures are swallowed so they cannot escape into the document open/new event.
             try { DimEngine.Reset(); } catch { }
+            // 构件样式记忆属于图纸：打开/新建时换成本图存的样式（同 KindCommand 的 Reset + LoadFromDoc）
+            try { ArqKind.Reset(); ArqKind.LoadFromDoc(RhinoDoc.ActiveDoc); } catch { }
         }
 
         private static DateTime _lastIdleRun = DateTime.MinValue;

@@ -10,7 +10,7 @@
 // before the next "Command:" prompt, so piped input sees the plug-in's idle-time updates between commands.
 //
 // At "Command:": [-|_]Name runs a plug-in command (a leading '-' = RunMode.Scripted); the rest of the line, if
-// any, answers its first prompt. Host commands: Save | SaveAs path | Exit | Layout name [w h] (mm) |
+// any, answers its first prompt. Host commands: Save | SaveAs path | Exit | Layout name [w h] (mm; an existing layout of that name is activated) |
 // Detail x0,y0 x1,y1 scale [tx,ty] (on the active layout; scale = model units per page unit) | Top | Wait [ms] |
 // Open path | New | Move id|name... dx,dy[,dz] | Delete id|name... (Rhino's own, plainest form: Open/New make a new active
 // document and raise EndOpenDocument/NewDocument; Move/Delete replace/delete the objects in the document).
@@ -295,9 +295,11 @@ namespace RhinoHost
                 RhinoApp.WriteLine("Layout: width and height are positive numbers (mm).");
                 return;
             }
-            RhinoPageView page = doc.Views.AddPageView(a[0], w, h);
+            // A layout of that name already in the document is activated (its tab clicked), else a new one is added.
+            RhinoPageView page = doc.Views.GetPageViews().FirstOrDefault(p => string.Equals(p.PageName, a[0], StringComparison.OrdinalIgnoreCase))
+                ?? doc.Views.AddPageView(a[0], w, h);
             doc.Views.ActiveView = page;
-            RhinoApp.WriteLine("Layout \"" + a[0] + "\" " + Num(w) + " x " + Num(h) + " mm is the active view.");
+            RhinoApp.WriteLine("Layout \"" + page.PageName + "\" " + Num(page.PageWidth) + " x " + Num(page.PageHeight) + " mm is the active view.");
         }
 
         private static void Detail(RhinoDoc doc, List<string> a)

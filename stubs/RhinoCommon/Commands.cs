@@ -41,7 +41,7 @@ namespace Rhino.Commands
         public abstract string EnglishName { get; }
 
         /// <summary>The class's Guid (its [Guid] attribute, or one derived from its name: Mono gives such a class Guid.Empty).</summary>
-        public Guid Id
+        internal Guid Id
         {
             get
             {

@@ -11,7 +11,7 @@ using Rhino.Runtime;
 
 namespace Rhino.Runtime
 {
-    /// <summary>Where prompts get their answers: the host sets ReadLine (tests may too).</summary>
+    /// <summary>Where prompts get their answers: the host sets ReadLine.</summary>
     internal static class HostInput
     {
         internal static Func<string> ReadLine = () => Console.In.ReadLine();

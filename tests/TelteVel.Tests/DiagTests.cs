@@ -44,7 +44,8 @@ namespace TelteVel.Tests
             Assert.Matches(@"TelteVel\s+IsCommand=True\s+LookupCommandId=[0-9a-f]{8}-", File.ReadAllText(cmd));
         }
 
-        // VaReport：备注、版本、VisualARQ、系统与 .NET 写进桌面上的反馈文件，命令行给出路径；直接回车也生成。
+        // VaReport：备注、版本、VisualARQ、系统与 .NET 写进桌面上的反馈文件，命令行给出路径；直接回车也生成；
+        // VisualARQ 没载入时说未检测到。
         [Fact]
         public void ReportWritesTheNoteAndVersionsToADesktopFile()
         {
@@ -54,13 +55,13 @@ namespace TelteVel.Tests
             var made = Regex.Matches(o, @"\[VaReport\] 反馈文件已生成：(\S+\.txt)");
             Assert.Equal(2, made.Count);
             Match path = made[1];
-            Assert.True(path.Success, o);
             Assert.StartsWith(Path.Combine(home, "Desktop"), path.Groups[1].Value);
             string text = File.ReadAllText(path.Groups[1].Value);
             Assert.Contains("--- 用户描述 ---\n门窗标注偏了", text.Replace("\r", ""));
             Assert.Contains("Rhino     : 8.32", text);
             Assert.Contains("VisualARQ : VisualARQ.Script（v", text);
             Assert.Matches(@"OS        : \S+[\s\S]*\.NET      : Mono", text);
+            Assert.Contains("VisualARQ : 未检测到", Host.RunWith(null, "--no-varq", new[] { "HOME=" + home }, "-VaReport 楼层不对"));
         }
 
         // Esc 取消；桌面写不进时只说写入失败，不谎称已生成。

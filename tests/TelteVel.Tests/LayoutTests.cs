@@ -21,40 +21,32 @@ namespace TelteVel.Tests
             return m.Save();
         }
 
-        // VADimSheet：没有图纸时提示并取消；1:100 视口里纸面相距 30 mm 的两点 → 一道读 3000 的纸面标注，成组
+        // VADimSheet：没有图纸时提示并取消；1:100 视口里纸面相距 30、15 mm → 3000、1500，落在另一视口（1:50）的点跳过；
+        // 回车再标一组（1:50 视口里 1500、1500），Esc 结束；存档重开后 Layout A1 回到该图纸，再标一组仍按 1:100
         [Fact]
-        public void VADimSheet_MeasuresThroughTheDetailScale()
+        public void VADimSheet_MeasuresThroughTheDetailScale_RoundAfterRound_OnAReopenedLayout()
         {
-            string outPath = Host.Temp("sheet.3dm");
+            string outPath = Host.Temp("sheet.3dm"), again = Host.Temp("again.3dm");
             string o = Host.Run(WallModel(),
                 "VADimSheet",
-                "Layout A1 420 297", "Detail 10,10 210,150 100 3000,100",
-                "VADimSheet", "50,80", "80,80", "", "", "",
+                "Layout A1 420 297", "Detail 10,10 210,110 100 3000,0", "Detail 220,10 400,110 50 3000,0",
+                "VADimSheet", "50,60", "80,60", "300,60", "95,60", "", "65,70", "", "250,60", "280,60", "280,90", "", "", "Esc",
                 "SaveAs " + outPath);
             Assert.Contains("请先切到图纸（Layout）标签页", o);
             Assert.Contains("Result: Cancel", o.Substring(0, o.IndexOf("Command: Layout", StringComparison.Ordinal)));
-            Assert.Contains("本段 3000.00 mm", o);
+            Assert.Contains("该点落在另一个图纸视口内，已跳过", o);
 
             File3dm f = Host.Read(outPath);
-            Assert.Equal(new[] { 3000.0 }, Host.DimValues(f, SheetLayer));
-            File3dmObject d = f.Objects.Single(x => x.Geometry is LinearDimension);
-            var dim = (LinearDimension)d.Geometry;
-            Assert.Equal(ActiveSpace.PageSpace, d.Attributes.Space);
-            Assert.Equal(100.0, dim.DistanceScale, 6);
-            Assert.NotEqual(Guid.Empty, dim.DetailMeasured);
-            Assert.Single(d.Attributes.GetGroupList());
-        }
+            Assert.Equal(new[] { 3000.0, 1500, 1500, 1500 }, Host.DimValues(f, SheetLayer));
+            var dims = f.Objects.Where(x => x.Geometry is LinearDimension).ToList();
+            Assert.All(dims, d => Assert.Equal(ActiveSpace.PageSpace, d.Attributes.Space));
+            Assert.Equal(new[] { 100.0, 100, 50, 50 }, dims.Select(d => ((LinearDimension)d.Geometry).DistanceScale).OrderByDescending(x => x));
+            Assert.All(dims, d => Assert.NotEqual(Guid.Empty, ((LinearDimension)d.Geometry).DetailMeasured));
+            Assert.Equal(2, dims.Select(d => d.Attributes.GetGroupList().Single()).Distinct().Count());
 
-        // 第一点定下视口：落在另一视口（1:50）里的点跳过，长度按第一个视口（1:100）换算
-        [Fact]
-        public void VADimSheet_PointsInAnotherDetailAreSkipped()
-        {
-            string o = Host.Run(WallModel(),
-                "Layout A1 420 297", "Detail 10,10 200,150 100 3000,100", "Detail 220,10 410,150 50 3000,100",
-                "VADimSheet", "50,80", "300,80", "80,80", "", "", "");
-            Assert.Contains("该点落在另一个图纸视口内，已跳过", o);
-            Assert.Contains("[已标 1 段] 本段 3000.00 mm", o);
-            Assert.Contains("Result: Success", o);
+            o = Host.Run(outPath, "Layout A1", "VADimSheet", "50,40", "70,40", "", "", "Esc", "SaveAs " + again);
+            Assert.Contains("本段 2000.00 mm", o);
+            Assert.Equal(5, Host.DimValues(Host.Read(again), SheetLayer).Count);
         }
 
         // 在存档里加 A-ANNO-DIM::<name> 视图图层（kind M/D；D 的 key 为 detail 的 Guid "N" 式）

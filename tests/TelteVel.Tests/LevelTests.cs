@@ -147,16 +147,6 @@ namespace TelteVel.Tests
             Assert.False(File.Exists(file));
         }
 
-        // 反馈里的 VisualARQ 一行：没载入时说未检测到（载入时的程序集名与版本由 VaReport 的作业测试查）。
-        [Fact]
-        public void VaReportNamesTheVisualArqAssembly()
-        {
-            string desktop;
-            string[] env = TempHome(out desktop);
-            string model = TwoLevels().Save();
-            Assert.Contains("VisualARQ : 未检测到", Host.RunWith(model, "--no-varq", env, "-VaReport 楼层不对"));
-        }
-
         // 整栋楼层名 → 编号与显示名，同 VaLevelBridge.GetLevels：0 起算按整栋判定，认不出的编号取名字、显示原样。
         [Theory]
         [InlineData("B1,1F,2F,RF", "B1,1F,2F,RF", "地下1层,1层,2层,屋顶层")]

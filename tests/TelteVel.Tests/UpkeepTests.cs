@@ -112,12 +112,15 @@ namespace TelteVel.Tests
         }
 
         [Fact]
-        public void RKind_LearnsViewsAndClears_LearnedAxisIsUsedByTheAxisOption()
+        public void RKind_LearnsViewsAndClears_LearnedStylesCountAlsoInTheReopenedFile()
         {
             Guid ax = Guid.Empty;
-            string m = Build(x => ax = x.F.Objects.AddLine(new Point3d(3000, -1000, 0), new Point3d(3000, 1200, 0),
-                new ObjectAttributes { LayerIndex = x.Layer("A-AXIS"), Name = "AX1" }));
-            string a = Host.Temp("a.3dm"), b = Host.Temp("b.3dm");
+            string m = Build(x =>
+            {
+                ax = x.F.Objects.AddLine(new Point3d(3000, -1000, 0), new Point3d(3000, 1200, 0), new ObjectAttributes { LayerIndex = x.Layer("A-AXIS"), Name = "AX1" });
+                x.Block("Misc", "C1515", 4500, 100, 1500, 200, false, "C2");   // 图层无关键词（Other）：靠学到的块样式才算门窗
+            });
+            string a = Host.Temp("a.3dm"), b = Host.Temp("b.3dm"), c = Host.Temp("c.3dm");
             string o = Host.Run(m, Seq("TelteVelRKind", "", "TelteVelRKind", "构件类型及样式学习", "Esc",
                 "TelteVelRKind", "构件类型及样式学习", "W1 C1 AX1", "TelteVelRKind", "构件样式记忆查看",
                 Dim("轴线=是"), "SaveAs " + a, "TelteVelRKind", "清空本图学到的样式", "SaveAs " + b));
@@ -126,7 +129,9 @@ namespace TelteVel.Tests
             Assert.Contains("已学习：墙 1 门窗 1 柱 0 轴 1", o);
             Assert.Contains("门窗样式=1 柱样式=0 轴线样式=0（门窗: C1515）（直线轴 1 根）", o);
             File3dm fa = Host.Read(a);
-            Assert.Equal(new[] { 1500.0, 500 }, Host.DimValues(fa));   // 学到的轴线 x=3000 取代墙端
+            Assert.Equal(new[] { 1500.0, 500, 750, 1500 }, Host.DimValues(fa));   // 学到的轴线 x=3000 取代墙端
+            Host.Run(a, Seq(Dim("轴线=是"), "SaveAs " + c));                      // 重开：样式从图里读回
+            Assert.Equal(Host.DimValues(fa), Host.DimValues(Host.Read(c)));
             Assert.Equal("A-WALL", Str(fa, "VADIM_KIND_WALL_LAYER"));
             Assert.Equal(ax.ToString("N"), Str(fa, "VADIM_KIND_AXIS_ID"));
             File3dm fb = Host.Read(b);

@@ -120,11 +120,12 @@ namespace TelteVel.Tests
             finally { ArqKind.Reset(); AxisUtil.ClearCache(); }
         }
 
-        // 尺寸线位置（墙沿 Y）：首道距低于下限按 10 mm×出图比；标注侧翻到另一侧并替换本墙旧链；点击处即尺寸线
+        // 尺寸线位置（墙沿 Y）：首道距低于下限按 10 mm×出图比；标注侧翻到另一侧并替换本墙旧链；点击处即尺寸线；
+        // 存档重开（链已被自动更新重写）后再标，仍替换旧链
         [Fact]
-        public void Placement_ClampsFirstDistance_FlipsSide_FollowsClick()
+        public void Placement_ClampsFirstDistance_FlipsSide_FollowsClick_ReplacesAlsoInAReopenedFile()
         {
-            string a = Host.Temp("a.3dm"), b = Host.Temp("b.3dm"), c = Host.Temp("c.3dm");
+            string a = Host.Temp("a.3dm"), b = Host.Temp("b.3dm"), c = Host.Temp("c.3dm"), d = Host.Temp("d.3dm");
             string o = Host.Run(WallModel(true).Save(),
                 "-TelteVel", "0,3000", "", "首道距=5", "", "", "Esc", "SaveAs " + a,
                 "-TelteVel", "0,3000", "", "标注侧", "", "", "Esc", "SaveAs " + b,
@@ -139,6 +140,8 @@ namespace TelteVel.Tests
             Assert.Equal(xa.Select(x => -x), xb);
             Assert.Equal(new[] { 800.0, 800.0, 800.0 }, xc);
             Assert.Equal(new[] { 1000.0, 1500.0, 3500.0 }, Host.DimValues(Host.Read(c), DimLayer));
+            Host.Run(c, "-TelteVel", "0,3000", "", "墙端=否", "", "", "Esc", "SaveAs " + d);
+            Assert.Equal(new[] { 1500.0 }, Host.DimValues(Host.Read(d), DimLayer));
         }
     }
 }
