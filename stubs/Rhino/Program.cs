@@ -10,7 +10,8 @@
 // before the next "Command:" prompt, so piped input sees the plug-in's idle-time updates between commands.
 //
 // At "Command:": [-|_]Name runs a plug-in command (a leading '-' = RunMode.Scripted); the rest of the line, if
-// any, answers its first prompt. Host commands: Save | SaveAs path | Exit | Layout name [w h] (mm; an existing layout of that name is activated) |
+// any, answers its first prompt. Host commands: Save | SaveAs path | Exit | Layout name [w h] (mm; a layout of that
+// name already in the document is activated instead) |
 // Detail x0,y0 x1,y1 scale [tx,ty] (on the active layout; scale = model units per page unit) | Top | Wait [ms] |
 // Open path | New | Move id|name... dx,dy[,dz] | Delete id|name... (Rhino's own, plainest form: Open/New make a new active
 // document and raise EndOpenDocument/NewDocument; Move/Delete replace/delete the objects in the document).
