@@ -144,7 +144,7 @@ namespace RhinoHost
             string bare = name.TrimStart('_', '-');
             bool scripted = name.Substring(0, name.Length - bare.Length).Contains('-');
             RhinoDoc doc = RhinoDoc.ActiveDoc;
-            List<string> a = Words(rest);
+            List<string> a = Rhino.Input.Custom.GetObject.Tokens(rest).ToList();
             try
             {
                 switch (bare.ToLowerInvariant())
@@ -369,13 +369,7 @@ namespace RhinoHost
         /// <summary>The centre of the model-space objects' bounding box (the origin when there are none).</summary>
         private static Point3d ModelCenter(RhinoDoc doc)
         {
-            BoundingBox box = BoundingBox.Empty;
-            foreach (RhinoObject o in doc.Objects)
-            {
-                if (o == null || o.IsDeleted || o.Attributes.Space != ActiveSpace.ModelSpace) continue;
-                BoundingBox b = Rhino.Input.Custom.GetObject.BoxOf(doc, o.Geometry);
-                if (b.IsValid) box.Union(b);
-            }
+            BoundingBox box = doc.Objects.ModelExtents();
             return box.IsValid ? box.Center : Point3d.Origin;
         }
 
@@ -383,25 +377,5 @@ namespace RhinoHost
             double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
 
         private static string Num(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
-
-        /// <summary>Space-separated words; double quotes keep spaces inside one.</summary>
-        private static List<string> Words(string s)
-        {
-            var list = new List<string>();
-            var sb = new StringBuilder();
-            bool quoted = false, any = false;
-            foreach (char ch in s + " ")
-            {
-                if (ch == '"') { quoted = !quoted; any = true; continue; }
-                if (!quoted && char.IsWhiteSpace(ch))
-                {
-                    if (any) list.Add(sb.ToString());
-                    sb.Clear();
-                    any = false;
-                }
-                else { sb.Append(ch); any = true; }
-            }
-            return list;
-        }
     }
 }

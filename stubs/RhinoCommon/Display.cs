@@ -34,16 +34,11 @@ namespace Rhino.Display
 
         internal RhinoPageView(RhinoDoc doc, string name, double widthMm, double heightMm) : base(doc, name)
         {
-            PageName = name;
             PageWidth = widthMm;
             PageHeight = heightMm;
         }
 
-        public string PageName
-        {
-            get => MainViewport.Name;
-            set { if (!string.IsNullOrEmpty(value)) MainViewport.Name = value; }
-        }
+        public string PageName => MainViewport.Name;
 
         internal double PageWidth { get; }
         internal double PageHeight { get; }
@@ -147,12 +142,7 @@ namespace Rhino.Display
             if (ParentView is RhinoPageView page)
                 bb = new BoundingBox(0, 0, 0, page.PageWidth, page.PageHeight, 0);
             else if (ParentView?.Document != null)
-                foreach (RhinoObject o in ParentView.Document.Objects.AllLive())
-                {
-                    if (o.Attributes.Space == ActiveSpace.PageSpace || o.Geometry == null) continue;
-                    BoundingBox ob = ObjectBox(ParentView.Document, o);
-                    if (ob.IsValid) bb.Union(ob);
-                }
+                bb = ParentView.Document.Objects.ModelExtents();
             if (!bb.IsValid) { _center = Point3d.Origin; _pixelsPerUnit = 1.0; return; }
             _center = new Point3d(bb.Center.X, bb.Center.Y, 0);
             double dx = bb.Max.X - bb.Min.X, dy = bb.Max.Y - bb.Min.Y;
@@ -160,26 +150,6 @@ namespace Rhino.Display
             double sy = dy > 1e-9 ? Size.Height * 0.9 / dy : double.MaxValue;
             double s = Math.Min(sx, sy);
             _pixelsPerUnit = s == double.MaxValue ? 1.0 : s;
-        }
-
-        private static BoundingBox ObjectBox(RhinoDoc doc, RhinoObject o)
-        {
-            if (o.Geometry is InstanceReferenceGeometry iref)
-            {
-                BoundingBox bb = BoundingBox.Empty;
-                InstanceDefinition def = doc.InstanceDefinitions.FindId(iref.ParentIdefId);
-                if (def == null) return bb;
-                foreach (RhinoObject m in def.GetObjects())
-                {
-                    if (m.Geometry == null) continue;
-                    BoundingBox mb = m.Geometry.GetBoundingBox(true);
-                    if (!mb.IsValid) continue;
-                    mb.Transform(iref.Xform);
-                    bb.Union(mb);
-                }
-                return bb;
-            }
-            return o.Geometry.GetBoundingBox(true);
         }
 
         private void EnsureZoomed() { if (!_zoomed) ZoomExtents(); }

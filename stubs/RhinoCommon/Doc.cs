@@ -386,7 +386,6 @@ namespace Rhino.DocObjects.Tables
                 fresh = nd;
             }
             else fresh = RhinoObject.Create(_doc, old.Id, g, old.Attributes);
-            old.IsReplaced = true;
             old.IsDeleted = true;
             _list[_list.IndexOf(old)] = fresh;
             _byId[old.Id] = fresh;
@@ -414,7 +413,18 @@ namespace Rhino.DocObjects.Tables
 
         internal IEnumerable<RhinoObject> AllLive() => _list.Where(o => !o.IsDeleted);
 
-        internal RhinoObject FindIdefObject(Guid id) => _idef.TryGetValue(id, out RhinoObject o) ? o : null;
+        /// <summary>The bounding box of the live model-space objects (Empty when there are none).</summary>
+        internal BoundingBox ModelExtents()
+        {
+            BoundingBox box = BoundingBox.Empty;
+            foreach (RhinoObject o in AllLive())
+            {
+                if (o.Attributes.Space != ActiveSpace.ModelSpace) continue;
+                BoundingBox b = Rhino.Input.Custom.GetObject.BoxOf(_doc, o.Geometry);
+                if (b.IsValid) box.Union(b);
+            }
+            return box;
+        }
 
         internal Guid AddOwned(GeometryBase g, ObjectAttributes attributes)
         {
@@ -422,9 +432,7 @@ namespace Rhino.DocObjects.Tables
             if (attributes == null || _doc.Layers.FindIndex(a.LayerIndex) == null) a.LayerIndex = _doc.Layers.CurrentLayerIndex;
             Guid id = a.ObjectId;
             if (id == Guid.Empty || _byId.ContainsKey(id) || _idef.ContainsKey(id)) id = Guid.NewGuid();
-            RhinoObject o = RhinoObject.Create(_doc, id, g, a);
-            Insert(o);
-            RhinoDoc.RaiseAdd(_doc);
+            AddMade(RhinoObject.Create(_doc, id, g, a));
             return id;
         }
 
@@ -700,12 +708,7 @@ namespace Rhino.DocObjects.Tables
             return prev;
         }
 
-        public void Delete(string key)
-        {
-            if (string.IsNullOrEmpty(key)) return;
-            _doc.Model.Strings.Delete(key);
-            _doc.Modified = true;
-        }
+        public void Delete(string key) => SetString(key, null);
     }
 
     public sealed class DimStyleTable

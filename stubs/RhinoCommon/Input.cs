@@ -318,14 +318,7 @@ namespace Rhino.Input.Custom
         }
 
         /// <summary>A redraw before the prompt: enabled conduits draw (into nothing).</summary>
-        internal static void DrawConduits()
-        {
-            var doc = RhinoDoc.ActiveDoc;
-            var vp = doc?.Views.ActiveView?.ActiveViewport;
-            if (vp == null) return;
-            try { DisplayConduit.DrawAllEnabled(vp, doc); }
-            catch (Exception ex) { RhinoApp.WriteLine("Exception in display conduit: " + ex); }
-        }
+        internal static void DrawConduits() => RhinoDoc.ActiveDoc?.Views.Redraw();
     }
 
     public class GetOption : GetBaseClass
@@ -576,7 +569,8 @@ namespace Rhino.Input.Custom
             return box;
         }
 
-        private static IEnumerable<string> Tokens(string t)
+        /// <summary>Space-separated words; double quotes keep spaces inside one.</summary>
+        internal static IEnumerable<string> Tokens(string t)
         {
             var sb = new StringBuilder();
             bool quoted = false;

@@ -53,8 +53,6 @@ namespace Rhino.DocObjects
         public bool IsDeleted { get; internal set; }
         public bool IsHidden => _attributes.Mode == ObjectMode.Hidden;
 
-        /// <summary>Set when a Replace put a newer object in this one's place.</summary>
-        internal bool IsReplaced { get; set; }
         internal bool IsLocked => _attributes.Mode == ObjectMode.Locked;
 
         internal void SetGeometry(GeometryBase g) => _geometry = g;
@@ -62,7 +60,7 @@ namespace Rhino.DocObjects
         /// <summary>Writes the edited attributes back to the document and raises ModifyObjectAttributes.</summary>
         public bool CommitChanges()
         {
-            if (IsDeleted || IsReplaced || Document == null) return false;
+            if (IsDeleted || Document == null) return false;
             _attributes.ObjectId = Id;
             Document.Modified = true;
             RhinoDoc.RaiseModifyAttributes(Document);
@@ -266,7 +264,7 @@ namespace Rhino.DocObjects
         public RhinoObject[] GetObjects()
         {
             Guid[] ids = Geometry.GetObjectIds() ?? new Guid[0];
-            return ids.Select(id => _doc.Objects.FindIdefObject(id)).Where(o => o != null).ToArray();
+            return ids.Select(id => _doc.Objects.FindId(id)).Where(o => o != null).ToArray();
         }
     }
 

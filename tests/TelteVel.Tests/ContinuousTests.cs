@@ -41,17 +41,10 @@ namespace TelteVel.Tests
         public void RoundMenuRepeatsGoesBackAndEnds()
         {
             string o = Host.Run(null, "TelteVel", "连续标注", "0,0", "1000,0", "", "", "", "退回上一级菜单", "Esc");
-            Assert.Equal(2, CountOf(o, "点选起点（"));
+            Assert.Equal(2, Host.Count(o, "点选起点（"));
             Assert.Contains("已退回【标注方式】菜单", o);
-            Assert.Equal(2, CountOf(o, "选择标注方式（"));
+            Assert.Equal(2, Host.Count(o, "选择标注方式（"));
             Assert.Contains("Result: Cancel", o);
-        }
-
-        private static int CountOf(string s, string what)
-        {
-            int n = 0;
-            for (int i = s.IndexOf(what, StringComparison.Ordinal); i >= 0; i = s.IndexOf(what, i + what.Length, StringComparison.Ordinal)) n++;
-            return n;
         }
     }
 }

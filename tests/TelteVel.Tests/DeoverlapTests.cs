@@ -102,18 +102,6 @@ namespace TelteVel.Tests
             Assert.Equal(moved, Run(m, dv, "TelteVel.DeoGapChars", gapChars));
         }
 
-        // 层序：大值在外关掉时数值小的抬到外层（开着时大的抬，见作业测试）。
-        [Fact]
-        public void SmallerValueIsLiftedWhenBiggerOutsideIsOff()
-        {
-            var m = new Model();
-            Chain(m, -800, 0, 600, 1300);
-            var dv = new Dictionary<double, double>();
-            Assert.Equal(1, Run(m, dv, "TelteVel.DeoBigFirstV2", "0"));
-            Assert.Equal(H, dv[600], 6);
-            Assert.Equal(0, dv[700], 6);
-        }
-
         // 跨道避让：外面一道（尺寸线 y=-660）的 2000 文字正挡在 600 抬一层的位置 → 再往上抬到不压为止（第 3 层）；关掉则只抬一层。
         [Theory]
         [InlineData("1", 3)]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;
@@ -48,6 +49,9 @@ namespace TelteVel.Tests
         }
 
         public static File3dm Read(string path) { return File3dm.Read(path); }
+
+        /// <summary>输出里某段文字出现的次数。</summary>
+        public static int Count(string s, string what) { return Regex.Matches(s, Regex.Escape(what)).Count; }
 
         /// <summary>存档里某图层上的线性标注的数值（按 X 再按 Y 排序）。</summary>
         public static List<double> DimValues(File3dm f, string layerName = null)

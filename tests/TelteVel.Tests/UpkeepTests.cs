@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;
@@ -29,10 +28,7 @@ namespace TelteVel.Tests
             new[] { "TelteVel", "选墙识别门窗", "3000,100", "" }.Concat(opts).Concat(new[] { "", "Esc", "Esc" }).ToArray();
 
         static string[] Seq(params object[] parts) => parts.SelectMany(p => p as string[] ?? new[] { (string)p }).ToArray();
-        static int Count(string s, string what) => Regex.Matches(s, Regex.Escape(what)).Count;
         static Guid[] DimIds(File3dm f) => f.Objects.Where(o => o.Geometry is LinearDimension).Select(o => o.Id).OrderBy(g => g).ToArray();
-        static string Str(File3dm f, string key) =>
-            Enumerable.Range(0, f.Strings.Count).Where(i => f.Strings.GetKey(i) == key).Select(i => f.Strings.GetValue(i)).FirstOrDefault();
 
         [Fact]
         public void AutoUpdate_MovedWindowRewritesChainInPlace_DeletedWindowMerges_DeletedWallWarnsOnce()
@@ -45,7 +41,7 @@ namespace TelteVel.Tests
             Assert.Equal(new[] { 1500.0, 1500, 3000 }, Host.DimValues(fb));
             Assert.Equal(DimIds(fa), DimIds(fb));
             Assert.Equal(new[] { 6000.0 }, Host.DimValues(Host.Read(c)));
-            Assert.Equal(1, Count(o, WallGone));
+            Assert.Equal(1, Host.Count(o, WallGone));
         }
 
         // 打开文档重置引擎：重开同一文件后（组号相同）再删墙，须再提示一次。
@@ -54,7 +50,7 @@ namespace TelteVel.Tests
         {
             string a = Host.Temp("a.3dm");
             string o = Host.Run(Build(), Seq(Dim(), "SaveAs " + a, "Delete W1", "Wait 1000", "Open " + a, "Delete W1", "Wait 1000"));
-            Assert.Equal(2, Count(o, WallGone));
+            Assert.Equal(2, Host.Count(o, WallGone));
         }
 
         [Fact]
@@ -63,7 +59,7 @@ namespace TelteVel.Tests
             string a = Host.Temp("a.3dm");
             string o = Host.Run(Build(), Seq(Dim(), "TelteVelUpdate", "", "TelteVelUpdate", "Esc",
                 "TelteVelUpdate", "刷新门窗标注", "TelteVelUpdate", "手动强制重算全部标注", "SaveAs " + a));
-            Assert.Equal(3, Count(o, "Result: Cancel"));
+            Assert.Equal(3, Host.Count(o, "Result: Cancel"));
             Assert.Matches("刷新门窗标注：更新了 \\d+ 个对象", o);
             Assert.Contains("强制重算全部标注：重建了 3 个对象", o);
             Assert.Equal(new[] { 1000.0, 1500, 3500 }, Host.DimValues(Host.Read(a)));
@@ -124,7 +120,7 @@ namespace TelteVel.Tests
             string o = Host.Run(m, Seq("TelteVelRKind", "", "TelteVelRKind", "构件类型及样式学习", "Esc",
                 "TelteVelRKind", "构件类型及样式学习", "W1 C1 AX1", "TelteVelRKind", "构件样式记忆查看",
                 Dim("轴线=是"), "SaveAs " + a, "TelteVelRKind", "清空本图学到的样式", "SaveAs " + b));
-            Assert.Equal(2, Count(o, "Result: Cancel"));
+            Assert.Equal(2, Host.Count(o, "Result: Cancel"));
             Assert.Contains("已取消，未改动样式记忆", o);
             Assert.Contains("已学习：墙 1 门窗 1 柱 0 轴 1", o);
             Assert.Contains("门窗样式=1 柱样式=0 轴线样式=0（门窗: C1515）（直线轴 1 根）", o);
@@ -132,8 +128,8 @@ namespace TelteVel.Tests
             Assert.Equal(new[] { 1500.0, 500, 750, 1500 }, Host.DimValues(fa));   // 学到的轴线 x=3000 取代墙端
             Host.Run(a, Seq(Dim("轴线=是"), "SaveAs " + c));                      // 重开：样式从图里读回
             Assert.Equal(Host.DimValues(fa), Host.DimValues(Host.Read(c)));
-            Assert.Equal("A-WALL", Str(fa, "VADIM_KIND_WALL_LAYER"));
-            Assert.Equal(ax.ToString("N"), Str(fa, "VADIM_KIND_AXIS_ID"));
+            Assert.Equal("A-WALL", fa.Strings.GetValue("VADIM_KIND_WALL_LAYER"));
+            Assert.Equal(ax.ToString("N"), fa.Strings.GetValue("VADIM_KIND_AXIS_ID"));
             File3dm fb = Host.Read(b);
             Assert.DoesNotContain(Enumerable.Range(0, fb.Strings.Count), i => fb.Strings.GetKey(i).StartsWith("VADIM_KIND_"));
         }
