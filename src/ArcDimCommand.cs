@@ -101,6 +101,7 @@ namespace TelteVel
             // The cache is cleared so axes computed in an earlier run are not reused for changed
             // geometry.
             AxisUtil.ClearCache();
+            GeomUtil.ClearSlabCache();
 
             try
             {

@@ -313,7 +313,7 @@ namespace TelteVel
         /// <summary>
         /// Order of authority: a block name starting with "*" wins outright; then a layer name that
         /// maps to a concrete type; then a prefix-only match on the block or object name; otherwise
-        /// the layer result, which is Other or Unknown.
+        /// Unknown, so learned styles and the geometric fallbacks still decide.
         /// </summary>
         public static ArqType GetArqType(RhinoObject o)
         {
@@ -339,7 +339,7 @@ namespace TelteVel
             ArqType fromSem = ParseArqTypeStrict(semName);
             if (fromSem != ArqType.Unknown) return fromSem;
 
-            return fromLayer;
+            return ArqType.Unknown;
         }
 
         // ------- 类型判断 -------
@@ -348,7 +348,7 @@ namespace TelteVel
         {
             ArqType a = GetArqType(o);
             if (a == ArqType.Wall) return true;
-            if (a != ArqType.Unknown) return a == ArqType.Other && IsKnownWallStyle(o);
+            if (a != ArqType.Unknown) return false;
             if (IsKnownWallStyle(o)) return true;
             return allowFallback && GeomUtil.IsWallLike(o);
         }
@@ -357,7 +357,7 @@ namespace TelteVel
         {
             ArqType a = GetArqType(o);
             if (a == ArqType.Window || a == ArqType.Door) return true;
-            if (a != ArqType.Unknown) return a == ArqType.Other && IsKnownOpeningStyle(o);
+            if (a != ArqType.Unknown) return false;
             if (IsKnownOpeningStyle(o)) return true;
             return OpeningHint(o) > 0;
         }
@@ -366,7 +366,7 @@ namespace TelteVel
         {
             ArqType a = GetArqType(o);
             if (a == ArqType.Column) return true;
-            if (a != ArqType.Unknown) return a == ArqType.Other && IsKnownColumnStyle(o);
+            if (a != ArqType.Unknown) return false;
             if (IsKnownColumnStyle(o)) return true;
             return GeomUtil.IsColumnLike(o);
         }

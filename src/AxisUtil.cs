@@ -169,8 +169,8 @@ namespace TelteVel {
                 if (!FitLine(pts, out pA, out pB)) return false;
             }
             {
-            // Original heights are read before Z is overwritten; for FitLine results they are
-            // always 0, so Z0 = Z1 = 0.
+            // Original heights are read before Z is overwritten; for FitLine results they are the
+            // lowest and highest point heights, so Z0/Z1 span the object.
             zA = pA.Z; zB = pB.Z;
             pA.Z = z; pB.Z = z;
             var v = new Vector3d(pB.X - pA.X, pB.Y - pA.Y, 0);
@@ -221,7 +221,7 @@ namespace TelteVel {
             return true;
         }
 
-        // 点集主方向拟合直线，返回投影到主方向上的两端点（Z=0）。
+        // 点集主方向拟合直线，返回投影到主方向上的两端点（Z 取点集最低、最高）。
         private static bool FitLine(Point3d[] pts, out Point3d a, out Point3d b) {
             a = Point3d.Unset; b = Point3d.Unset;
             int n = pts.Length;
@@ -239,14 +239,15 @@ namespace TelteVel {
             if (!e0.Unitize()) return false;
             // Every point is projected, so the segment spans the whole point spread along the
             // fitted direction.
-            double tmin = double.MaxValue, tmax = double.MinValue;
+            double tmin = double.MaxValue, tmax = double.MinValue, zmin = double.MaxValue, zmax = double.MinValue;
             for (int i = 0; i < n; i++) {
                 double t = (pts[i].X - mx) * e0.X + (pts[i].Y - my) * e0.Y;
                 if (t < tmin) tmin = t;
                 if (t > tmax) tmax = t;
+                zmin = Math.Min(zmin, pts[i].Z); zmax = Math.Max(zmax, pts[i].Z);
             }
-            a = new Point3d(mx + e0.X * tmin, my + e0.Y * tmin, 0);
-            b = new Point3d(mx + e0.X * tmax, my + e0.Y * tmax, 0);
+            a = new Point3d(mx + e0.X * tmin, my + e0.Y * tmin, zmin);
+            b = new Point3d(mx + e0.X * tmax, my + e0.Y * tmax, zmax);
             return true;
         }
 

@@ -162,10 +162,12 @@ namespace TelteVel
             return false;
         }
 
-        /// <summary>Kurve → Segmente (eines je 100 Einheiten Länge, mindestens 2, höchstens 240), mit xf transformiert.</summary>
+        /// <summary>Kurve → Segmente (Polylinie: je Kante eines; sonst eines je 100 Einheiten Länge, mindestens 2, höchstens 240), mit xf transformiert.</summary>
         private static void SampleCurveToSegs(Curve crv, Transform xf, List<Point3d> segs)
         {
             if (crv == null || segs == null || segs.Count > MaxSegs) return;
+            // Polylines and rectangles keep their corners: one segment per edge.
+            if (crv.TryGetPolyline(out Polyline pl)) { for (int i = 0; i + 1 < pl.Count; i++) AddSeg(pl[i], pl[i + 1], xf, segs); return; }
             double len = 0;
             try { len = crv.GetLength(); } catch { }
             var n = 2;

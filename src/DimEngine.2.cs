@@ -331,8 +331,10 @@ namespace TelteVel
                         // GetDirectoryName returns null for a root path. The probe then goes to
                         // the temp folder.
                         string probe = System.IO.Path.Combine(dir == null ? System.IO.Path.GetTempPath() : dir, "_vadim_probe.3dm");
-                        // The copy is written in Rhino 5 file format.
-                        bool sa = doc.SaveAs(probe, 5);
+                        // The copy is written in Rhino 5 file format. Write3dmFile leaves the
+                        // document's own path and Modified flag alone, so the save below still
+                        // goes to the original.
+                        bool sa = doc.Write3dmFile(probe, new Rhino.FileIO.FileWriteOptions { FileVersion = 5 });
                         Log("  [落盘·诊断 " + tag + "] 诊断副本 " + (sa ? "已写出" : "写出失败") + " → " + probe);
                     }
                     catch (Exception exDiag)

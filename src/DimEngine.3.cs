@@ -178,7 +178,7 @@ namespace TelteVel
                 }
 
                 var atts = NewAttributes(doc, groupId, wallId, refs, offset, z, adjust,
-                    textHeight, wxaxis.X, wz.Y, layerIndex, "TEXT", null, null, wid, useAxes);
+                    textHeight, wxaxis.X, wxaxis.Y, layerIndex, "TEXT", null, null, wid, useAxes);
                 Guid id = AddLabelAt(doc, lbl, p, textHeight, z, atts, LabelBaseDir(axis));
                 if (id != Guid.Empty)
                 {

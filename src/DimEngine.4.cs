@@ -305,8 +305,8 @@ namespace TelteVel
                     {
                         Scan(doc, true);
                         _lastScan = DateTime.Now;
-                        _dirty = false;
                         DragLog("[UPDATE] 触发 groups=" + _groups.Count + " 原因=" + (force ? "force" : (_dirty ? "dirty(对象事件)" : (_groups.Count == 0 ? "首次" : "周期30s"))));
+                        _dirty = false;
 
                         if (force) fixes += CleanOrphanLayerDims(doc);
                         fixes += HealPlanLift(doc);

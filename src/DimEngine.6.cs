@@ -132,11 +132,11 @@ namespace TelteVel
                         var newYAx = Vector3d.CrossProduct(Vector3d.ZAxis, newXAx);
                         // If XAxis is parallel to world Z the cross product is zero, Unitize fails
                         // and the original plane is kept.
-                        if (newYAx.Unitize()) pl = new Plane(pl.Origin, newXAx, newYAx);
+                        if (newYAx.Unitize()) { pl = new Plane(pl.Origin, newXAx, newYAx); dim.Plane = pl; }
                     }
                     double au, av, bu, bv, lu, lv;
                     // Return values are not checked. The three points are projected onto the
-                    // possibly rebuilt plane.
+                    // possibly rebuilt plane, which the dimension takes too.
                     pl.ClosestParameter(a, out au, out av);
                     pl.ClosestParameter(b, out bu, out bv);
                     pl.ClosestParameter(line, out lu, out lv);

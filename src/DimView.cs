@@ -107,8 +107,13 @@ namespace TelteVel
             int idx = doc.Layers.FindByFullPath(LayerName, -1);
             if (idx < 0)
             {
+                // 图层名不能带「::」：建成根层 A-ANNO-DIM（没有就先建）下名为 Name 的子层
+                string rootName = LayerPrefix.TrimEnd(':');
+                int root = doc.Layers.FindByFullPath(rootName, -1);
+                if (root < 0) root = doc.Layers.Add(rootName, DimSettings.LayerColor);
                 var lay = new Layer();
-                lay.Name = LayerName;
+                lay.Name = Name;
+                if (root >= 0) lay.ParentLayerId = doc.Layers[root].Id;
                 lay.Color = DimSettings.LayerColor;
                 lay.SetUserString(UsKind, Kind == DimViewKind.Detail ? "D" : "M");
                 lay.SetUserString(UsKey, Key);
@@ -566,7 +571,10 @@ namespace TelteVel
                 int def = doc.Layers.FindByFullPath("Default", -1);
                 if (def >= 0) doc.Layers.SetCurrentLayerIndex(def, true);
             }
-            doc.Layers.Delete(idx, !keepObjects);
+            // Without keepObjects the layer's objects go with it (Purge); Delete alone fails on a
+            // layer that still holds objects.
+            if (keepObjects) doc.Layers.Delete(idx, false);
+            else doc.Layers.Purge(idx, true);
         }
 
         public static int UnregisterAll(RhinoDoc doc)
@@ -577,9 +585,10 @@ namespace TelteVel
             {
                 if (L == null) continue;
                 var full = L.FullPath ?? L.Name ?? string.Empty;
-                // This matches any path starting with "A-ANNO", a wider test than LayerPrefix, so
-                // the A-ANNO-DIM root itself is collected too.
-                if (!string.IsNullOrEmpty(full) && full.StartsWith("A-ANNO", StringComparison.Ordinal)) names.Add(full);
+                // The A-ANNO-DIM root and the view layers under it; other layers that only share
+                // the "A-ANNO" start are the user's and stay.
+                if (!string.IsNullOrEmpty(full) && (full.StartsWith(LayerPrefix, StringComparison.Ordinal)
+                    || full == LayerPrefix.TrimEnd(':'))) names.Add(full);
             }
             if (names.Count == 0) return 0;
             bool currentIsMine = false;
@@ -592,13 +601,13 @@ namespace TelteVel
                 int def = doc.Layers.FindByFullPath("Default", -1);
                 if (def >= 0) doc.Layers.SetCurrentLayerIndex(def, true);
             }
-            // 路径长的（子图层）先删，再删父层
+            // 路径长的（子图层）先删，再删父层；连同层上的对象一起删（Purge），否则有对象的层删不掉
             names.Sort((a, b) => b.Length.CompareTo(a.Length));
             int deleted = 0;
             foreach (var nm in names)
             {
                 int idx = doc.Layers.FindByFullPath(nm, -1);
-                if (idx >= 0 && doc.Layers.Delete(idx, true)) deleted++;
+                if (idx >= 0 && doc.Layers.Purge(idx, true)) deleted++;
             }
             // 若父图层已无子图层，顺手删掉空架
             int rootIdx = doc.Layers.FindByFullPath(LayerPrefix.TrimEnd(':'), -1);

@@ -187,7 +187,7 @@ namespace TelteVel
             }
             // 「地下一层」「负一层」等
             if ((t.IndexOf("地下", StringComparison.Ordinal) >= 0 || t.IndexOf("负", StringComparison.Ordinal) >= 0
-                || (t[0] == '地' && t.IndexOf("层", StringComparison.Ordinal) >= 0))
+                || (t[0] == '地' && !t.StartsWith("地上", StringComparison.Ordinal) && t.IndexOf("层", StringComparison.Ordinal) >= 0))
                 && TryAnyNumber(t, out int nb2) && nb2 > 0)
             {
                 f.Ok = true;
@@ -214,8 +214,9 @@ namespace TelteVel
 
             // ---- 4. 普通层 L1、1F、二层…（键 = N-1）
             int n;
-            // The key is N-1, so 1F has key 0, the same as GF, and 3F has key 2.
-            if (TryIndex(u, t, out n) && n >= 1)
+            // The key is N-1, so 1F has key 0, the same as GF, and 3F has key 2. 「地上二层」 reads as
+            // 「二层」.
+            if (TryIndex(u, t.StartsWith("地上", StringComparison.Ordinal) ? t.Substring(2) : t, out n) && n >= 1)
             {
                 f.Ok = true;
                 f.Kind = n == 1 ? FloorKind.Ground : FloorKind.Upper;
@@ -403,7 +404,7 @@ namespace TelteVel
                     // string.
                     return int.TryParse(s.Substring(i, j - i), NumberStyles.None, CultureInfo.InvariantCulture, out n);
                 }
-                if (TryChineseNumeral(s[i], out n))
+                if (ReadChineseNumber(s, i, out n) > 0)
                 {
                     return true;
                 }
@@ -453,9 +454,9 @@ namespace TelteVel
                 if (tail == "层" || tail == "楼" || tail == "層")
                 {
                     int v;
-                    // Only the first character is read as a numeral, so each accepted numeral is a
-                    // single character from 1 to 10.
-                    if (TryChineseNumeral(raw[0], out v))
+                    // The numeral starts the name and may run over several characters, such as
+                    // 十二 (12) or 二十 (20).
+                    if (ReadChineseNumber(raw, 0, out v) > 0)
                     {
                         n = v;
                         return true;
@@ -463,6 +464,20 @@ namespace TelteVel
                 }
             }
             return false;
+        }
+
+        // 从 start 起连续的汉字数字：十二 = 12，二十 = 20，二十一 = 21；返回读到的字符数（0 = 不是数字）
+        private static int ReadChineseNumber(string s, int start, out int v)
+        {
+            v = 0;
+            int unit = 0, j = start, d;
+            for (; j < s.Length && TryChineseNumeral(s[j], out d); j++)
+            {
+                if (d == 10) { v += (unit == 0 ? 1 : unit) * 10; unit = 0; }
+                else unit = d;
+            }
+            v += unit;
+            return j - start;
         }
 
         private static bool TryChineseNumeral(char c, out int v)

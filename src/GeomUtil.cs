@@ -18,6 +18,9 @@ namespace TelteVel
         private static double _slabBase = double.NaN;
         private static double _slabTop = double.NaN;
 
+        /// <summary>楼层表或楼层带宽可能已改：每次标注命令开始时清掉楼板缓存。</summary>
+        public static void ClearSlabCache() { _slabDoc = null; }
+
         /// <summary>
         /// 对象实际包围几何的顶点（墙板梁等要拟合的参照）。
         /// InstanceReference（块及其内 Brep）在顶层 geometry 上没有有效顶点，
@@ -517,7 +520,7 @@ namespace TelteVel
         /// 求标高 z 所在楼层的 Z 区间 (baseZ, topZ)。
         /// 有楼层表时取离 z 最近的楼层标高作底、上一层标高作顶（最高层取底 + 2 × 楼层带宽）；
         /// 否则用 z ± DimSettings.FloorBand()。
-        /// 每张图逐窗调用，结果缓存按 (doc, z)。
+        /// 每张图逐窗调用，结果缓存按 (doc, z)，标注命令开始时清空（ClearSlabCache）。
         /// </summary>
         public static void ResolveFloorSlab(RhinoDoc doc, double z, out double baseZ, out double topZ)
         {

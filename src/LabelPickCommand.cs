@@ -87,6 +87,7 @@ namespace TelteVel
                 // Clicking the same label twice adds it only once.
                 if (!picks.Contains(r)) picks.Add(r);
             }
+            go.Dispose();
             if (picks.Count == 0)
             {
                 RhinoApp.WriteLine(Loc.T("未选中任何编号。"));

@@ -236,7 +236,7 @@ namespace TelteVel
                         else if (ArqKind.IsSlab(obj)) why = "石板类";
                         else if (!GeomUtil.IsColumnLike(obj)) why = "非柱形";
                         else if (latLo > halfT + t || latHi < -halfT - t) why = "离墙线远";
-                        else if (cLo > tEnd + 500 || (cHi - tEnd) * sign > 500) why = "不跨端点";
+                        else if ((sign > 0 ? cLo - tEnd : tEnd - cHi) > 500 || (sign > 0 ? cHi - tEnd : tEnd - cLo) > 500) why = "不跨端点";
                         else why = "应命中";
                         L("  [端部实测" + tag + "·近端] id=" + obj.Id.ToString().Substring(0, 8) + " 图块=「" + ArqKind.IdefName(obj) + "」 名称=「" + obj.Name + "」 图层=「" + ArqKind.LayerName(obj) + "」 几何=" + obj.Geometry.GetType().Name + " 高=" + height.ToString("F0") + " t=[" + cLo.ToString("F0") + "," + cHi.ToString("F0") + "] u=[" + latLo.ToString("F0") + "," + latHi.ToString("F0") + "] halfT=" + halfT.ToString("F0") + " → " + why);
                     }
@@ -248,9 +248,9 @@ namespace TelteVel
                     // The lateral tolerance for columns is only t, which is much tighter than the
                     // slot used for walls.
                     if (latLo > halfT + t || latHi < -halfT - t) continue;
-                    // A column must reach to within 500 of the endpoint and must not stick out
-                    // more than 500 past it.
-                    if (cLo > tEnd + 500 || (cHi - tEnd) * sign > 500)
+                    // A column's inner edge must reach to within 500 of the endpoint and its outer
+                    // edge must not stick out more than 500 past it, at either end.
+                    if ((sign > 0 ? cLo - tEnd : tEnd - cHi) > 500 || (sign > 0 ? cHi - tEnd : tEnd - cLo) > 500)
                     {
                         if (L != null) L("  [端部实测" + tag + "] 柱 id=" + obj.Id.ToString().Substring(0, 8) + " t=[" + cLo.ToString("F0") + "," + cHi.ToString("F0") + "] 不跨端点 tEnd=" + tEnd.ToString("F0"));
                         continue;

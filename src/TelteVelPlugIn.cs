@@ -298,6 +298,7 @@ namespace TelteVel
             RhinoApp.Idle -= OnIdle;
             RhinoDoc.EndOpenDocument -= OnDocReset;
             RhinoDoc.NewDocument -= OnDocReset;
+            try { AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException; } catch { }
         }
 
         private static DateTime _loadTime = DateTime.Now;

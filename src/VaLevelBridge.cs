@@ -347,7 +347,7 @@ namespace TelteVel
                 Rhino.Display.RhinoView av = doc.Views.ActiveView;
                 // Any exception here only leaves the active-viewport suffix off the readback text.
                 Guid ac = (av != null) ? av.ActiveViewport.Id : Guid.Empty;
-                LastReadback += "｜活动视口" + (slots.Contains(ac) ? "已在名单" : "⚠不在名单")
+                LastReadback += "｜活动视口" + (ac != Guid.Empty && slots.Contains(ac) ? "已在名单" : "⚠不在名单")
                     + "：" + ac.ToString("D");
             }
             catch { }

@@ -24,8 +24,8 @@ namespace TelteVel
         private static MethodInfo _hasParamValue;
         private static MethodInfo _getObjectDesc;
         /// <summary>
-        /// Filled on the first GetName and never rebuilt, so parameters defined afterwards are not
-        /// seen.
+        /// Filled on the first GetName whose parameter listing answers, and never rebuilt after
+        /// that, so parameters defined afterwards are not seen.
         /// </summary>
         private static Dictionary<Guid, string> _nameParams;   // pid → param name，只收名称类
         /// <summary>
@@ -44,14 +44,16 @@ namespace TelteVel
             {
                 if (_nameParams == null)
                 {
-                    _nameParams = new Dictionary<Guid, string>();
+                    // The cache is set only once the listing call has answered, so a call that
+                    // throws or returns null is tried again on the next lookup.
                     Guid[] ids = _getAllParamIds.Invoke(null, null) as Guid[];
-                    if (ids != null)
-                        for (int i = 0; i < ids.Length; i++)
-                        {
-                            string pn = TryParamName(ids[i]);
-                            if (!string.IsNullOrEmpty(pn) && IsNameLike(pn)) _nameParams[ids[i]] = pn;
-                        }
+                    if (ids == null) return TryDescription(objId);
+                    _nameParams = new Dictionary<Guid, string>();
+                    for (int i = 0; i < ids.Length; i++)
+                    {
+                        string pn = TryParamName(ids[i]);
+                        if (!string.IsNullOrEmpty(pn) && IsNameLike(pn)) _nameParams[ids[i]] = pn;
+                    }
                 }
                 // With no name-like parameters, the description is the only source.
                 if (_nameParams.Count == 0) return TryDescription(objId);

@@ -140,9 +140,11 @@ namespace TelteVel
             // 沿主方向分 bin，取每个 bin 的 v 均值
             double bin = Math.Max(vSpan * 1.5, span / 60.0);
             int bins = (int)Math.Floor(span / bin) + 1;
-            if (bins < 2)
+            // At least three bins: two bins of a symmetric arc (half a circle) average alike and
+            // would read as straight.
+            if (bins < 3)
             {
-                bins = 2;
+                bins = 3;
             }
             if (bins > 64)
             {

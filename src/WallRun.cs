@@ -481,7 +481,7 @@ namespace TelteVel
                             continue;
 
                         // 整段落在串内部（门窗/门洞）
-                        if (t0o >= f.TMin - gap && t1o <= f.TMax + gap)
+                        if (t0o >= f.TMin && t1o <= f.TMax)
                         { Skip(L, doc, r, logged, "整段落在串内 t=[" + t0o.ToString("F0") + "," + t1o.ToString("F0") + "] ⊂ [" + f.TMin.ToString("F0") + "," + f.TMax.ToString("F0") + "]（门窗之类）"); continue; }
                         // The candidate's box must fit inside one member's box on every axis,
                         // within the reach tolerance.

@@ -263,6 +263,7 @@ namespace TelteVel
                 L("doc=" + (doc == null ? "null" : doc.Name) + " mode=" + mode + " menuMode=" + menuMode);
                 // 步骤 0: 清空缓存 + 预排除 ARQ 轴网/轴线（否则会被当成门窗）
                 AxisUtil.ClearCache();
+                GeomUtil.ClearSlabCache();
                 // Axis ids are gathered before picking so the window filter can reject them. If
                 // collection throws, the set stays empty and no axis is excluded.
                 var arqAxisIds = new System.Collections.Generic.HashSet<System.Guid>();

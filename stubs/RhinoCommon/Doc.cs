@@ -14,6 +14,15 @@ using Rhino.DocObjects.Tables;
 using Rhino.FileIO;
 using Rhino.Geometry;
 
+namespace Rhino.FileIO
+{
+    /// <summary>Options for RhinoDoc.Write3dmFile: the file version to write (0 = current).</summary>
+    public class FileWriteOptions
+    {
+        public int FileVersion { get; set; }
+    }
+}
+
 namespace Rhino
 {
     // The plug-in reads nothing from these arguments (the sender is the document).
@@ -218,6 +227,15 @@ namespace Rhino
 
         /// <summary>Writes the document to its own path (current file version).</summary>
         public bool Save() => !string.IsNullOrEmpty(Path) && SaveAs(Path, 0);
+
+        /// <summary>Writes a copy of the document as a .3dm (options.FileVersion, 0 = current); its path and Modified stay.</summary>
+        public bool Write3dmFile(string path, FileWriteOptions options)
+        {
+            string own = Path; bool modified = Modified;
+            bool ok = SaveAs(path, options == null ? 0 : options.FileVersion);
+            Path = own; Modified = modified;
+            return ok;
+        }
 
         /// <summary>
         /// Writes a .3dm of the given version (0 = current). A current-version save (0 or 8 and up)
@@ -530,7 +548,12 @@ namespace Rhino.DocObjects.Tables
         }
 
         /// <summary>Deletes a layer and its sublayers; fails for the current layer or one holding live objects.</summary>
-        public bool Delete(int layerIndex, bool quiet)
+        public bool Delete(int layerIndex, bool quiet) => Remove(layerIndex, false);
+
+        /// <summary>Deletes a layer and its sublayers with every object on them; fails for the current layer.</summary>
+        public bool Purge(int layerIndex, bool quiet) => Remove(layerIndex, true);
+
+        private bool Remove(int layerIndex, bool withObjects)
         {
             Layer l = FindIndex(layerIndex);
             if (l == null || layerIndex == _current) return false;
@@ -541,7 +564,9 @@ namespace Rhino.DocObjects.Tables
                 doomed.AddRange(Live().Where(c => c.ParentLayerId == pid).Select(c => c.Index));
             }
             if (doomed.Contains(_current)) return false;
-            if (_doc.Objects.AllLive().Any(o => doomed.Contains(o.Attributes.LayerIndex))) return false;
+            var held = _doc.Objects.AllLive().Where(o => doomed.Contains(o.Attributes.LayerIndex)).ToList();
+            if (held.Count > 0 && !withObjects) return false;
+            foreach (RhinoObject o in held) _doc.Objects.Delete(o.Id, true);
             for (int k = doomed.Count - 1; k >= 0; k--) Model.Delete(doomed[k]);
             _doc.Modified = true;
             return true;

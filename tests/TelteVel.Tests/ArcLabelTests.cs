@@ -13,15 +13,15 @@ namespace TelteVel.Tests
     {
         const string Anno = "A-ANNO-门窗标注";
 
-        // 弧墙：A-WALL 上圆心在原点、半径 5000、0°→90° 的圆弧（弧形轴线），两个 1200 宽窗块沿切向摆在 30° 与 60° 处。
-        static string ArcWallModel()
+        // 弧墙：A-WALL 上圆心在原点、半径 5000、0°→sweep（默认 90°）的圆弧（弧形轴线），两个 1200 宽窗块沿切向摆在 sweep 的 1/3 与 2/3 处。
+        static string ArcWallModel(double sweep = Math.PI / 2)
         {
             var m = new Model();
-            m.F.Objects.AddCurve(new ArcCurve(new Arc(new Circle(Point3d.Origin, 5000), new Interval(0, Math.PI / 2))),
+            m.F.Objects.AddCurve(new ArcCurve(new Arc(new Circle(Point3d.Origin, 5000), new Interval(0, sweep))),
                 new ObjectAttributes { LayerIndex = m.Layer("A-WALL") });
             var g = Brep.CreateFromBox(new BoundingBox(new Point3d(-600, -100, 900), new Point3d(600, 100, 2400)));
             int idef = m.F.AllInstanceDefinitions.Add("C1200", "", Point3d.Origin, new GeometryBase[] { g });
-            foreach (double a in new[] { Math.PI / 6, Math.PI / 3 })
+            foreach (double a in new[] { sweep / 3, sweep * 2 / 3 })
                 m.F.Objects.AddInstanceObject(idef,
                     Transform.Translation(5000 * Math.Cos(a), 5000 * Math.Sin(a), 0) * Transform.Rotation(a + Math.PI / 2, Point3d.Origin),
                     new ObjectAttributes { LayerIndex = m.Layer("A-WINDOW") });
@@ -73,15 +73,19 @@ namespace TelteVel.Tests
             Assert.InRange(double.Parse(((TextEntity)total.Geometry).PlainText), segs.Sum() - 2, segs.Sum() + 2);
         }
 
-        // 点的是直墙：拒绝并指向主命令，不产任何标注。
+        // 点的是直墙：拒绝并指向主命令，不产任何标注；半圆弧墙（横向跨度过半弦长）不算直墙。
         [Fact]
-        public void ArcCommandRefusesAStraightWall()
+        public void ArcCommandRefusesAStraightWallButNotAHalfCircle()
         {
             string saved = Host.Temp("out.3dm");
             string o = Host.Run(StraightWallModel(), "TelteVelArc", "C1", "4000,0", "SaveAs " + saved);
             Assert.Contains("直墙请用主命令 TelteVel", o);
             Assert.Contains("Result: Failure", o);
             Assert.Empty(On(Host.Read(saved), Anno));
+
+            o = Host.Run(ArcWallModel(Math.PI), "TelteVelArc", "2500,4330 -2500,4330", "0,5000", "0,7000");
+            Assert.DoesNotContain("直墙请用主命令 TelteVel", o);
+            Assert.Contains("弧墙弧长标注完成：5 段", o);
         }
 
         static TextEntity Label(string path, string text)

@@ -75,6 +75,7 @@ namespace TelteVel.Tests
             Assert.Contains("迁移 2 个对象到对应视图层，跳过 0 个", o);
             var f = Host.Read(saved);
             Assert.Equal("A-ANNO-DIM::1F", LayerOf(f, a1).FullPath);
+            Assert.Equal("1F", LayerOf(f, a1).Name);   // 根层 A-ANNO-DIM 下的子层，名字里不带「::」
             var L2 = LayerOf(f, a2);
             Assert.Equal("A-ANNO-DIM::2F", L2.FullPath);
             Assert.Equal(new[] { "M", Level2, "2F" },
@@ -155,6 +156,7 @@ namespace TelteVel.Tests
         [InlineData("Level 0,Level 1,B1,M1,RF", "1F,2F,B1,M,RF", "1层,2层,地下1层,夹层,屋顶层")]
         [InlineData("0,1", "1F,2F", "1层,2层")]
         [InlineData("Storage,3FA,二层", "Storage,3FA,2F", "Storage,3FA,2层")]
+        [InlineData("十二层,二十层,地下十二层,地上二层", "12F,20F,B12,2F", "12层,20层,地下12层,2层")]
         public void FloorNamingCodesAndNames(string names, string codes, string labels)
         {
             string[] n = names.Split(',');

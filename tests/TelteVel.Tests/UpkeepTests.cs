@@ -65,11 +65,19 @@ namespace TelteVel.Tests
             Assert.Equal(new[] { 1000.0, 1500, 3500 }, Host.DimValues(Host.Read(a)));
         }
 
+        // 全部删除时注销标注视图：根层 A-ANNO-DIM 与其下带对象的视图层一并删掉，同样以 A-ANNO 开头的用户层留下。
         [Fact]
         public void Clear_NeedsItsConfirmToggle_DeletesWindowChainsOrEverything()
         {
             string a = Host.Temp("a.3dm"), b = Host.Temp("b.3dm"), c = Host.Temp("c.3dm");
-            string o = Host.Run(Build(), Seq(Dim(), "TelteVelClear", "", "TelteVelClear", "删除门窗标注", "",
+            string model = Build(m =>
+            {
+                m.Layer("A-ANNO-TEXT");
+                var view = new Layer { Name = "1F", ParentLayerId = m.F.AllLayers.FindIndex(m.Layer("A-ANNO-DIM")).Id };
+                m.F.AllLayers.Add(view);
+                m.F.Objects.AddPoint(new Point3d(0, 5000, 0), new ObjectAttributes { LayerIndex = m.F.AllLayers.FindName("1F", view.ParentLayerId).Index });
+            });
+            string o = Host.Run(model, Seq(Dim(), "TelteVelClear", "", "TelteVelClear", "删除门窗标注", "",
                 "TelteVelClear", "删除门窗标注", "Esc", "TelteVelClear", "删除门窗标注", "确认=删除", "SaveAs " + a,
                 "TelteVelClear", "删除门窗标注", "确认", "SaveAs " + b,
                 Dim(), "TelteVelClear", "删除本插件建的全部标注", "确认", "SaveAs " + c));
@@ -79,7 +87,10 @@ namespace TelteVel.Tests
             Assert.Contains("删除门窗标注：删除了 3 个对象", o);
             Assert.Empty(Host.DimValues(Host.Read(b)));
             Assert.Contains("已删除本插件全部标注（门窗与轴线共 3 个对象", o);
-            Assert.Empty(Host.DimValues(Host.Read(c)));
+            File3dm fc = Host.Read(c);
+            Assert.Empty(Host.DimValues(fc));
+            Assert.Contains(fc.AllLayers, l => !l.IsDeleted && l.FullPath == "A-ANNO-TEXT");
+            Assert.DoesNotContain(fc.AllLayers, l => !l.IsDeleted && l.FullPath.StartsWith("A-ANNO-DIM"));
         }
 
         [Fact]

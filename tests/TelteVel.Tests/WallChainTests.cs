@@ -13,12 +13,12 @@ namespace TelteVel.Tests
     {
         const string DimLayer = "A-ANNO-门窗标注";
 
-        // 墙 6000 长 200 厚（A-WALL），1500 宽的窗块在 x 1000–2500（A-WINDOW）；alongY = 墙沿 Y
-        static Model WallModel(bool alongY = false)
+        // 墙 6000 长 200 厚（wallLayer），1500 宽的窗块在 x 1000–2500（A-WINDOW）；alongY = 墙沿 Y
+        static Model WallModel(bool alongY = false, string wallLayer = "A-WALL")
         {
             var m = new Model();
-            if (alongY) { m.Box("A-WALL", -100, 0, 100, 6000); m.Block("A-WINDOW", "C1515", 0, 1750, 1500, 200, true); }
-            else { m.Box("A-WALL", 0, -100, 6000, 100); m.Block("A-WINDOW", "C1515", 1750, 0, 1500, 200); }
+            if (alongY) { m.Box(wallLayer, -100, 0, 100, 6000); m.Block("A-WINDOW", "C1515", 0, 1750, 1500, 200, true); }
+            else { m.Box(wallLayer, 0, -100, 6000, 100); m.Block("A-WINDOW", "C1515", 1750, 0, 1500, 200); }
             return m;
         }
 
@@ -57,6 +57,11 @@ namespace TelteVel.Tests
             Assert.Single(dims.SelectMany(d => d.Attributes.GetGroupList() ?? new int[0]).Distinct());
             var label = Assert.Single(OnLayer(f, DimLayer), x => x.Geometry is TextEntity);
             Assert.Equal("TEXT", label.Attributes.GetUserString("VADIM_KIND"));
+            Assert.Equal("0,-1", label.Attributes.GetUserString("VADIM_OFFDIR"));   // 编号的偏移方向：尺寸侧 (0,1) 的反向
+
+            // 墙在不带关键词的图层（Misc）上：类型未知，照样可点选并由几何认作墙
+            Host.Run(WallModel(false, "Misc").Save(), "-TelteVel", "3000,0", "", "", "", "Esc", "SaveAs " + outPath);
+            Assert.Equal(new[] { 1000.0, 1500.0, 3500.0 }, Host.DimValues(Host.Read(outPath), DimLayer));
         }
 
         // 方式 A：先点窗 C1、再点墙 → 只标所选的窗（同墙上的 C2 不进链）
