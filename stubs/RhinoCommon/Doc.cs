@@ -232,14 +232,13 @@ namespace Rhino
         public bool Write3dmFile(string path, FileWriteOptions options)
         {
             string own = Path; bool modified = Modified;
-            bool ok = SaveAs(path, options == null ? 0 : options.FileVersion);
+            bool ok = SaveAs(path, options.FileVersion);
             Path = own; Modified = modified;
             return ok;
         }
 
         /// <summary>
-        /// Writes a .3dm of the given version (0 = current). A current-version save (0 or 8 and up)
-        /// becomes the document's path and clears Modified; an older version is written as a copy.
+        /// Writes a .3dm of the given version (0 = current); it becomes the document's path and clears Modified.
         /// </summary>
         public bool SaveAs(string file3dmPath, int version)
         {
@@ -289,7 +288,7 @@ namespace Rhino
             catch (Exception) { ok = false; }
             foreach (string key in pageKeys) m.Strings.Delete(key);
 
-            if (ok && (version == 0 || version >= 8))
+            if (ok)
             {
                 Path = full;
                 Modified = false;
