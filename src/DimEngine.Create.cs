@@ -293,9 +293,9 @@ namespace TelteVel
             // For example, a shortest segment of 230 gives 50, which stays 50 with a setting of
             // 100 (floor 35). A shortest of 92 gives 20, raised to 35. A shortest of 600 gives
             // 130.4, capped at 100.
-            double fit = shortest / 4.6;
+            double fit = shortest / DimSettings.TextFitFactor;
             if (fit >= want) return want;
-            double floor = want * 0.35;
+            double floor = want * DimSettings.MinTextScale;
             return fit < floor ? floor : fit;
         }
 
@@ -479,7 +479,7 @@ namespace TelteVel
             {
                 var layerSet = new HashSet<int>();
                 var layerNames = new List<string>();
-                layerNames.Add("A-ANNO-门窗标注");
+                layerNames.Add(DimSettings.LayerName);
                 var views = DimView.List(doc);
                 for (int k = 0; k < views.Count; k++)
                     layerNames.Add(views[k].LayerName);
@@ -728,7 +728,7 @@ namespace TelteVel
             }
 
             var atts = new ObjectAttributes();
-            string layer = string.IsNullOrEmpty(layerName) ? "VA-模型连续标注" : layerName;
+            string layer = string.IsNullOrEmpty(layerName) ? DimSettings.ContinuousLayerName : layerName;
             try { atts.LayerIndex = EnsureLayerByName(doc, layer); } catch { }
 
             // Page space is used only when all three of detail, viewport and scale are given;

@@ -542,7 +542,7 @@ namespace TelteVel
             if (doc == null)
                 return 0;
             int removed = 0;
-            foreach (string layerName in new string[] { "VA-模型连续标注", "VA-图纸连续标注" })
+            foreach (string layerName in new string[] { DimSettings.ContinuousLayerName, DimSettings.SheetContinuousLayerName })
             {
                 int layerIndex = -1;
                 try

@@ -293,7 +293,7 @@ namespace TelteVel
                     // the last scan found no tagged groups. The serial check makes a different
                     // document always pass through.
                     if (!force && !_dirty && serial == _docSerial
-                        && ((DateTime.Now - _lastScan).TotalMilliseconds < 200.0 || _noData))
+                        && ((DateTime.Now - _lastScan).TotalMilliseconds < PollMs || _noData))
                         return 0;
                     // Full rescan when forced, when marked dirty, when no groups are loaded yet,
                     // or every 30 s while groups exist. With no data, only force or dirty trigger
