@@ -556,12 +556,12 @@ namespace TelteVel
                 // 保留标注：归还到 Default 图层（没有就放到 0 号图层）
                 int def = doc.Layers.FindByFullPath("Default", -1);
                 // Kept objects go to Default, or to layer index 0 when Default is missing.
-                int relief = def >= 0 ? def : 0;
+                int keepLayer = def >= 0 ? def : 0;
                 foreach (var ro in doc.Objects)
                 {
                     if (ro == null || ro.IsDeleted) continue;
                     if (ro.Attributes.LayerIndex != idx) continue;
-                    ro.Attributes.LayerIndex = relief;
+                    ro.Attributes.LayerIndex = keepLayer;
                     ro.CommitChanges();
                 }
             }
