@@ -94,9 +94,9 @@ namespace TelteVel
             {
                 // Labels use the requested textHeight, not the fitted one, and their ids go into
                 // the same idsOut list as the dimensions.
-                int _nlab = CreateLabelsForWall(doc, wallId, axis, windowIds, adjust, offset,
+                int labelCount = CreateLabelsForWall(doc, wallId, axis, windowIds, adjust, offset,
                     textHeight, z, useAxes, idsOut);
-                Log("  [编号·排查] 本墙新建编号文字=" + _nlab);
+                Log("  [编号·排查] 本墙新建编号文字=" + labelCount);
             }
             _dirty = true;
             return count;
@@ -142,23 +142,23 @@ namespace TelteVel
             int layerIndex = DimSettings.EnsureLayer(doc);
 
             // 偏移方向：取首个窗投影区间中点处的 -法向
-            Vector3d wxaxis, wz;
+            Vector3d offDir, alongDir;
             {
                 // The first window alone decides the offset direction for every label in this
                 // call. If its projection fails, world X and Y are used instead.
                 if (axis.ProjectRange(GeomUtil.GetWindowPoints(doc.Objects.FindId(windowIds[0])),
                         out double tMin, out double tMax, out double tMid))
                 {
-                    Vector3d onW = axis.NormalAt(0.5 * (tMin + tMax)); // 垂线方向
-                    wxaxis = -onW;
-                    // Z cross wxaxis is the horizontal perpendicular to wxaxis. For wxaxis (1,0,0)
+                    Vector3d normal = axis.NormalAt(0.5 * (tMin + tMax)); // 垂线方向
+                    offDir = -normal;
+                    // Z cross offDir is the horizontal perpendicular to offDir. For offDir (1,0,0)
                     // it gives (0,1,0), the same as the fallback.
-                    wz = Vector3d.CrossProduct(Vector3d.ZAxis, wxaxis);
+                    alongDir = Vector3d.CrossProduct(Vector3d.ZAxis, offDir);
                 }
                 else
                 {
-                    wxaxis = new Vector3d(1, 0, 0);
-                    wz = new Vector3d(0, 1, 0);
+                    offDir = new Vector3d(1, 0, 0);
+                    alongDir = new Vector3d(0, 1, 0);
                 }
             }
 
@@ -178,7 +178,7 @@ namespace TelteVel
                 }
 
                 var atts = NewAttributes(doc, groupId, wallId, refs, offset, z, adjust,
-                    textHeight, wxaxis.X, wxaxis.Y, layerIndex, "TEXT", null, null, wid, useAxes);
+                    textHeight, offDir.X, offDir.Y, layerIndex, "TEXT", null, null, wid, useAxes);
                 Guid id = AddLabelAt(doc, lbl, p, textHeight, z, atts, LabelBaseDir(axis));
                 if (id != Guid.Empty)
                 {

@@ -143,11 +143,11 @@ namespace TelteVel
 
                 // 只要「编号不在同一个组里」或「还有散件」就必须干预；
                 // 只有一个组且无散件时，该组还必须是纯编号组（不混尺寸）并装着全部编号，才算已合规。
-                bool allOk = (labelGroups.Count > 1) || (ungroupedCount > 0);
+                bool needsFix = (labelGroups.Count > 1) || (ungroupedCount > 0);
 
                 if (labelGroups.Count == 1 && ungroupedCount == 0)
                 {
-                    allOk = true;
+                    needsFix = true;
                     int onlyG = -1;
                     // With exactly one entry, this loop leaves onlyG at that group's index.
                     foreach (KeyValuePair<int, int> kv_g in labelGroups) { onlyG = kv_g.Key; }
@@ -169,10 +169,10 @@ namespace TelteVel
                         // This is the only path to the early return below: exactly one group holds
                         // labels, no label is loose, that group holds every label and has no
                         // dimension members. Every other case leaves the flag true and regroups.
-                        if (noiseCount == 0 && tcount == allLabels.Count) allOk = false;
+                        if (noiseCount == 0 && tcount == allLabels.Count) needsFix = false;
                     }
                 }
-                if (!allOk)
+                if (!needsFix)
                 {
                     Log("  [编号·归组] 已合规（全部编号在同一个纯编号组内）→ 无需改动");
                     return 0;
@@ -334,8 +334,8 @@ namespace TelteVel
                         // The copy is written in Rhino 5 file format. Write3dmFile leaves the
                         // document's own path and Modified flag alone, so the save below still
                         // goes to the original.
-                        bool sa = doc.Write3dmFile(probe, new Rhino.FileIO.FileWriteOptions { FileVersion = 5 });
-                        Log("  [落盘·诊断 " + tag + "] 诊断副本 " + (sa ? "已写出" : "写出失败") + " → " + probe);
+                        bool written = doc.Write3dmFile(probe, new Rhino.FileIO.FileWriteOptions { FileVersion = 5 });
+                        Log("  [落盘·诊断 " + tag + "] 诊断副本 " + (written ? "已写出" : "写出失败") + " → " + probe);
                     }
                     catch (Exception exDiag)
                     {

@@ -60,7 +60,7 @@ namespace TelteVel
                         // restored and the default position remains.
                         if (pl.ClosestParameter(DimTextFix.LineMid(a, b, line), out txu, out txv))
                         {
-                            bool dontChange = false;
+                            bool deovApplied = false;
                             var dvs = dimObj.Attributes.GetUserString("VADIM_DEOV");
                             if (!string.IsNullOrEmpty(dvs))
                             {
@@ -77,11 +77,11 @@ namespace TelteVel
                                         // ① 局部偏移 → u/v 起点沿 Plane 重量
                                         newDim.UseDefaultTextPoint = false;
                                         newDim.TextPosition = new Point2d(txu + dvx, txv + dvy);
-                                        dontChange = true;
+                                        deovApplied = true;
                                     }
                                 }
                             }
-                            if (!dontChange)
+                            if (!deovApplied)
                             {
                                 double tlv = 0; // ② 备选（绝对 v）
                                 var tlvs = dimObj.Attributes.GetUserString("VADIM_TLV");
@@ -396,8 +396,8 @@ namespace TelteVel
                 foreach (var obj in doc.Objects)
                 {
                     if (obj == null || obj.IsDeleted || !IsLabelText(obj)) continue;
-                    Guid under;
-                    if (!Guid.TryParse(obj.Attributes.GetUserString("VADIM_OBJ"), out under) || under != winId)
+                    Guid boundWin;
+                    if (!Guid.TryParse(obj.Attributes.GetUserString("VADIM_OBJ"), out boundWin) || boundWin != winId)
                         continue;
                     Guid wallId;
                     if (Guid.TryParse(obj.Attributes.GetUserString("VADIM_WALL"), out wallId))

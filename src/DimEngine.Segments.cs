@@ -248,8 +248,8 @@ namespace TelteVel
             }
 
             // --- 写入/更新相邻标注段 ---
-            var also = new HashSet<Guid>();       // 本帧保留/新建的段对象
-            var alsoKeys = new HashSet<string>(); // 本帧保留/新建的段键
+            var kept = new HashSet<Guid>();       // 本帧保留/新建的段对象
+            var keptKeys = new HashSet<string>(); // 本帧保留/新建的段键
             for (int i = 0; i + 1 < stops.Count; i++)
             {
                 double ta = stops[i].T, tb = stops[i + 1].T;
@@ -272,14 +272,14 @@ namespace TelteVel
                     // A segment is marked as kept only if its object still exists after
                     // ApplySegment.
                     if (obj != null && !obj.IsDeleted)
-                    { also.Add(obj.Id); alsoKeys.Add(key); }
+                    { kept.Add(obj.Id); keptKeys.Add(key); }
                 }
                 else
                 {
                     var attrs = CloneAttributes(doc, g, la, lb, Guid.Empty, "DIM");
                     Guid newId = AddDimension(doc, axis, ta, tb, g.Offset, g.Z, g.TextHeight, g.OffDirX, g.OffDirY, attrs, stops[i].Ref, stops[i + 1].Ref);
                     if (newId != Guid.Empty)
-                    { also.Add(newId); alsoKeys.Add(key); changes++;
+                    { kept.Add(newId); keptKeys.Add(key); changes++;
                        // New dims are appended to g.Dims. The cleanup loop will visit them, but
                        // they are already in the kept set.
                        var na = doc.Objects.FindId(newId); if (na != null) { lookup[key] = na; g.Dims.Add(na); }
@@ -303,14 +303,14 @@ namespace TelteVel
                 {
                     if (ApplySegment(doc, obj, axis, ta, tb, g.Offset, g.Z, g.TextHeight, g.OffDirX, g.OffDirY, geomTol, stops[a].Ref, stops[b].Ref)) changes++;
                     if (obj != null && !obj.IsDeleted)
-                    { also.Add(obj.Id); alsoKeys.Add(key); }
+                    { kept.Add(obj.Id); keptKeys.Add(key); }
                 }
                 else
                 {
                     var attrs = CloneAttributes(doc, g, la, lb, Guid.Empty, "DIM");
                     Guid newId = AddDimension(doc, axis, ta, tb, g.Offset, g.Z, g.TextHeight, g.OffDirX, g.OffDirY, attrs, stops[a].Ref, stops[b].Ref);
                     if (newId != Guid.Empty)
-                    { also.Add(newId); alsoKeys.Add(key); changes++;
+                    { kept.Add(newId); keptKeys.Add(key); changes++;
                        var na = doc.Objects.FindId(newId); if (na != null) { lookup[key] = na; g.Dims.Add(na); }
                        DragLog("[合并段] 建/重建合并段 " + key + " 长=" + (tb - ta).ToString("F2"));
                     }
@@ -342,10 +342,10 @@ namespace TelteVel
                 // Branch order matters. Same-key duplicates go first, then dims on plugin-made
                 // axes, then unexpected keys whose refs are alive, and finally dims with a deleted
                 // reference.
-                if (also.Contains(d.Id) || degenerate) continue;
+                if (kept.Contains(d.Id) || degenerate) continue;
                 string ka = d.Attributes.GetUserString("VADIM_A");
                 string kb = d.Attributes.GetUserString("VADIM_B");
-                if (alsoKeys.Contains(ka + "|" + kb))
+                if (keptKeys.Contains(ka + "|" + kb))
                 {
                     // 同 key 已有保留段 → 重复段删除
                     DragLog("[去重] 删除同 key 重复段 " + d.Id.ToString().Substring(0, 8) + " key=" + ka + "|" + kb);
@@ -365,9 +365,7 @@ namespace TelteVel
                 else if (DimRefsAllAlive(doc, d))
                 {
                     // 孤儿删除感知延迟：引用对象都还在但键不在预期链上 → 宽限后再删
-                    var akP = d.Attributes.GetUserString("VADIM_A");
-                    var ffP = d.Attributes.GetUserString("VADIM_B");
-                    var keyP = akP + "|" + ffP;
+                    var keyP = ka + "|" + kb;
                     if (!expected.Contains(keyP))
                     {
                         // On first sighting, a normal update only starts the grace timer; the dim
