@@ -43,7 +43,7 @@ namespace TelteVel
         public const string Obj = "VADIM_OBJ";               // 客户端对象 Id（空串 = 自动生成）
         // v2.1.5：显式定位采用的轴线。
         public const string Axes = "VADIM_AXES";             // "ox..|oy.."  (互为主/客，纯信息)
-        // v2.3.4.9（B1）：完整轴线列表（含远端轴）。
+        // v2.3.4.9：完整轴线列表（含远端轴）。
         public const string AxisChain = "VADIM_AXISCHAIN";
         public const string TierWall = "VADIM_TIERWALL";
         public const string Tier = "VADIM_TIER";             // 仅写进元数据/属性，零改动真实模型

@@ -18,7 +18,7 @@ namespace TelteVel
     {
         /// <summary>
         /// Rebuilds one group's dimension chain and returns how many objects were added, rewritten
-        /// or deleted. When force is set, the signature gate, the D2/D3 gates and the orphan grace
+        /// or deleted. When force is set, the signature gate, the code/throttle gates and the orphan grace
         /// period are all skipped.
         /// </summary>
         static int UpdateGroup(RhinoDoc doc, DimGroup g, bool force)
@@ -105,14 +105,14 @@ namespace TelteVel
             DragLog("[grp] 段数=" + stops.Count + " 段=" + EncodeStops(stops));
 
             // 变更检测门闸：变化就实时生效，不变化就不运算。
-            //   D2：_lastBuiltCode 与本帧段码相同 且 该组无宽限中的孤儿 → 终止；
-            //   D3：本帧段码与上一帧段码不同 → 受节流限制（LiveMs 内不重建）。
+            //   同码门：_lastBuiltCode 与本帧段码相同 且 该组无宽限中的孤儿 → 终止；
+            //   节流门：本帧段码与上一帧段码不同 → 受节流限制（LiveMs 内不重建）。
             string seg = EncodeStops(stops);
 
-            // D2/D3 门闸（force 时一律不走门）
+            // 两道门闸（force 时一律不走门）
             if (!force)
             {
-                // D2 + 孤儿保护：段码相同 且 该组无孤儿 → 终止
+                // 同码门 + 孤儿保护：段码相同 且 该组无孤儿 → 终止
                 if (_lastBuiltCode.TryGetValue(g.Id, out var bc) && bc == seg)
                 {
                     // A pending orphan forces a full pass even when the stop code is unchanged.
@@ -124,7 +124,7 @@ namespace TelteVel
                     if (!anyOrphan) return 0;
                 }
 
-                // D3：记下本帧段码
+                // 节流门：记下本帧段码
                 bool prevSame = _lastStopsCode.TryGetValue(g.Id, out var prevSeg) && prevSeg == seg;
                 // The code is recorded before the throttle decision. A code that stays the same
                 // across two calls therefore skips the throttle on the second call.
