@@ -381,10 +381,10 @@ namespace TelteVel
                         else
                         {
                             var elapsedP = (DateTime.Now - tP).TotalMilliseconds;
-                            // The dim is kept while it is within _orphanGraceMs and not forced.
+                            // The dim is kept while it is within OrphanGraceMs and not forced.
                             // Once expired, it is deleted on whichever call next reaches this
                             // point.
-                            if (elapsedP <= _orphanGraceMs && !force)
+                            if (elapsedP <= OrphanGraceMs && !force)
                             { /* 仍在宽限内 → 暂时保留 */ }
                             else
                             {

@@ -26,7 +26,7 @@ namespace TelteVel
         private const double DragSettleMs = 260;
 
         private static bool _noData;
-        private const double _orphanGraceMs = 600;
+        private const double OrphanGraceMs = 600;
         private static int _scanBrep, _scanExtr, _scanMesh, _scanInst, _scanSubD, _scanOther;
         private static List<double> _levelZs = null;
         private static Rhino.RhinoDoc _levelZsDoc = null;
