@@ -300,17 +300,17 @@ namespace TelteVel
                     // 长条箱体形态（长≥3000 且最短边≤400）按墙体剔除
                     try
                     {
-                        var go = o.Geometry;
-                        var bb = go != null ? go.GetBoundingBox(true) : BoundingBox.Unset;
+                        var geo = o.Geometry;
+                        var bb = geo != null ? geo.GetBoundingBox(true) : BoundingBox.Unset;
                         if (bb.IsValid)
                         {
                             double ex = bb.Max.X - bb.Min.X, ey = bb.Max.Y - bb.Min.Y, ez = bb.Max.Z - bb.Min.Z;
-                            double smin_ = Math.Min(ex, Math.Min(ey, ez)), smax_ = Math.Max(ex, Math.Max(ey, ez));
+                            double smin = Math.Min(ex, Math.Min(ey, ez)), smax = Math.Max(ex, Math.Max(ey, ez));
                             // Thresholds are in model units, read as mm. Example: a 3600×200×2800
                             // box is rejected as a wall, while a 1500×240×2100 window passes.
-                            if (smax_ >= 3000.0 && smin_ <= 400.0)
+                            if (smax >= 3000.0 && smin <= 400.0)
                             {
-                                L("步骤1-剔除墙体形态 id=" + o.Id.ToString().Substring(0, 8) + " 尺寸=" + smax_.ToString("F0") + "×" + smin_.ToString("F0") + "mm 图层=「" + LayerNameOf(doc, o) + "」→ 细长箱体，不是门窗");
+                                L("步骤1-剔除墙体形态 id=" + o.Id.ToString().Substring(0, 8) + " 尺寸=" + smax.ToString("F0") + "×" + smin.ToString("F0") + "mm 图层=「" + LayerNameOf(doc, o) + "」→ 细长箱体，不是门窗");
                                 return false;
                             }
                         }
@@ -607,15 +607,15 @@ namespace TelteVel
                         double minSeg = DimSettings.MinSegment(doc);
                         double nearTol = 400.0 * minSeg;
                         var kept = new List<Guid>();
-                        int removedPicked = 0, removedCol = 0;
+                        int removedPicked = 0, removedFar = 0;
                         foreach (System.Guid id in windowIds)
                         {
                             RhinoObject ro = doc.Objects.FindId(id);
                             if (ro == null || ro.IsDeleted) { removedPicked++; continue; }
                             var pts = GeomUtil.GetWindowPoints(ro);
                             if (pts == null) { removedPicked++; continue; }
-                            double tmin, tmax, tMid;
-                            if (!axis.ProjectRange(pts, out tmin, out tmax, out tMid)) { removedPicked++; continue; }
+                            double tmin, tmax, uMid;
+                            if (!axis.ProjectRange(pts, out tmin, out tmax, out uMid)) { removedPicked++; continue; }
                             // 完全落在起止范围之外（±50）的对象不要
                             if (tmax < -50.0 || tmin > axLen + 50.0) { removedPicked++; continue; }
                             // 跨度接近整条基线的对象不是门窗
@@ -629,8 +629,8 @@ namespace TelteVel
                             if (Math.Abs(uNear) > nearTol)
                             {
                                 removedPicked++;
-                                removedCol++;
-                                L("  剔除(不在基线上) id=" + id.ToString().Substring(0, 8) + " 名称=「" + ro.Name + "」 图层=「" + LayerNameOf(doc, ro) + "」 离基线|uNear|=" + Math.Abs(uNear).ToString("F0") + " > " + nearTol.ToString("F0") + "mm（uMid=" + tMid.ToString("F0") + " u范围=[" + uMin.ToString("F0") + "," + uMax.ToString("F0") + "]）→ 不是落在该基线/墙体上的门窗，已忽略");
+                                removedFar++;
+                                L("  剔除(不在基线上) id=" + id.ToString().Substring(0, 8) + " 名称=「" + ro.Name + "」 图层=「" + LayerNameOf(doc, ro) + "」 离基线|uNear|=" + Math.Abs(uNear).ToString("F0") + " > " + nearTol.ToString("F0") + "mm（uMid=" + uMid.ToString("F0") + " u范围=[" + uMin.ToString("F0") + "," + uMax.ToString("F0") + "]）→ 不是落在该基线/墙体上的门窗，已忽略");
                             }
                             else
                             {
@@ -649,8 +649,8 @@ namespace TelteVel
                                 if (frac < 0.4)
                                 {
                                     removedPicked++;
-                                    removedCol++;
-                                    L("  剔除(不在墙身上) id=" + id.ToString().Substring(0, 8) + " 名称=「" + ro.Name + "」 图层=「" + LayerNameOf(doc, ro) + "」 u范围=[" + uMin.ToString("F0") + "," + uMax.ToString("F0") + "] 与墙厚带±" + halfH.ToString("F0") + "重叠 " + (frac * 100.0).ToString("F0") + "% < 40%（uMid=" + tMid.ToString("F0") + "）→ 整块在墙外（贴墙洁具/家具），不是本墙的门窗，已忽略");
+                                    removedFar++;
+                                    L("  剔除(不在墙身上) id=" + id.ToString().Substring(0, 8) + " 名称=「" + ro.Name + "」 图层=「" + LayerNameOf(doc, ro) + "」 u范围=[" + uMin.ToString("F0") + "," + uMax.ToString("F0") + "] 与墙厚带±" + halfH.ToString("F0") + "重叠 " + (frac * 100.0).ToString("F0") + "% < 40%（uMid=" + uMid.ToString("F0") + "）→ 整块在墙外（贴墙洁具/家具），不是本墙的门窗，已忽略");
                                 }
                                 else
                                 {
@@ -660,7 +660,7 @@ namespace TelteVel
                             }
                         }
                         if (removedPicked > 0)
-                            L("步骤4.2-自定义净化 剔除 " + removedPicked + " 个（其中离基线过远 " + removedCol + " 个），保留 " + kept.Count + " 个");
+                            L("步骤4.2-自定义净化 剔除 " + removedPicked + " 个（其中离基线过远 " + removedFar + " 个），保留 " + kept.Count + " 个");
                         windowIds = kept;
                         if (windowIds.Count == 0)
                         {
@@ -764,8 +764,8 @@ namespace TelteVel
                             }
                             var wpts = GeomUtil.GetWindowPoints(o);
                             if (wpts == null) { removed.Add(gid); continue; }
-                            double tmin, tmax, tMid;
-                            if (!axis.ProjectRange(wpts, out tmin, out tmax, out tMid)) { removed.Add(gid); continue; }
+                            double tmin, tmax, uMid;
+                            if (!axis.ProjectRange(wpts, out tmin, out tmax, out uMid)) { removed.Add(gid); continue; }
                             double span = tmax - tmin;
                             if (span >= spanMax)
                             {
@@ -792,7 +792,7 @@ namespace TelteVel
                                 {
                                     removed.Add(gid);
                                     L("  剔除(不在本墙上) id=" + gid.ToString().Substring(0, 8) + " 类型=" + o.ObjectType + " 名称=「" + o.Name + "」 图层=「" + LayerNameOf(doc, o) + "」 离墙|uNear|=" + Math.Abs(uNear).ToString("F1") + " > " + nearTol.ToString("F1") +
-                                      "（uMid=" + tMid.ToString("F1") + " u范围=[" + yMin.ToString("F1") + "," + yMax.ToString("F1") + "]） → 不是本墙的门窗（轴线/隔壁洁具/其它构件）");
+                                      "（uMid=" + uMid.ToString("F1") + " u范围=[" + yMin.ToString("F1") + "," + yMax.ToString("F1") + "]） → 不是本墙的门窗（轴线/隔壁洁具/其它构件）");
                                 }
                                 else
                                 {
@@ -801,8 +801,8 @@ namespace TelteVel
                                     // Overlap test against the band centred on yMid0. A span of
                                     // zero scores 0 and is removed.
                                     double overlap = Math.Min(yMax, yMid0 + yOff) - Math.Max(yMin, yMid0 - yOff);
-                                    double zSpan = Math.Min(yMax - yMin, 2.0 * yOff);
-                                    double frac = (zSpan > 1e-9) ? (overlap / zSpan) : 0;
+                                    double ySpan = Math.Min(yMax - yMin, 2.0 * yOff);
+                                    double frac = (ySpan > 1e-9) ? (overlap / ySpan) : 0;
                                     if (frac < 0.4)
                                     {
                                         removed.Add(gid);
@@ -812,7 +812,7 @@ namespace TelteVel
                                     else
                                     {
                                         kept.Add(gid);
-                                        L("  保留门窗 id=" + gid.ToString().Substring(0, 8) + " 类型=" + o.ObjectType + " 名称=「" + o.Name + "」 图层=「" + LayerNameOf(doc, o) + "」 t范围=[" + tmin.ToString("F1") + "," + tmax.ToString("F1") + "] 跨度=" + span.ToString("F1") + " uMid=" + tMid.ToString("F1"));
+                                        L("  保留门窗 id=" + gid.ToString().Substring(0, 8) + " 类型=" + o.ObjectType + " 名称=「" + o.Name + "」 图层=「" + LayerNameOf(doc, o) + "」 t范围=[" + tmin.ToString("F1") + "," + tmax.ToString("F1") + "] 跨度=" + span.ToString("F1") + " uMid=" + uMid.ToString("F1"));
                                     }
                                 }
                             }
@@ -1083,17 +1083,17 @@ namespace TelteVel
                 }
                 TagTierAll(doc, ids, "1", null);
                 DimEngine.TagLane(doc, ids, "inner");
-                var l2off = new List<Guid>();
+                var l2ids = new List<Guid>();
                 var l3ids = new List<Guid>();
                 if (autoPlace && !customMode && nextTier)
                 {
                     // Only tier 2 and 3 dimensions carry VADIM_TIERWALL. First-tier dimensions are
                     // tagged with a null wall, so they survive this purge.
                     ClearTiers(doc, wallId); // 先清掉本墙上一轮的第 2、3 道
-                    BuildGbTiers(doc, axis, wallObj, windowIds, adjust, includeEnds, useAxes, z, textHeight, off1, gapModel, sideSign, l2off, l3ids, L);
+                    BuildGbTiers(doc, axis, wallObj, windowIds, adjust, includeEnds, useAxes, z, textHeight, off1, gapModel, sideSign, l2ids, l3ids, L);
                 }
                 var allNew = new System.Collections.Generic.List<System.Guid>(ids);
-                allNew.AddRange(l2off);
+                allNew.AddRange(l2ids);
                 allNew.AddRange(l3ids);
                 if (allNew.Count > 0) EditChain(doc, allNew, axis, windowIds, adjust, includeEnds, useAxes, z, textHeight, L);
                 doc.Views.Redraw();
@@ -1101,9 +1101,9 @@ namespace TelteVel
                 int nmov2 = DimDeoverlap.Apply(doc, L, false, new string[]{"A-ANNO-门窗标注"});
                 L("步骤9-文字避让 改动=" + nmov2);
                 doc.Views.Redraw();
-                L("步骤9-成功 第一道=" + n + " 二/三道=" + (l2off.Count + l3ids.Count) + " 图层=A-ANNO-门窗标注");
-                int total = n + l2off.Count + l3ids.Count;
-                RhinoApp.WriteLine(Loc.T("门窗标注：新建 {0} 个对象（第一道 {1} + 第二道 {2} + 第三道 {3}，图层「{4}」）。移动门窗/墙体时第一道自动更新；第二/三道为静态标注。"), total, n, l2off.Count, l3ids.Count, "A-ANNO-门窗标注");
+                L("步骤9-成功 第一道=" + n + " 二/三道=" + (l2ids.Count + l3ids.Count) + " 图层=A-ANNO-门窗标注");
+                int total = n + l2ids.Count + l3ids.Count;
+                RhinoApp.WriteLine(Loc.T("门窗标注：新建 {0} 个对象（第一道 {1} + 第二道 {2} + 第三道 {3}，图层「{4}」）。移动门窗/墙体时第一道自动更新；第二/三道为静态标注。"), total, n, l2ids.Count, l3ids.Count, "A-ANNO-门窗标注");
                 return Result.Success;
             }
             catch (Exception e)
@@ -1667,8 +1667,8 @@ namespace TelteVel
             // 线状对象（最长边 >1m 且最短边 <20mm）绝非门窗
             try
             {
-                var go = o.Geometry;
-                BoundingBox bb = go != null ? go.GetBoundingBox(true) : BoundingBox.Unset;
+                var geo = o.Geometry;
+                BoundingBox bb = geo != null ? geo.GetBoundingBox(true) : BoundingBox.Unset;
                 if (bb.IsValid)
                 {
                     double ex = bb.Max.X - bb.Min.X, ey = bb.Max.Y - bb.Min.Y, ez = bb.Max.Z - bb.Min.Z;
