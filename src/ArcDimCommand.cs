@@ -316,7 +316,7 @@ namespace TelteVel
                 // 第 3.6 步：框选净化——剔除无效对象、墙自身及几乎跨满整条弧的对象
                 //--------------------------------------------------
                 {
-                    double span2 = axis.Length;
+                    double axLen = axis.Length;
                     int popped = 0;
                     List<Guid> keep = new List<Guid>();
                     for (int i = 0; i < windowIds.Count; i++)
@@ -327,11 +327,11 @@ namespace TelteVel
                         if (windowIds[i] == wallId) { popped++; continue; }   // 墙自身不算
                         Point3d[] hp = GeomUtil.GetWindowPoints(w);
                         if (hp == null) { popped++; continue; }
-                        double mn, mx, px;
-                        if (!axis.ProjectRange(hp, out mn, out mx, out px)) { popped++; continue; }
+                        double mn, mx, uMid;
+                        if (!axis.ProjectRange(hp, out mn, out mx, out uMid)) { popped++; continue; }
                         // A pick whose projected extent covers 98% or more of the arc is dropped.
                         // Example: on a 10000 arc, anything spanning 9800 or more is removed.
-                        if (mx - mn >= 0.98 * span2) { popped++; continue; }  // 跨满整弧 → 框选副作用
+                        if (mx - mn >= 0.98 * axLen) { popped++; continue; }  // 跨满整弧 → 框选副作用
                         keep.Add(windowIds[i]);
                     }
                     if (popped > 0) L("步骤5-框选净化 剔除 " + popped.ToString() + " 个，保留门窗 " + keep.Count.ToString() + " 个");
@@ -428,8 +428,8 @@ namespace TelteVel
                         // Projecting the cursor gives a signed distance from the axis. Its sign
                         // picks the side of the arc, and its size gives the offset of the
                         // dimension line.
-                        double ds, dt; ctx.Axis.Project(e.CurrentPoint, out ds, out dt);
-                        ctx.Offset = dt;   // 带符号，方向由鼠标位置决定
+                        double tCur, uCur; ctx.Axis.Project(e.CurrentPoint, out tCur, out uCur);
+                        ctx.Offset = uCur;   // 带符号，方向由鼠标位置决定
                         ctx.TextHeight = DimSettings.EffectiveTextHeight(doc, optTh.CurrentValue);
                         ctx.Total = optTotal.CurrentValue;
                         DrawPreview(e.Display, ctx);
@@ -706,7 +706,7 @@ namespace TelteVel
                 }
                 if (cents.Count == 0) return null;
                 RhinoObject best = null;
-                double bestRms = double.MaxValue;
+                double bestResidual = double.MaxValue;
                 using (IEnumerator<RhinoObject> e = doc.Objects.GetEnumerator())
                 {
                     while (e.MoveNext())
@@ -753,9 +753,9 @@ namespace TelteVel
                             + " 残差=" + rmax.ToString("F2") + " 轴长=" + a.Length.ToString("F1"));
                         // Among all passing candidates, the one with the smallest maximum residual
                         // wins. Ties keep the first one enumerated.
-                        if (rmax < bestRms)
+                        if (rmax < bestResidual)
                         {
-                            bestRms = rmax;
+                            bestResidual = rmax;
                             best = o;
                         }
                     }
@@ -867,10 +867,10 @@ namespace TelteVel
             Vector3d td = TextDir(s, tMid, nDir);
             // The text sits 0.75 text heights out from the dimension line's mid point on the
             // outward side.
-            Point3d diag = m + nDir * (s.TextHeight * 0.75); diag.Z = s.Z;
+            Point3d textPos = m + nDir * (s.TextHeight * 0.75); textPos.Z = s.Z;
             // The plane's Y axis is the outward direction, so the text baseline runs along the arc
             // and the glyphs stand upright away from it.
-            Plane textPlane = new Plane(diag, td, nDir);
+            Plane textPlane = new Plane(textPos, td, nDir);
             if (doc.Objects.AddText(sg.DisplayText, textPlane, s.TextHeight, fontFace, false, false, LayerAtts(layerIndex, groupIndex, chainId, sg)) != Guid.Empty)
                 cnt++;
 
@@ -923,8 +923,8 @@ namespace TelteVel
             cnt += AddTick(doc, s, s.Axis.Length, b, s.TextHeight * 0.35, layerIndex, groupIndex, chainId, tot);
             Vector3d nDir = OutwardDir(s, tMid, m);
             Vector3d td = TextDir(s, tMid, nDir);
-            Point3d diag = m + nDir * (s.TextHeight * 0.75); diag.Z = s.Z;
-            Plane textPlane = new Plane(diag, td, nDir);
+            Point3d textPos = m + nDir * (s.TextHeight * 0.75); textPos.Z = s.Z;
+            Plane textPlane = new Plane(textPos, td, nDir);
             if (doc.Objects.AddText(tot.DisplayText, textPlane, s.TextHeight, fontFace, false, false, LayerAtts(layerIndex, groupIndex, chainId, tot)) != Guid.Empty) cnt++;
             L("  [总弧长] " + tot.DisplayText + " u=" + s.Offset.ToString("F2"));
             // Restores the shared context so later users see the placement offset.
@@ -954,8 +954,8 @@ namespace TelteVel
                 DrawTick(dp, s, sg.T1, b, halfTick);
 
                 Vector3d nDir = OutwardDir(s, tMid, m);
-                Point3d diag = m + nDir * (s.TextHeight * 0.75);
-                dp.DrawDot(diag, sg.DisplayText, col, System.Drawing.Color.White);
+                Point3d textPos = m + nDir * (s.TextHeight * 0.75);
+                dp.DrawDot(textPos, sg.DisplayText, col, System.Drawing.Color.White);
             }
             if (s.Total)
             {
@@ -971,8 +971,8 @@ namespace TelteVel
                 if (arc.IsValid && arc.Length > 1e-9) dp.DrawCurve(new ArcCurve(arc), col, 1);
                 else dp.DrawLine(a, b, col, 1);
                 Vector3d nDir = OutwardDir(s, tM, m);
-                Point3d diag = m + nDir * (s.TextHeight * 0.75);
-                dp.DrawDot(diag, s.TotalShown.ToString("F0", CultureInfo.InvariantCulture), col, System.Drawing.Color.White);
+                Point3d textPos = m + nDir * (s.TextHeight * 0.75);
+                dp.DrawDot(textPos, s.TotalShown.ToString("F0", CultureInfo.InvariantCulture), col, System.Drawing.Color.White);
             }
         }
 
