@@ -255,16 +255,16 @@ namespace TelteVel
                 }
                 // The screen rectangle is used only when no contour with at least one segment was
                 // found.
-                if (!PickUtil.ProjectToScreen(o, vp, out var a2)) continue;
+                if (!PickUtil.ProjectToScreen(o, vp, out var rect)) continue;
                 // Growing the rectangle by 3 pixels on each side keeps the outline off the
                 // object's own pixels.
-                a2.Inflate(3, 3);
-                e.Display.Draw2dRectangle(a2, Edge, 2, Fill);
+                rect.Inflate(3, 3);
+                e.Display.Draw2dRectangle(rect, Edge, 2, Fill);
                 // Ecken-Grips machen den Rahmen lesbar (grüner Griff je Ecke)
-                DrawGrip(e.Display, a2.Left, a2.Top);
-                DrawGrip(e.Display, a2.Right, a2.Top);
-                DrawGrip(e.Display, a2.Left, a2.Bottom);
-                DrawGrip(e.Display, a2.Right, a2.Bottom);
+                DrawGrip(e.Display, rect.Left, rect.Top);
+                DrawGrip(e.Display, rect.Right, rect.Top);
+                DrawGrip(e.Display, rect.Left, rect.Bottom);
+                DrawGrip(e.Display, rect.Right, rect.Bottom);
             }
         }
 

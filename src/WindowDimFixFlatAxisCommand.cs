@@ -44,17 +44,17 @@ namespace TelteVel
             }
 
             // 收集扁平层上带轴线标记(VADIM_AXISCHAIN)的标注
-            List<RhinoObject> victims = new List<RhinoObject>();
+            List<RhinoObject> axisDims = new List<RhinoObject>();
             foreach (RhinoObject o in doc.Objects)
             {
                 // Only objects on the flat layer that carry a non-empty VADIM_AXISCHAIN user
                 // string qualify; an empty value counts as unmarked.
                 if (o.Attributes.LayerIndex == flatIdx &&
                     !string.IsNullOrEmpty(o.Attributes.GetUserString("VADIM_AXISCHAIN")))
-                    victims.Add(o);
+                    axisDims.Add(o);
             }
 
-            if (victims.Count == 0)
+            if (axisDims.Count == 0)
             {
                 RhinoApp.WriteLine(Loc.T("扁平层「{0}」上没有带轴线标记的标注，无需修复。"), FlatLayerName);
                 return Rhino.Commands.Result.Success;
@@ -66,7 +66,7 @@ namespace TelteVel
             int skipped = 0;
             List<string> notes = new List<string>();
 
-            foreach (RhinoObject o in victims)
+            foreach (RhinoObject o in axisDims)
             {
                 double? z = ZOf(o);
                 if (z == null)
