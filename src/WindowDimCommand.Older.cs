@@ -475,7 +475,7 @@ namespace TelteVel
             }
         }
 
-        // M3：锁定距离显示精度为 0（整数），保证标注显示的数字为整数
+        // 锁定距离显示精度为 0（整数），保证标注显示的数字为整数
         L.Invoke("步骤3.5-单位=" + doc.ModelUnitSystem.ToString() + " 距离显示精度=" + doc.ModelDistanceDisplayPrecision);
         {
             int savedPrec = doc.ModelDistanceDisplayPrecision;
