@@ -1292,8 +1292,8 @@ namespace TelteVel
             // 细长对象过滤：最长边 > 1000mm 且最短边 < 20mm → 轴线/细长杆件，不是门窗
             try
             {
-                GeometryBase go = o.Geometry;
-                BoundingBox bb = go != null ? go.GetBoundingBox(true) : BoundingBox.Unset;
+                GeometryBase geo = o.Geometry;
+                BoundingBox bb = geo != null ? geo.GetBoundingBox(true) : BoundingBox.Unset;
                 if (bb.IsValid)
                 {
                     double ex = (bb.Max.X - bb.Min.X);
