@@ -110,7 +110,7 @@ namespace TelteVel
             int menuIter = 0;
             bool pickAUnsafe = false;
             string pickALabel = Loc.T("选门窗-选墙");
-            string pickBLabel = Loc.T("选门窗再选墙"); // Rhino 选项名不允许连字符，同义名绕过
+            string pickAAltLabel = Loc.T("选门窗再选墙"); // Rhino 选项名不允许连字符，同义名绕过
             // At most six prompts. If none of them produces a choice, mode ② is used.
             while (chosen < 0 && menuIter < 6)
             {
@@ -123,7 +123,7 @@ namespace TelteVel
                     if (idxPickA <= 0)
                     {
                         // 含连字符的选项名被拒绝（idxPickA<=0） → 改用同义名重试（功能完全一样）
-                        labelA = pickBLabel;
+                        labelA = pickAAltLabel;
                         idxPickA = m.AddOption(labelA);
                         pickAUnsafe = true;
                     }
@@ -140,7 +140,7 @@ namespace TelteVel
                         if (pickAUnsafe)
                         {
                             RhinoApp.WriteLine(Loc.T("  注：Rhino 选项名不允许连字符，「") + pickALabel + Loc.T("」已被系统拒绝，"));
-                            RhinoApp.WriteLine(Loc.T("      第 1 项自动改用同义名「") + pickBLabel + Loc.T("」（功能完全一样）。"));
+                            RhinoApp.WriteLine(Loc.T("      第 1 项自动改用同义名「") + pickAAltLabel + Loc.T("」（功能完全一样）。"));
                         }
                         if (L != null) L("[标注方式] 菜单已弹（v195-87）第1项=" + labelA + (pickAUnsafe ? "（连字符名被 Rhino 拒绝，已自动改名）" : ""));
                     }
