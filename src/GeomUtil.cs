@@ -397,7 +397,7 @@ namespace TelteVel
             try
             {
                 // The name and the full layer path are joined, so a hint in either one counts.
-                string n = ((ModelComponent)o).Name ?? "";
+                string n = o.Name ?? "";
                 var doc = o.Document;
                 string lp = "";
                 if (doc != null && o.Attributes != null)
@@ -598,7 +598,7 @@ namespace TelteVel
             try
             {
                 var doc = o.Document;
-                string n = ((ModelComponent)o).Name ?? "";
+                string n = o.Name ?? "";
                 string lp = "";
                 if (doc != null && o.Attributes != null)
                 {

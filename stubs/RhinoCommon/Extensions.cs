@@ -1,6 +1,5 @@
 // Stands in for the Rhino program's SDK (RhinoCommon): members that RhinoCommon has on geometry and
 // document types but Rhino3dm lacks, written for this project as C# 14 extension members.
-// (The explicit RhinoObject -> ModelComponent conversion is in Objects.cs, on RhinoObject.)
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -81,16 +81,6 @@ namespace Rhino.DocObjects
         public bool Highlight(bool enable) => !(IsDeleted && enable);
 
         internal int IsSelected(bool checkSubObjects) => _selected && !IsDeleted ? 1 : 0;
-
-        /// <summary>Code casts an object to ModelComponent only to read a name: a named component carries it.</summary>
-        public static explicit operator ModelComponent(RhinoObject o)
-        {
-            if (o == null) return null;
-            var c = new Layer();
-            string n = o.Name;
-            if (!string.IsNullOrEmpty(n)) c.Name = n;
-            return c;
-        }
     }
 
     /// <summary>A block instance (InstanceReferenceGeometry).</summary>
