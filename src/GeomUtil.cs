@@ -70,10 +70,10 @@ namespace TelteVel
                                 // Vertices are stored in block-local coordinates. Without this
                                 // transform the points would sit at the definition's origin, not
                                 // where the instance is placed.
-                                Transform sx = iref.Xform; // block-local → drawing
+                                Transform xf = iref.Xform; // block-local → drawing
                                 for (int vi = 0; vi < bestBrep.Vertices.Count; vi++)
                                 {
-                                    acc.Add(sx * bestBrep.Vertices[vi].Location);
+                                    acc.Add(xf * bestBrep.Vertices[vi].Location);
                                 }
                                 if (acc.Count > 0)
                                     return acc.Count <= MaxPoints ? acc.ToArray() : Thin(acc, MaxPoints);
@@ -758,7 +758,7 @@ namespace TelteVel
 
         private static Point3d[] Thin(List<Point3d> pts, int max)
         {
-            var org = new Point3d[max];
+            var thinned = new Point3d[max];
             // Stride so that index 0 maps to the first point and index max-1 maps to the last.
             // Example: 10000 points and max 4000 give r = 9999/3999 ≈ 2.50025, so i = 3999 picks j
             // = 9999. Callers pass only lists longer than max, so r is above 1 and no point
@@ -770,9 +770,9 @@ namespace TelteVel
                 // The clamps guard against rounding pushing j outside 0..Count-1.
                 if (j < 0) j = 0;
                 if (j > pts.Count - 1) j = pts.Count - 1;
-                org[i] = pts[j];
+                thinned[i] = pts[j];
             }
-            return org;
+            return thinned;
         }
     }
 }
