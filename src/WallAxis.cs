@@ -541,14 +541,14 @@ namespace TelteVel
                 { a[2, 0], a[2, 1], rhs[2] }
             };
 
-            double cx = Det3(ax) / det;
-            double cy = Det3(ay) / det;
-            double cr = Det3(ar) / det;
+            double D = Det3(ax) / det;
+            double E = Det3(ay) / det;
+            double F = Det3(ar) / det;
 
-            double ccx = -0.5 * cx;
-            double ccy = -0.5 * cy;
+            double cx = -0.5 * D;
+            double cy = -0.5 * E;
             // A value of r² at or below zero means the fit is not a real circle.
-            double rr = ccx * ccx + ccy * ccy - cr;
+            double rr = cx * cx + cy * cy - F;
             if (rr <= 1e-9)
             {
                 return false;
@@ -558,8 +558,8 @@ namespace TelteVel
             double residual = 0;
             for (int i = 0; i < n; i++)
             {
-                double dx = _spine[i].X - ccx;
-                double dy = _spine[i].Y - ccy;
+                double dx = _spine[i].X - cx;
+                double dy = _spine[i].Y - cy;
                 double d = Math.Abs(Math.Sqrt(dx * dx + dy * dy) - r);
                 if (d > residual)
                 {
@@ -567,7 +567,7 @@ namespace TelteVel
                 }
             }
 
-            center = new Point3d(ccx, ccy, _z);
+            center = new Point3d(cx, cy, _z);
             radius = r;
             maxResidual = residual;
             return true;
