@@ -17,7 +17,7 @@ namespace TelteVel
         public double HalfThickness;
 
         /// <summary>
-        /// 【方案B】墙身带范围：串向 + 墙身带中心线 + 墙身半厚。
+        /// 墙身带范围：串向 + 墙身带中心线 + 墙身半厚。
         /// 带中心取「最长候选」的墙身带中轴，与基线区分开，供门窗归属判定使用。
         /// </summary>
         public double BodyUCenter;   // 墙身带中心（法向，串方向左侧为正）
@@ -39,8 +39,8 @@ namespace TelteVel
             public Guid Id;
             public WallAxis Axis;
             public double Half;        // 真实半厚，已封顶
-            public double UCenter;     // 墙身带中心 = 0.5*(uMin+uMax)  【方案B】
-            public double BodyHalf;    // 墙身半厚 = 0.5*(uMax-uMin)    【方案B】
+            public double UCenter;     // 墙身带中心 = 0.5*(uMin+uMax)
+            public double BodyHalf;    // 墙身半厚 = 0.5*(uMax-uMin)
             public bool   Selected;
             public bool   Used;
         }
@@ -234,7 +234,7 @@ namespace TelteVel
                 run.HalfThickness = maxHalf;
                 run.AutoAdded = auto;
 
-                // 【方案B】墙身带中心 = 串内「最长候选」的墙身带中心；
+                // 墙身带中心 = 串内「最长候选」的墙身带中心；
                 // 墙身半厚 = 串内最大墙身半厚（取不到时用最长候选的）。
                 Cand longest = null;
                 double maxBody = 0;
@@ -589,7 +589,7 @@ namespace TelteVel
                 half = maxSane;
             }
 
-            // 【方案B】同时记录墙身带范围（带中心 + 带半厚）
+            // 同时记录墙身带范围（带中心 + 带半厚）
             Cand c = new Cand();
             c.Id = id;
             c.Axis = ax;
@@ -862,7 +862,7 @@ namespace TelteVel
                         continue;
                     }
 
-                    // ---- 方案B 主判据：样本法向范围与墙身带重叠 ≥ 40% ----
+                    // ---- 主判据：样本法向范围与墙身带重叠 ≥ 40% ----
                     double sLo = double.MaxValue, sHi = double.MinValue;
                     for (int si = 0; si < samples.Length; si++)
                     {
