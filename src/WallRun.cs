@@ -294,7 +294,7 @@ namespace TelteVel
             // 2) 楼层 Z：同向共线墙中，底面 Z 最接近 viewZ 的那根的底面 Z。
             //    lockFloorZ 时不扫描，直接沿用 viewZ。
             double bestDiffZ = double.MaxValue;
-            double lockedFZ  = viewZ;
+            double bestFloorZ = viewZ;
 
             // With lockFloorZ set, floorZ stays at viewZ and no walls are scanned.
             if (!lockFloorZ)
@@ -324,13 +324,13 @@ namespace TelteVel
                         BoundingBox bb = GeomUtil.GetBoundingBox(o);
                         if (!bb.IsValid) continue;
                         // The floor is taken from the collinear wall whose bottom Z is closest to
-                        // viewZ. If none is found, lockedFZ stays at viewZ.
+                        // viewZ. If none is found, bestFloorZ stays at viewZ.
                         double diff = Math.Abs(bb.Min.Z - viewZ);
-                        if (diff < bestDiffZ) { bestDiffZ = diff; lockedFZ = bb.Min.Z; }
+                        if (diff < bestDiffZ) { bestDiffZ = diff; bestFloorZ = bb.Min.Z; }
                     }
                 }
             }
-            floorZ = lockedFZ;
+            floorZ = bestFloorZ;
 
             // 3) 该楼层板上，所有与选中墙同向共线的墙
             double fLo, fHi;
@@ -464,17 +464,17 @@ namespace TelteVel
                         if (commonType >= 0 && (int)r.ObjectType != commonType) { Skip(L, doc, r, logged, "类型=" + r.ObjectType.ToString() + " ≠ 手选墙 " + ((ObjectType)commonType).ToString()); continue; }
                         bool crossLayer = commonLayer >= 0 && r.Attributes != null && r.Attributes.LayerIndex != commonLayer;
 
-                        Cand obj = MakeCand(doc, r.Id, z, mm, null, true);
-                        if (obj == null) continue;
+                        Cand cand = MakeCand(doc, r.Id, z, mm, null, true);
+                        if (cand == null) continue;
 
                         // 非与轴平行 → 不作为墙体（斜线、斜撑等）
-                        Vector3d odir = obj.Axis.Direction; odir.Z = 0;
+                        Vector3d odir = cand.Axis.Direction; odir.Z = 0;
                         // Dot product >= 0.98 in plan, sign ignored: the candidate must lie within
                         // about 11.5° of the run direction.
                         if (Math.Abs(odir.X * f.D.X + odir.Y * f.D.Y) < 0.98) continue;
 
                         double t0o, t1o, uo0, uo1;
-                        ProjectAxis(obj.Axis, f, out t0o, out t1o, out uo0, out uo1);
+                        ProjectAxis(cand.Axis, f, out t0o, out t1o, out uo0, out uo1);
 
                         if (uo0 > f.UMean + offLim || uo1 < f.UMean - offLim ||
                             t1o < f.TMin - gap     || t0o > f.TMax + gap)
@@ -496,15 +496,15 @@ namespace TelteVel
                         if (gapTouch > touchMax)
                         { Skip(L, doc, r, logged, "与串端不相接 间隙=" + gapTouch.ToString("F0") + "mm > 上限 " + touchMax.ToString("F0") + "mm（串 t=[" + f.TMin.ToString("F0") + "," + f.TMax.ToString("F0") + "] 本段 t=[" + t0o.ToString("F0") + "," + t1o.ToString("F0") + "]）"); continue; }
 
-                        obj.Used = true;
+                        cand.Used = true;
                         // The wall is marked Used so that IndexOfId skips it in later rounds, and
                         // not Selected so that it counts toward AutoAdded.
-                        obj.Selected = false;    // 自动补墙，非手选
-                        pool.Add(obj);
+                        cand.Selected = false;    // 自动补墙，非手选
+                        pool.Add(cand);
                         mem.Add(pool.Count - 1);
                         addedIdx = pool.Count - 1;
                         if (L != null)
-                            L("    [贯通] 吸收「" + NameOf(doc, obj.Id) + "」 长=" + obj.Axis.Length.ToString("F1") + " t=[" + t0o.ToString("F1") + "," + t1o.ToString("F1") + "] 垂距=" + ((0.5 * (uo0 + uo1)) - f.UMean).ToString("F1") + (crossLayer ? "（跨图层）" : ""));
+                            L("    [贯通] 吸收「" + NameOf(doc, cand.Id) + "」 长=" + cand.Axis.Length.ToString("F1") + " t=[" + t0o.ToString("F1") + "," + t1o.ToString("F1") + "] 垂距=" + ((0.5 * (uo0 + uo1)) - f.UMean).ToString("F1") + (crossLayer ? "（跨图层）" : ""));
                         // Stop after one absorption, because the frame must be recomputed before
                         // further candidates are tested.
                         break;
@@ -564,14 +564,14 @@ namespace TelteVel
             if (pts != null)
                 for (int i = 0; i < pts.Length; i++)
                 {
-                    double s, t;
-                    ax.Project(pts[i], out s, out t);
+                    double t, u;
+                    ax.Project(pts[i], out t, out u);
                     // half is the largest absolute perpendicular distance from the axis. UCenter
-                    // and BodyHalf keep the asymmetric band instead. For example, with t in
+                    // and BodyHalf keep the asymmetric band instead. For example, with u in
                     // -100..140: half=140, UCenter=20, BodyHalf=120.
-                    if (Math.Abs(t) > half) half = Math.Abs(t);
-                    if (t < uMin) uMin = t;
-                    if (t > uMax) uMax = t;
+                    if (Math.Abs(u) > half) half = Math.Abs(u);
+                    if (u < uMin) uMin = u;
+                    if (u > uMax) uMax = u;
                 }
 
             // 轴向半厚异常时：无墙名提示则剔除，否则封顶
@@ -874,10 +874,10 @@ namespace TelteVel
                     // Overlap is measured against the narrower of the sample width and the band
                     // width. For example, band 0±100 and samples -50..250 give ov = 100-(-50) =
                     // 150 and span = min(300, 200) = 200, so 75%.
-                    double ovLo = Math.Min(sHi, uBody + bodyHalf) - Math.Max(sLo, uBody - bodyHalf);
+                    double ov = Math.Min(sHi, uBody + bodyHalf) - Math.Max(sLo, uBody - bodyHalf);
                     double bodySpan = Math.Min(sHi - sLo, 2.0 * bodyHalf);
                     // Samples of zero width give an overlap of 0 and are rejected.
-                    double overlap = bodySpan > 1e-9 ? ovLo / bodySpan : 0.0;
+                    double overlap = bodySpan > 1e-9 ? ov / bodySpan : 0.0;
                     if (overlap < 0.4)
                     {
                         Rej(L, doc, o, "本墙身范围外（与墙身重叠 " + (overlap*100).ToString("F0") + "% < 40%）", ref excluded);
@@ -959,10 +959,10 @@ namespace TelteVel
                 Point3d p = new Point3d((i & 1) == 0 ? bb.Min.X : bb.Max.X,
                                         (i & 2) == 0 ? bb.Min.Y : bb.Max.Y,
                                         (i & 4) == 0 ? bb.Min.Z : bb.Max.Z);
-                double s, t;
-                axis.Project(p, out s, out t);
-                if (s < t0) t0 = s; if (s > t1) t1 = s;
-                if (t < u0) u0 = t; if (t > u1) u1 = t;
+                double t, u;
+                axis.Project(p, out t, out u);
+                if (t < t0) t0 = t; if (t > t1) t1 = t;
+                if (u < u0) u0 = u; if (u > u1) u1 = u;
             }
             // These guards only take effect if no corner updated the sentinels.
             if (t0 > t1) { t0 = 0; t1 = 0; }
