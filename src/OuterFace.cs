@@ -74,9 +74,9 @@ namespace TelteVel
 
                     GeometryBase geo = obj.Geometry;
                     double d = -1;
-                    if (geo is Brep brpA)
+                    if (geo is Brep brep)
                     {
-                        foreach (BrepVertex v in brpA.Vertices)
+                        foreach (BrepVertex v in brep.Vertices)
                         {
                             double s = (v.Location - hitPt) * dir;
                             // A tolerance of -0.01 lets a vertex that lies level with the origin
@@ -153,13 +153,13 @@ namespace TelteVel
         public static double EndExtByProjection(RhinoDoc doc, WallAxis axis, double tEnd, double sign, double halfT, double z, Action<string> L, string tag)
         {
             if (doc == null || axis == null || (sign != 1 && sign != -1)) return 0;
-            double t = DimSettings.MinSegment(doc);
-            // The default half thickness scales with the document unit. With t = 1 it is 118.
-            if (halfT <= 0) halfT = 118 * t;
+            double mm = DimSettings.MinSegment(doc);
+            // The default half thickness scales with the document unit. With mm = 1 it is 118.
+            if (halfT <= 0) halfT = 118 * mm;
             double slabLo, slabHi; GeomUtil.ResolveFloorSlab(doc, z, out slabLo, out slabHi);
-            double slot = 1000 * t; // 横向容差：墙须与轴线（±halfT）相距不超过此值
-            // For example, with t = 1 and halfT = 120, the gate is max(480, 1000) = 1000.
-            double gap = Math.Max(4.0 * halfT, 1000 * t); // 纵向闸：近端离端点或外边超出此值的共线墙不认
+            double slot = 1000 * mm; // 横向容差：墙须与轴线（±halfT）相距不超过此值
+            // For example, with mm = 1 and halfT = 120, the gate is max(480, 1000) = 1000.
+            double gap = Math.Max(4.0 * halfT, 1000 * mm); // 纵向闸：近端离端点或外边超出此值的共线墙不认
             // ---- 优先级 1：墙 ----
             double best = 0; string bestTag = null; // 被闸挡掉的墙中最外的一个（仅日志）
             bool hasWall = false; double wallFar = 0; string wallTag = null;
@@ -179,9 +179,9 @@ namespace TelteVel
                     if (uMin > halfT + slot || uMax < -halfT - slot) continue; // 与轴线不贴近的墙不认
                     double far = sign > 0 ? tMax : tMin, near = sign > 0 ? tMin : tMax; // far=外边 near=近边
                     double g = (far - tEnd) * sign;
-                    // The outer edge must pass the endpoint by at least t. Walls that end at or
+                    // The outer edge must pass the endpoint by at least mm. Walls that end at or
                     // inside the axis end add nothing.
-                    if (g < t) continue;
+                    if (g < mm) continue;
                     double cov = (near - tEnd) * sign; // 近边离端点的距离
                     if (cov > gap)
                     {
@@ -205,7 +205,7 @@ namespace TelteVel
 
             if (hasWall)
             {
-                // This is always at least t, because walls below that were skipped.
+                // This is always at least mm, because walls below that were skipped.
                 double extW = (wallFar - tEnd) * sign;
                 if (L != null) L("  [端部实测" + tag + "] 端部有墙 只测墙（柱不叠加）" + wallTag + " 外边距离=" + extW.ToString("F1"));
                 return extW;
@@ -235,7 +235,7 @@ namespace TelteVel
                         else if (ArqKind.IsFurniture(obj)) why = "家具类";
                         else if (ArqKind.IsSlab(obj)) why = "石板类";
                         else if (!GeomUtil.IsColumnLike(obj)) why = "非柱形";
-                        else if (latLo > halfT + t || latHi < -halfT - t) why = "离墙线远";
+                        else if (latLo > halfT + mm || latHi < -halfT - mm) why = "离墙线远";
                         else if ((sign > 0 ? cLo - tEnd : tEnd - cHi) > 500 || (sign > 0 ? cHi - tEnd : tEnd - cLo) > 500) why = "不跨端点";
                         else why = "应命中";
                         L("  [端部实测" + tag + "·近端] id=" + obj.Id.ToString().Substring(0, 8) + " 图块=「" + ArqKind.IdefName(obj) + "」 名称=「" + obj.Name + "」 图层=「" + ArqKind.LayerName(obj) + "」 几何=" + obj.Geometry.GetType().Name + " 高=" + height.ToString("F0") + " t=[" + cLo.ToString("F0") + "," + cHi.ToString("F0") + "] u=[" + latLo.ToString("F0") + "," + latHi.ToString("F0") + "] halfT=" + halfT.ToString("F0") + " → " + why);
@@ -245,9 +245,9 @@ namespace TelteVel
                     // judged them.
                     if (!inSlab || ArqKind.IsWall(obj, true) || ArqKind.IsOpening(obj) || ArqKind.IsFurniture(obj) || ArqKind.IsSlab(obj)) continue;
                     if (!GeomUtil.IsColumnLike(obj)) continue;
-                    // The lateral tolerance for columns is only t, which is much tighter than the
+                    // The lateral tolerance for columns is only mm, which is much tighter than the
                     // slot used for walls.
-                    if (latLo > halfT + t || latHi < -halfT - t) continue;
+                    if (latLo > halfT + mm || latHi < -halfT - mm) continue;
                     // A column's inner edge must reach to within 500 of the endpoint and its outer
                     // edge must not stick out more than 500 past it, at either end.
                     if ((sign > 0 ? cLo - tEnd : tEnd - cHi) > 500 || (sign > 0 ? cHi - tEnd : tEnd - cLo) > 500)
@@ -256,9 +256,9 @@ namespace TelteVel
                         continue;
                     }
                     double cFar = sign > 0 ? cHi : cLo;
-                    // A column whose outer edge falls more than t short of the endpoint is
+                    // A column whose outer edge falls more than mm short of the endpoint is
                     // ignored. Smaller shortfalls are clamped to 0 below.
-                    if ((cFar - tEnd) * sign < -t) continue;
+                    if ((cFar - tEnd) * sign < -mm) continue;
                     if (!hasCol || cFar * sign > colFar * sign)
                     {
                         hasCol = true;
