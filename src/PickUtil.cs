@@ -213,7 +213,7 @@ namespace TelteVel
                     }
 
                     // 框选：统计本次矩形命中的候选数（含已在选择集中的）
-                    int newInRect = 0;
+                    int hitInRect = 0;
                     int skippedHidden = 0;
                     // 仅遍历本视口可见的对象
                     foreach (var obj in doc.Objects)
@@ -251,21 +251,21 @@ namespace TelteVel
                                 FirePick(doc, obj.Id, onPick, selectToo, L, ++processed);
                             }
 
-                            newInRect++;
+                            hitInRect++;
                         }
                     }
 
                     if (L != null)
                     {
                         L("  [框选] 矩形=(" + scr.Left + "," + scr.Top + "," + scr.Right + "," + scr.Bottom +
-                           ") 命中候选=" + newInRect + " 累计=" + picked.Count +
+                           ") 命中候选=" + hitInRect + " 累计=" + picked.Count +
                            "（本视图不可见、已跳过 " + skippedHidden + " 个对象）" );
                     }
 
-                    if (newInRect > 0)
+                    if (hitInRect > 0)
                     {
                         RhinoApp.WriteLine(Loc.T("本次框选命中 {0} 个，累计已选 {1} 个（可继续框选累加，按 Enter 结束）。"),
-                            newInRect, picked.Count);
+                            hitInRect, picked.Count);
                     }
 
                     // This message appears only while the whole selection is still empty. A box
@@ -983,7 +983,7 @@ namespace TelteVel
                 {
                     // Example: an 800×600 viewport has an area of 480000, so boxes of 216000 px²
                     // or more (45%) count as containers and are ranked after every non-container.
-                    double ratio = (double)scr.Width * (double)scr.Height / vpArea;
+                    double ratio = (double)scr.Width * scr.Height / vpArea;
                     if (ratio >= ContainerAreaRatio)
                     {
                         rank = d + ContainerRankPenalty;
@@ -1011,7 +1011,7 @@ namespace TelteVel
             }
 
             // 无命中时给出「应选范围内最近对象」的距离供诊断
-            int co = int.MaxValue;
+            int closest = int.MaxValue;
             foreach (var o2 in doc.Objects)
             {
                 if (o2 == null || o2.IsDeleted)
@@ -1033,14 +1033,14 @@ namespace TelteVel
                 if (ProjectToScreen(o2, vp, out sco))
                 {
                     int dd = RectDistance(cx, cy, sco);
-                    if (dd < co)
+                    if (dd < closest)
                     {
-                        co = dd;
+                        closest = dd;
                     }
                 }
             }
 
-            nearestDist = co == int.MaxValue ? -1 : co;
+            nearestDist = closest == int.MaxValue ? -1 : closest;
 
             if (rejectLocal != null)
             {
