@@ -168,7 +168,6 @@ namespace TelteVel {
                 if (pts == null || pts.Length < 2) return false;
                 if (!FitLine(pts, out pA, out pB)) return false;
             }
-            {
             // Original heights are read before Z is overwritten; for FitLine results they are the
             // lowest and highest point heights, so Z0/Z1 span the object.
             zA = pA.Z; zB = pB.Z;
@@ -184,7 +183,6 @@ namespace TelteVel {
             al.Mid = new Point3d(0.5 * (pA.X + pB.X), 0.5 * (pA.Y + pB.Y), z);
             al.Z0 = Math.Min(zA, zB); al.Z1 = Math.Max(zA, zB);
             return true;
-            }
         }
 
         // 实例引用块（轴线）首尾点：取定义内最长的（在实例变换后）直线。
