@@ -246,14 +246,14 @@ namespace TelteVel
         private static bool TryVaStyle(string s, string u, out int n)
         {
             n = 0;
-            string d1 = LastDigits(s);
-            if (d1.Length == 0)
+            string digits = LastDigits(s);
+            if (digits.Length == 0)
             {
                 return false;
             }
             // A name made only of digits, such as "12", counts as a level even without a level
             // word.
-            bool pure = d1.Length == s.Length;
+            bool pure = digits.Length == s.Length;
             bool level = s.IndexOf("楼", StringComparison.Ordinal) >= 0
                 || s.IndexOf("层", StringComparison.Ordinal) >= 0
                 || s.IndexOf("地板", StringComparison.Ordinal) >= 0
@@ -264,7 +264,7 @@ namespace TelteVel
                 return false;
             }
             // Digit runs too long for int make TryParse fail, and the name then stays unranked.
-            return int.TryParse(d1, NumberStyles.None, CultureInfo.InvariantCulture, out n);
+            return int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out n);
         }
 
         private static string LastDigits(string s)
