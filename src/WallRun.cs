@@ -132,20 +132,20 @@ namespace TelteVel
                     // The reference is the longest member so far and is re-picked on every pass.
                     // Membership is tested only against that wall, not against every member. The
                     // tolerance therefore follows whichever wall is currently longest.
-                    int ref_ = LongestOf(pool, cl);
+                    int refI = LongestOf(pool, cl);
                     // The tolerance is max(1000*mm, 2*half), capped at 2500*mm. For example,
                     // half=120 gives max(1000, 240) = 1000, and half=1500 gives 3000, which is
                     // capped to 2500.
-                    double offTol = OffTol(mm, pool[ref_].Half, pool[ref_].Half);
+                    double offTol = OffTol(mm, pool[refI].Half, pool[refI].Half);
 
                     for (int j = 0; j < pool.Count; j++)
                     {
                         if (pool[j].Used) continue;
                         // Parallel ignores sign, so walls drawn in opposite directions still join
                         // the same run.
-                        if (!Parallel(pool[ref_].Axis.Direction, pool[j].Axis.Direction)) continue;
+                        if (!Parallel(pool[refI].Axis.Direction, pool[j].Axis.Direction)) continue;
                         double t, off;
-                        MidOffset(pool[ref_].Axis, pool[j].Axis, out t, out off);
+                        MidOffset(pool[refI].Axis, pool[j].Axis, out t, out off);
                         // Only the midpoint of the other wall is tested for perpendicular offset.
                         // Its extent along the line is not checked here, so far-apart collinear
                         // walls still cluster together.
