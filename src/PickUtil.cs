@@ -1117,7 +1117,7 @@ namespace TelteVel
             int bestIdx = -1;
             // The search starts at 24² = 576. With <=, a later point at the same distance replaces
             // an earlier one.
-            double bestDist = 24.0 * 24.0;
+            double bestD2 = 24.0 * 24.0;
             for (int i = 0; i < candidates.Count; i++)
             {
                 var sp = view.ActiveViewport.WorldToClient(candidates[i]);
@@ -1129,9 +1129,9 @@ namespace TelteVel
                 int dx = (int)sp.X - cx;
                 int dy = (int)sp.Y - cy;
                 double d2 = dx * dx + dy * dy;
-                if (d2 <= bestDist)
+                if (d2 <= bestD2)
                 {
-                    bestDist = d2;
+                    bestD2 = d2;
                     bestIdx = i;
                 }
             }
