@@ -563,7 +563,7 @@ namespace TelteVel
                     using (var gpA = new GetPoint())
                     {
                         gpA.SetCommandPrompt(Loc.T("指定标注【起点】（起点→终点方向 = 标注方向）"));
-                        gpA.Constrain(cp, allowElevation: false);
+                        gpA.Constrain(cp, allowElevator: false);
                         var rA = gpA.Get();
                         if (rA != GetResult.Point || gpA.CommandResult() != Result.Success)
                         {
@@ -575,7 +575,7 @@ namespace TelteVel
                     using (var gpB = new GetPoint())
                     {
                         gpB.SetCommandPrompt(Loc.T("指定标注【终点】"));
-                        gpB.Constrain(cp, allowElevation: false);
+                        gpB.Constrain(cp, allowElevator: false);
                         var rB = gpB.Get();
                         if (rB != GetResult.Point || gpB.CommandResult() != Result.Success)
                         {
@@ -874,7 +874,7 @@ namespace TelteVel
                 using (GetPoint gp = new GetPoint())
                 {
                     gp.SetCommandPrompt(Loc.T("指定尺寸线位置(手动定位)；按 Enter =自动定位；选项「标注侧」可切换左上/右下"));
-                    gp.Constrain(cp, allowElevation: false);
+                    gp.Constrain(cp, allowElevator: false);
                     gp.AcceptNothing(true);
 
                     var optNum = new OptionToggle(numbered, Loc.T("否"), Loc.T("是"));
@@ -1555,7 +1555,7 @@ namespace TelteVel
                 // Fallback: a formatted scale such as "1:50" has "1:" removed and is parsed with
                 // the invariant culture, which gives 50. Text that does not parse, or a value of 0
                 // or less, falls through to 1.
-                if (detail.GetFormattedScale(DetailViewObject.ScaleFormat.OneToScaleFactor, out txt) && !string.IsNullOrEmpty(txt)
+                if (detail.GetFormattedScale(DetailViewObject.ScaleFormat.OneToModelLength, out txt) && !string.IsNullOrEmpty(txt)
                     && double.TryParse(txt.Replace("1:", "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out f) && f > 1e-9)
                     return f;
             }

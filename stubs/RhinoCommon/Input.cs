@@ -358,7 +358,7 @@ namespace Rhino.Input.Custom
         public event EventHandler<GetPointMouseEventArgs> MouseDown;
 
         /// <summary>Typed points are moved onto the plane (closest point).</summary>
-        public bool Constrain(Plane plane, bool allowElevation)
+        public bool Constrain(Plane plane, bool allowElevator)
         {
             _constraint = plane;
             return true;

@@ -160,7 +160,7 @@ namespace Rhino.DocObjects
     /// </summary>
     public class DetailViewObject : RhinoObject
     {
-        public enum ScaleFormat { OneToScaleFactor }
+        public enum ScaleFormat { OneToModelLength }
 
         internal DetailViewObject(RhinoDoc doc, Guid id, GeometryBase g, ObjectAttributes a) : base(doc, id, g, a)
         {
