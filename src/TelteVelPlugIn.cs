@@ -25,7 +25,7 @@ namespace TelteVel
 
         protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
-            // L0：OnLoad 执行到 = Rhino 确实载入过插件。记下时间戳，以便判定日志是"本次"还是"陈旧"。
+            // OnLoad 执行到 = Rhino 确实载入过插件。记下时间戳，以便判定日志是"本次"还是"陈旧"。
             if (VaDiag.Enabled)
             {
                 try
@@ -41,7 +41,7 @@ namespace TelteVel
                 catch { }
             }
             // 诊断日志只在 VaDiag.Enabled 时生成。
-            // B4. 加载诊断：把"Rhino 到底解出了哪个 RhinoCommon、插件引用的是哪个"写进文件。
+            // 加载诊断：把"Rhino 到底解出了哪个 RhinoCommon、插件引用的是哪个"写进文件。
             //     若两者版本/路径不一致 => 这就是"命令死活不进表"的那一类运行时绑定失败。
             if (VaDiag.Enabled)
             {
@@ -59,7 +59,7 @@ namespace TelteVel
             RhinoApp.Idle += OnIdle;
             RhinoDoc.EndOpenDocument += OnDocReset;
             RhinoDoc.NewDocument += OnDocReset;
-            // v2.5（RC6）：未处理异常兜底捕获。不污染用户模型属性——只调用 VaDiag.Capture（只写本地文件）。
+            // 未处理异常兜底捕获。不污染用户模型属性——只调用 VaDiag.Capture（只写本地文件）。
             try { AppDomain.CurrentDomain.UnhandledException += OnUnhandledException; } catch { }
             return LoadReturnCode.Success;
         }
