@@ -130,7 +130,6 @@ namespace TelteVel
                     if (le != null) lines.Add("     - " + le.Message);
             }
             int cmdCount = 0;
-            var rcAssem = typeof(Rhino.Commands.Command).Assembly;
             foreach (var t in types)
             {
                 if (t == null || !t.IsClass || t.IsAbstract) continue;
@@ -170,8 +169,8 @@ namespace TelteVel
                     // Both FullName and Location must match, so the same RhinoCommon version
                     // loaded from another path is still reported as a mismatch. Only the immediate
                     // base type's assembly is compared.
-                    baseStr = (baseAsm != null && baseAsm.FullName == rcAssem.FullName
-                               && baseAsm.Location == rcAssem.Location)
+                    baseStr = (baseAsm != null && baseAsm.FullName == rcAsm.FullName
+                               && baseAsm.Location == rcAsm.Location)
                         ? "OK(=Rhino运行时)"
                         : "[!!] 不一致 -> " + (baseAsm != null ? baseAsm.Location : "<null>");
                 }
