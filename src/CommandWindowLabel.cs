@@ -103,11 +103,11 @@ namespace TelteVel
             double zBottom = 0;
             {
                 // z 取第一个所选门窗的 bbox 最低 Z。
-                try { RhinoObject w0 = doc.Objects.FindId(winIds[0]); if (w0 != null && w0.Geometry != null) { BoundingBox bx = w0.Geometry.GetBoundingBox(true); if (bx.IsValid) { Point3d mn = bx.Min; zBottom = mn.Z; } } } catch { }
+                try { RhinoObject w0 = doc.Objects.FindId(winIds[0]); if (w0 != null && w0.Geometry != null) { BoundingBox bx = w0.Geometry.GetBoundingBox(true); if (bx.IsValid) zBottom = bx.Min.Z; } } catch { }
             }
 
             // 3) 宿主「墙」—— 先手动点墙；未点墙时按窗位置自动识别。
-            Guid hostWall2 = Guid.Empty;
+            Guid hostWall = Guid.Empty;
             {
                 // 3a) 【手动点墙】
                 List<Guid> wallPick = PickUtil.Pick(doc, Loc.T("点选【墙】"),
@@ -117,18 +117,18 @@ namespace TelteVel
                 {
                     // Only the first picked wall is used. Its bottom Z replaces the opening-based
                     // `zBottom`.
-                    hostWall2 = wallPick[0];
+                    hostWall = wallPick[0];
                     // 用墙 bbox 底标高定 z
-                    try { RhinoObject wo2 = doc.Objects.FindId(hostWall2); if (wo2 != null && wo2.Geometry != null) { BoundingBox bx = wo2.Geometry.GetBoundingBox(true); if (bx.IsValid) { Point3d mn = bx.Min; zBottom = mn.Z; } } } catch { }
-                    log("步骤2-宿主墙=" + hostWall2.ToString("N").Substring(0, 8) + " Z=" + zBottom.ToString("F2") + "（手动点选）");
+                    try { RhinoObject wo = doc.Objects.FindId(hostWall); if (wo != null && wo.Geometry != null) { BoundingBox bx = wo.Geometry.GetBoundingBox(true); if (bx.IsValid) zBottom = bx.Min.Z; } } catch { }
+                    log("步骤2-宿主墙=" + hostWall.ToString("N").Substring(0, 8) + " Z=" + zBottom.ToString("F2") + "（手动点选）");
                 }
                 else
                 {
                     // 3b) 退而求其次：按窗位置【自动识别】宿主墙
-                    hostWall2 = LabelCommandUtil.FindHostWall(doc, winIds, zBottom);
-                    if (hostWall2 != Guid.Empty)
+                    hostWall = LabelCommandUtil.FindHostWall(doc, winIds, zBottom);
+                    if (hostWall != Guid.Empty)
                     {
-                        log("步骤2-宿主墙=" + hostWall2.ToString("N").Substring(0, 8) + " Z=" + zBottom.ToString("F2") + "（自动识别）");
+                        log("步骤2-宿主墙=" + hostWall.ToString("N").Substring(0, 8) + " Z=" + zBottom.ToString("F2") + "（自动识别）");
                         RhinoApp.WriteLine(Loc.T("已自动识别宿主墙。"));
                     }
                     else
@@ -143,11 +143,11 @@ namespace TelteVel
 
             // 3.5) 墙轴：有墙用墙几何；没墙则用【门窗自身】拟合。
             WallAxis axis = null;
-            if (hostWall2 != Guid.Empty)
+            if (hostWall != Guid.Empty)
             {
                 // When a wall is known, a throw or a null axis cancels the command. The
                 // opening-based fit below is only tried when no wall was found.
-                try { axis = DimEngine.GetAxis(doc, hostWall2, zBottom); }
+                try { axis = DimEngine.GetAxis(doc, hostWall, zBottom); }
                 catch (Exception ex)
                 {
                     log("步骤3-GetAxis 抛异常 " + ex.GetType().Name + ": " + ex.Message);
@@ -197,9 +197,9 @@ namespace TelteVel
             int created = 0;
             try
             {
-                // `hostWall2` is still `Guid.Empty` here when the axis was fitted from the
+                // `hostWall` is still `Guid.Empty` here when the axis was fitted from the
                 // openings.
-                created = DimEngine.CreateLabelsForWall(doc, hostWall2, axis, winIds,
+                created = DimEngine.CreateLabelsForWall(doc, hostWall, axis, winIds,
                                                         0, 0, th, zBottom, false, labelSide, null);
             }
             catch (Exception ex)
