@@ -81,7 +81,6 @@ namespace TelteVel
             }
             // Logged again because pressing Enter straight away never reaches the option branch.
             log("步骤0-编号方位=" + (side == 3 ? "右" : (side == 2 ? "上" : (side == 1 ? "左" : "下"))) + "边线外");
-            int labelSide = side;
 
             // 2) 门窗：按类型剔除柱和长扁碎片。
             //    z（门窗块底标高）先取【所选门窗】的最低 Z。
@@ -200,7 +199,7 @@ namespace TelteVel
                 // `hostWall` is still `Guid.Empty` here when the axis was fitted from the
                 // openings.
                 created = DimEngine.CreateLabelsForWall(doc, hostWall, axis, winIds,
-                                                        0, 0, th, zBottom, false, labelSide, null);
+                                                        0, 0, th, zBottom, false, side, null);
             }
             catch (Exception ex)
             {
