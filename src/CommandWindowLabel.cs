@@ -27,7 +27,7 @@ namespace TelteVel
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             if (doc == null) return Result.Cancel;
-            string logPath = LabelCommandUtil.Path();
+            string logPath = LabelCommandUtil.LogPath();
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("=== VAWindowLabel 启动 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  版本=v195-87");
             // Rewrites the whole log file after every entry, so the steps so far stay on disk even
@@ -355,7 +355,7 @@ namespace TelteVel
             catch { return Guid.Empty; }
         }
 
-        internal static string Path()
+        internal static string LogPath()
         {
             try
             {
