@@ -66,11 +66,11 @@ namespace TelteVel
             int n = 0;
             // Zero means no undo record was opened, so the finally block skips EndUndoRecord. It
             // stays zero in preview or when BeginUndoRecord throws.
-            uint endSn = 0;
+            uint undoSn = 0;
             try
             {
                 // 整次重排记成一个撤销步骤（预览跳过，不落地）
-                if (!preview) endSn = doc.BeginUndoRecord("标注文字重叠重排");
+                if (!preview) undoSn = doc.BeginUndoRecord("标注文字重叠重排");
 
                 // If Apply throws, n stays 0 and the exception goes into the log instead of ending
                 // the command.
@@ -83,7 +83,7 @@ namespace TelteVel
             finally
             {
                 // 一定关掉撤销记录，防止以后的操作刻在同一步上
-                if (!preview && endSn != 0) { try { doc.EndUndoRecord(endSn); } catch { } }
+                if (!preview && undoSn != 0) { try { doc.EndUndoRecord(undoSn); } catch { } }
             }
             sb.AppendLine("=== 完成 改动=" + n + (preview ? "（仅预览，未写入）" : "") + " ===");
 
