@@ -37,7 +37,7 @@ namespace TelteVel
     /// </summary>
     internal static class VaLevelBridge
     {
-        private static bool _tried;
+        private static bool _resolved;
         private static MethodInfo _getAllBuildings;
         private static MethodInfo _getBuildingLevels;
         private static MethodInfo _getLevelName;
@@ -61,10 +61,10 @@ namespace TelteVel
 
         private static void Resolve()
         {
-            // _tried is set only after a successful bind. Each failure path leaves it false, so
+            // _resolved is set only after a successful bind. Each failure path leaves it false, so
             // the next call scans the assemblies again, and binding can succeed once the assembly
             // loads later.
-            if (_tried) return;
+            if (_resolved) return;
             try
             {
                 Assembly asm = FindAssembly();
@@ -86,7 +86,7 @@ namespace TelteVel
                     new Type[] { typeof(Guid), typeof(Guid), typeof(bool) }, null);
                 _getLevelVisibility = t.GetMethod("GetLevelVisibility", F, null,
                     new Type[] { typeof(Guid), typeof(Guid) }, null);
-                _tried = true;
+                _resolved = true;
                 _diag = "OK（程序集=" + asm.GetName().Name
                       + " 名称API=" + (_getLevelName != null ? "有" : "无")
                       + " 标高API=" + (_getLevelElevation != null ? "有" : "无")
@@ -95,7 +95,7 @@ namespace TelteVel
             }
             catch (Exception ex)
             {
-                // After an exception all handles are cleared and _tried stays false, so the next
+                // After an exception all handles are cleared and _resolved stays false, so the next
                 // call starts from scratch.
                 _getAllBuildings = null; _getBuildingLevels = null; _getLevelName = null;
                 _getLevelElevation = null; _setLevelVisibility = null; _getLevelVisibility = null;
@@ -137,7 +137,7 @@ namespace TelteVel
             if (doc != RhinoDoc.ActiveDoc) return "非活动文档（VA 接口以活动文档为上下文，已跳过）";
             Resolve();
             sb.Append(_diag);
-            if (!_tried) return sb.ToString();
+            if (!_resolved) return sb.ToString();
             try
             {
                 Guid[] bs = _getAllBuildings.Invoke(null, null) as Guid[];

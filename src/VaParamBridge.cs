@@ -17,7 +17,7 @@ namespace TelteVel
         /// Set whenever the type is found, even if every method is missing. After that GetName
         /// returns null without trying to bind again.
         /// </summary>
-        private static bool _tried;
+        private static bool _resolved;
         private static MethodInfo _getAllParamIds;
         private static MethodInfo _getParamName;
         private static MethodInfo _getParamValue;
@@ -184,7 +184,7 @@ namespace TelteVel
 
         private static void Resolve()
         {
-            if (_tried) return;
+            if (_resolved) return;
             try
             {
                 Assembly asm = FindAssembly();
@@ -197,7 +197,7 @@ namespace TelteVel
                 _getParamValue = t.GetMethod("GetParameterValue", F, null, new Type[] { typeof(Guid), typeof(Guid) }, null);
                 _hasParamValue = t.GetMethod("HasParameterValue", F, null, new Type[] { typeof(Guid), typeof(Guid) }, null);
                 _getObjectDesc = t.GetMethod("GetObjectDescription", F, null, new Type[] { typeof(Guid) }, null);
-                _tried = true;
+                _resolved = true;
                 _diag = "OK（参数表API=" + (_getAllParamIds != null ? "有" : "无")
                       + " 取值API=" + (_getParamValue != null ? "有" : "无")
                       + " 说明API=" + (_getObjectDesc != null ? "有" : "无") + "）";
