@@ -32,9 +32,9 @@ namespace TelteVel
             // Null lines are dropped; this command never prints the collected log itself.
             Action<string> L = delegate(string s) { if (s != null) log.AppendLine(s); };
             RhinoApp.WriteLine(Loc.T("图纸连续标注：在图纸视口上直接点选即可（不用双击进入视口），完成后落在图层「") + "VA-图纸连续标注" + Loc.T("」"));
-            Result rr;
-            do { rr = WindowDimCommand.RunDimAlignedModeOnLayout(doc, L, "VA-图纸连续标注"); } while (rr == Result.Success);
-            return rr;
+            Result res;
+            do { res = WindowDimCommand.RunDimAlignedModeOnLayout(doc, L, "VA-图纸连续标注"); } while (res == Result.Success);
+            return res;
         }
     }
 }
